@@ -1,0 +1,11 @@
+using Solid.Common.Structures;
+
+namespace Solid.Common
+{
+    public enum ReleaseType
+    {
+        File,
+        Piece
+    }
+
+}

@@ -1,0 +1,24 @@
+using System;
+using System.ComponentModel;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Solid.Common;
+using Solid.Common.Extensions;
+
+namespace Solid.Common
+{
+    public enum AsyncStatusType : uint
+    {
+		[Description("INFO")]						Info = 0,
+		[Description("DEBUG")]						Debug,
+		[Description("ERROR")]						Error,
+		[Description("EVENTHOOK")]					EventHook,
+		[Description("WARNING")]					Warning,
+		[Description("AUTHENTICATION")]				Authentication,
+		
+		[Description("ENVIRONMENT")]				Environment,
+		
+		[Description("START")]						Start,
+		[Description("STOP")]						Stop,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Solid.DMG;
+
+public enum DRIVER_SYSTEM_TYPE : ushort
+{
+
+    MacOS = 1,
+
+}

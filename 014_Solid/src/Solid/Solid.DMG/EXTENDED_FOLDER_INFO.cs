@@ -1,0 +1,21 @@
+using System.Runtime.InteropServices;
+
+namespace Solid.DMG
+{
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct EXTENDED_FOLDER_INFO
+    {
+
+        public POINT ScrollPosition;
+
+        public int Reserved1;
+
+        public FINDER_EXTENDED_FLAGS ExtendedFinderFlags;
+        public short Reserved2;
+
+        public int PutAwayFolderID;
+
+    }
+
+}

@@ -1,0 +1,17 @@
+using System.Runtime.InteropServices;
+
+namespace Solid.DMG
+{
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HFSPLUS_UNICODESTRING_255
+    {
+
+        public ushort Length;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 255)]
+        public char String;
+
+    }
+
+}
