@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Newtonsoft.Json;
 using Solid.Common.Extensions;
+using Solid.Common.IO;
 
 namespace Solid.Common
 {
@@ -23,7 +24,7 @@ namespace Solid.Common
             return default(T);
 
           if (!Json.StartsWith("{") && !Json.StartsWith("["))
-            Json = Jws.DecodeX509(Json, false);
+            Json = Jws.DecodeX509(Json, false).ToString();
 
           return Json.FromJsonString<T>();
         }

@@ -322,7 +322,7 @@ namespace Solid.Common
             {
                 if (AppConstants.StdinTimeout <= 0)
                 {
-                    return Console.ReadLine();
+                    return Console.ReadLine() ?? string.Empty;
                 }
 
                 if (stdinIsPoisoned)
@@ -334,7 +334,7 @@ namespace Solid.Common
 
                 if (readTask.Wait(AppConstants.StdinTimeout * 1000))
                 {
-                    return readTask.Result;
+                    return readTask.Result ?? string.Empty;
                 }
 
                 stdinIsPoisoned = true;
@@ -386,7 +386,7 @@ namespace Solid.Common
             return token;
         }
 
-        protected static void Run(Action<IDictionary<string, object>> startFunc, Func<IDictionary<string, object>, int> runFunc)
+        protected static void Run(Action<IDictionary<string, object>> startFunc, Func<IDictionary<string, object>, int> runFunc, params string[] scopes)
         {
             DateTime startTime = DateTime.UtcNow;
             var startParams = new OrderedDictionary<string, object>();
@@ -408,6 +408,7 @@ namespace Solid.Common
             try
             {
                 startFunc(startParams);
+                AddDefaultOptionSets();
                 VerifyArguments();
 
                 if (Help)
@@ -464,6 +465,13 @@ namespace Solid.Common
                         { "org", AccessToken.Org },
                         { "sub", AccessToken.Payload["sub"].ToString() }
                     });
+
+                    var grantedScopes = (AccessToken.Payload["scope"]?.ToString() ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                        .Concat(AccessToken.Payload["permissions"]?.Values<string>() ?? []);
+                    foreach (string scope in scopes.Where(s => !grantedScopes.Contains(s)))
+                    {
+                        throw new AuthenticationException($"Missing scope ({scope})");
+                    }
 
                     ((IProgress<LogMessage>)Progress).Report(LogMessageType.Start, startParams);
 

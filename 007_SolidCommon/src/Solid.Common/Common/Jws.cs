@@ -376,7 +376,7 @@ namespace Solid.Common
 
                 // Perform verification
                 JwsAlgorithm algorithm = JwsAlgorithmUtilities.ConvertFromString((string)decoded.Header["alg"]);
-                if (!LocalKeyStoreSigner.VerifySignature(key, decoded.BytesToSign, decoded.Signature, algorithm.GetHashAlgorithm(), usePSS: false))
+                if (!LocalKeyStoreSigner.VerifySignature(key, decoded.BytesToSign, decoded.Signature, algorithm.GetHashAlgorithm(), raw: true))
                 {
                     throw new JwsException("Invalid signature");
                 }

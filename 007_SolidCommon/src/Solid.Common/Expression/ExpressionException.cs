@@ -12,6 +12,11 @@ namespace Solid.Common.Expression
         {
         }
 
+        public ExpressionException(string message)
+            : base(message)
+        {
+        }
+
         public ExpressionException(string message, long position)
             : base(message)
         {

@@ -12,6 +12,14 @@ namespace Solid.Common.Extensions {
         public IDictionary<string, object> Headers { get; private set; }
         public string Body { get; private set; }
         public int StatusCode { get; private set; }
+
+        public HttpResponseFailureException(Uri location, HttpStatusCode statusCode, IDictionary<string, object> headers, string body)
+            : base($"HTTP {(int)statusCode} {location}") {
+            Location = location;
+            StatusCode = (int)statusCode;
+            Headers = headers;
+            Body = body;
+        }
     }
 
     public static class HttpResponseMessageExtensions {

@@ -10,6 +10,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Security;
 using Solid.Common.Extensions;
 using Solid.Common.Logging;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 using ContentInfo = Org.BouncyCastle.Asn1.Cms.ContentInfo;
 using IssuerAndSerialNumber = Org.BouncyCastle.Asn1.Cms.IssuerAndSerialNumber;
 

@@ -11,6 +11,15 @@ public class UriStream : Stream
     readonly Uri streamUri;
     long streamLength;
 
+    public UriStream(Stream stream, long length, Uri location, Action close = null)
+    {
+        originalStream = stream;
+        streamLength = length;
+        streamUri = location;
+        closeAction = close;
+        ReadTimeout = WriteTimeout = System.Threading.Timeout.Infinite;
+    }
+
     public override bool CanRead => originalStream.CanRead;
     public override bool CanSeek => originalStream.CanSeek;
     public override bool CanWrite => originalStream.CanWrite;

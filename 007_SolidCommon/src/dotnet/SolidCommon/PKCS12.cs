@@ -104,7 +104,7 @@ namespace Solid.Common
 		}
 		public static X509Certificate2Collection Load(string PKCS12File, string PKCS12Password, System.IProgress<AsyncStatus> Progress = null)
 		{
-			Pkcs12Store store = new Pkcs12Store();
+			Pkcs12Store store = new Pkcs12StoreBuilder().Build();
 
 			X509Certificate2Collection returnCerts = null;
 			try
@@ -119,7 +119,7 @@ namespace Solid.Common
 
 					using (FileStream f = System.IO.File.Open(PKCS12File, FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
-						store = new Pkcs12Store(f, PKCS12PasswordChars);
+						store.Load(f, PKCS12PasswordChars);
 					}
 				}
 

@@ -9,7 +9,7 @@ namespace Solid.Common.Expression
     {
         public static bool IsNumericType(object o)
         {
-            switch (Type.GetTypeCode(o.GetType()))
+            switch (System.Type.GetTypeCode(o.GetType()))
             {
                 case TypeCode.Byte:
                 case TypeCode.SByte:
@@ -31,7 +31,7 @@ namespace Solid.Common.Expression
 
         public static bool IsFloatType(object o)
         {
-            switch (Type.GetTypeCode(o.GetType()))
+            switch (System.Type.GetTypeCode(o.GetType()))
             {
                 case TypeCode.Decimal:
                 case TypeCode.Double:

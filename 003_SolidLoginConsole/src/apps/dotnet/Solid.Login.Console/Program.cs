@@ -1,7 +1,7 @@
 using Mono.Options;
 using Solid.Common;
 using Solid.Common.Auth;
-using Solid.Common.Auth.OAuth;
+using static Solid.Common.Auth.OAuth;
 using Solid.Common.Axis;
 using Solid.Common.Extensions;
 using Solid.Common.Logging;

@@ -232,8 +232,8 @@ namespace Solid.Common.Logging
                 else if (val is IList<IDictionary<string, string>> subStrDictList)
                 {
                     var dictRet = new List<IDictionary<string, object>>();
-                    foreach (var subStrDict in subStrDictList)
-                        dictRet.Add(FilterDictionary(subStrDict.ToDictionary(kvp => kvp.Key, kvp => (object)kvp.Value), outputFlags, false));
+                    foreach (var subStrDict2 in subStrDictList)
+                        dictRet.Add(FilterDictionary(subStrDict2.ToDictionary(kvp => kvp.Key, kvp => (object)kvp.Value), outputFlags, false));
                     val = dictRet;
                 }
 

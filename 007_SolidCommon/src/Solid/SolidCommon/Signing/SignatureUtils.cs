@@ -10,6 +10,7 @@ using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
 using Solid.Common.Logging;
 
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 using BcAttribute = Org.BouncyCastle.Asn1.Cms.Attribute;
 using BcTime = Org.BouncyCastle.Asn1.Cms.Time;
 

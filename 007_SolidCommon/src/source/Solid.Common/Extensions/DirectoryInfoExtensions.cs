@@ -178,4 +178,27 @@ public static class DirectoryInfoExtensions {
             }
         }
     }
+
+    /// <summary>
+    /// Enumerates a directory and calls functions for each item visited; a file function returning false stops the whole walk
+    /// </summary>
+    /// <returns>False if the walk was stopped</returns>
+    public static bool Enumerate(this DirectoryInfo Source, bool Recursive, Func<DirectoryInfo, bool> DirectoryAction, Func<FileInfo, bool> FileAction) {
+        if (Source.Exists) {
+            if (DirectoryAction != null) {
+                if (!DirectoryAction(Source)) return true;
+            }
+
+            if (Recursive) {
+                foreach (var childSourceInfo in Source.GetDirectories()) {
+                    if (!childSourceInfo.Enumerate(Recursive, DirectoryAction, FileAction)) return false;
+                }
+            }
+
+            foreach (var f in Source.GetFiles()) {
+                if (!FileAction(f)) return false;
+            }
+        }
+        return true;
+    }
 }

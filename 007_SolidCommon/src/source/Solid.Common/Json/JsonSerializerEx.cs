@@ -3,12 +3,14 @@ using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Solid.Common.Extensions;
+using Solid.Common.IO;
+using Newtonsoft.Json.Serialization;
 
 namespace Solid.Common.Json {
     /// <summary>
     /// Implements Newtonsoft serializer
     /// </summary>
-    public class Serializer {
+    public class JsonSerializerEx {
         /// <summary>
         /// Loads a JWT/JWS/JSON from a string and creates a strong object from it.
         /// </summary>
@@ -37,7 +39,7 @@ namespace Solid.Common.Json {
         /// <returns>A JToken</returns>
         /// <exception cref="InvalidPayloadException">Returned if an attempt was made to validate a JWT/JWS but could not be validated.</exception>
         public static JToken Load(Uri Location, JObject JWKS = null, IProgress<AsyncStatus> Progress = null) {
-            using (var UriStream = Location.ToReadableStream(0, Progress)) {
+            using (var UriStream = Location.ToReadableStream(0)) {
                 var UriReader = new StreamReader(UriStream);
                 return LoadString(UriReader.ReadToEnd().Trim(), JWKS, Progress);
             }
@@ -67,7 +69,7 @@ namespace Solid.Common.Json {
         /// <returns>A strong object</returns>
         /// <exception cref="InvalidPayloadException">Returned if an attempt was made to validate a JWT/JWS but could not be validated.</exception>
         public static T Load<T>(Uri Location, JObject JWKS = null, IProgress<AsyncStatus> Progress = null) {
-            using (var UriStream = Location.ToReadableStream(0, Progress)) {
+            using (var UriStream = Location.ToReadableStream(0)) {
                 return Load<T>(UriStream, JWKS, Progress);
             }
         }
@@ -101,9 +103,16 @@ namespace Solid.Common.Json {
         /// <param name="Progress">An optional progress indicator.</param>
         public static void Save<T>(T Obj, Uri Location, bool Minify, IProgress<AsyncStatus> Progress = null) {
             using var Ms = new DiskBackedMemoryStream();
-            Serializer.Save(Obj, new StreamWriter(Ms), Minify);
+            JsonSerializerEx.Save(Obj, new StreamWriter(Ms), Minify);
             Ms.Position = 0;
-            Location.Save(Ms, Progress);
+            Location.Save(Ms);
+        }
+
+        /// <summary>
+        /// Deserializes a JSON document whose property names are camelCase.
+        /// </summary>
+        public static T DeserializeObjectCamelCase<T>(string JSONString) {
+            return JsonConvert.DeserializeObject<T>(JSONString, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
         }
     }
 }

@@ -6,9 +6,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-namespace Solid.Common
+namespace Solid.Common.Expression
 {
-    public class Query
+    public class Expression
     {
         private static Regex Double = new Regex(@"^[0-9]+\.[0-9]+");
         private static Regex Number = new Regex(@"^\d+");
@@ -20,77 +20,77 @@ namespace Solid.Common
             Operator,
         }
 
-        Dictionary<string, Func<QueryToken[], int, QueryToken>> Functions = new Dictionary<string, Func<QueryToken[], int, QueryToken>>();
+        Dictionary<string, Func<ExpressionToken[], int, ExpressionToken>> Functions = new Dictionary<string, Func<ExpressionToken[], int, ExpressionToken>>();
 
-        public Query(QueryFunctionFlags Flags)
+        public Expression(ExpressionFunctionFlags Flags)
         {
-            if (Flags.HasFlag(QueryFunctionFlags.Basic))
+            if (Flags.HasFlag(ExpressionFunctionFlags.Basic))
             {
-                AddFunction("uuid", QueryFunctions.Uuid);
-                AddFunction("min", QueryFunctions.Min);
-                AddFunction("max", QueryFunctions.Max);
-                AddFunction("upper", QueryFunctions.Upper);
-                AddFunction("lower", QueryFunctions.Lower);
-                AddFunction("coalesce", QueryFunctions.Coalesce);
-                AddFunction("str", QueryFunctions.Str);
-                AddFunction("substr", QueryFunctions.SubStr);
-                AddFunction("left", QueryFunctions.Left);
-                AddFunction("right", QueryFunctions.Right);
-                AddFunction("padl", QueryFunctions.PadL);
-                AddFunction("padr", QueryFunctions.PadR);
-                AddFunction("int", QueryFunctions.Int);
-                AddFunction("long", QueryFunctions.Long);
-                AddFunction("float", QueryFunctions.Float);
-                AddFunction("double", QueryFunctions.Double);
-                AddFunction("replace", QueryFunctions.Replace);
-                AddFunction("round", QueryFunctions.Round);
-                AddFunction("ceil", QueryFunctions.Ceil);
-                AddFunction("floor", QueryFunctions.Floor);
-                AddFunction("isodate", QueryFunctions.IsoDate);
-                AddFunction("year", QueryFunctions.Year);
-                AddFunction("month", QueryFunctions.Month);
-                AddFunction("day", QueryFunctions.Day);
-                AddFunction("hour", QueryFunctions.Hour);
-                AddFunction("minute", QueryFunctions.Minute);
-                AddFunction("second", QueryFunctions.Second);
-                AddFunction("week", QueryFunctions.Week);
-                AddFunction("env", QueryFunctions.Env);
-                AddFunction("sha1", QueryFunctions.Sha1);
-                AddFunction("sha256", QueryFunctions.Sha256);
-                AddFunction("sha384", QueryFunctions.Sha384);
-                AddFunction("sha512", QueryFunctions.Sha512);
+                AddFunction("uuid", ExpressionFunctions.Uuid);
+                AddFunction("min", ExpressionFunctions.Min);
+                AddFunction("max", ExpressionFunctions.Max);
+                AddFunction("upper", ExpressionFunctions.Upper);
+                AddFunction("lower", ExpressionFunctions.Lower);
+                AddFunction("coalesce", ExpressionFunctions.Coalesce);
+                AddFunction("str", ExpressionFunctions.Str);
+                AddFunction("substr", ExpressionFunctions.SubStr);
+                AddFunction("left", ExpressionFunctions.Left);
+                AddFunction("right", ExpressionFunctions.Right);
+                AddFunction("padl", ExpressionFunctions.PadL);
+                AddFunction("padr", ExpressionFunctions.PadR);
+                AddFunction("int", ExpressionFunctions.Int);
+                AddFunction("long", ExpressionFunctions.Long);
+                AddFunction("float", ExpressionFunctions.Float);
+                AddFunction("double", ExpressionFunctions.Double);
+                AddFunction("replace", ExpressionFunctions.Replace);
+                AddFunction("round", ExpressionFunctions.Round);
+                AddFunction("ceil", ExpressionFunctions.Ceil);
+                AddFunction("floor", ExpressionFunctions.Floor);
+                AddFunction("isodate", ExpressionFunctions.DateIso);
+                AddFunction("year", ExpressionFunctions.Year);
+                AddFunction("month", ExpressionFunctions.Month);
+                AddFunction("day", ExpressionFunctions.Day);
+                AddFunction("hour", ExpressionFunctions.Hour);
+                AddFunction("minute", ExpressionFunctions.Minute);
+                AddFunction("second", ExpressionFunctions.Second);
+                AddFunction("week", ExpressionFunctions.Week);
+                AddFunction("env", ExpressionFunctions.Env);
+                AddFunction("sha1", ExpressionFunctions.Sha1);
+                AddFunction("sha256", ExpressionFunctions.Sha256);
+                AddFunction("sha384", ExpressionFunctions.Sha384);
+                AddFunction("sha512", ExpressionFunctions.Sha512);
             }
 
-            if (Flags.HasFlag(QueryFunctionFlags.Directory))
+            if (Flags.HasFlag(ExpressionFunctionFlags.Directory))
             {
-                AddFunction("commonAppData", QueryFunctions.CommonAppData);
-                AddFunction("userHome", QueryFunctions.UserHome);
-                AddFunction("userDocuments", QueryFunctions.UserDocuments);
-                AddFunction("userDesktop", QueryFunctions.UserDesktop);
-                AddFunction("pathJoin", QueryFunctions.PathJoin);
+                AddFunction("commonAppData", ExpressionFunctions.CommonAppData);
+                AddFunction("userHome", ExpressionFunctions.UserHome);
+                AddFunction("userDocuments", ExpressionFunctions.UserDocuments);
+                AddFunction("userDesktop", ExpressionFunctions.UserDesktop);
+                AddFunction("pathJoin", ExpressionFunctions.PathJoin);
             }
         }
 
-        public void AddFunction(string Name, Func<QueryToken[], int, QueryToken> Value)
+        public void AddFunction(string Name, Func<ExpressionToken[], int, ExpressionToken> Value)
         {
             Functions.Add(Name.ToLower(), Value);
         }
 
-        public Stack<QueryToken> Compile(string Data)
+        public Stack<ExpressionToken> Compile(string Data)
         {
-            return new Stack<QueryToken>(ShuntingYard(Parse(Data, 0, Data.Length)));
+            return new Stack<ExpressionToken>(ShuntingYard(Parse(Data, 0, Data.Length)));
         }
 
-        public static string ExpandString(QueryFunctionFlags Flags, string Source, Dictionary<string, object> Variables)
+        public static string ExpandString(ExpressionFunctionFlags Flags, string Source, IDictionary<string, object> Variables)
         {
-            var q = new Query(Flags);
+            var q = new Expression(Flags);
             var s = q.Compile(Source);
             var o = q.Run(s, Variables);
             
             return o?.ToString() ?? string.Empty;
         }
 
-        public static Dictionary<string, object> ExpandDictionary(QueryFunctionFlags Flags, Dictionary<string, object> TokenObject, Dictionary<string, object> Variables)
+        public static Dictionary<string, object> ExpandDictionary(ExpressionFunctionFlags Flags, Dictionary<string, object> TokenObject, Dictionary<string, object> Variables)
         {
             var output = new Dictionary<string, object>();
 
@@ -102,7 +102,7 @@ namespace Solid.Common
             return output;
         }
 
-        public static List<object> ExpandList(QueryFunctionFlags Flags, List<object> TokenList, Dictionary<string, object> Variables)
+        public static List<object> ExpandList(ExpressionFunctionFlags Flags, List<object> TokenList, Dictionary<string, object> Variables)
         {
             var output = new List<object>();
 
@@ -114,7 +114,7 @@ namespace Solid.Common
             return output;
         }
 
-        public static object Expand(QueryFunctionFlags Flags, object Token, Dictionary<string, object> Variables)
+        public static object Expand(ExpressionFunctionFlags Flags, object Token, Dictionary<string, object> Variables)
         {
             if (Token == null)
             {
@@ -139,27 +139,27 @@ namespace Solid.Common
             return null;
         }
 
-        public bool Compare(Stack<QueryToken> PostfixNotation, Dictionary<string, object> Variables)
+        public bool Compare(Stack<ExpressionToken> PostfixNotation, IDictionary<string, object> Variables)
         {
-            return EvaluateStack(new Stack<QueryToken>(new Stack<QueryToken>(PostfixNotation)), Variables).BoolValue;
+            return EvaluateStack(new Stack<ExpressionToken>(new Stack<ExpressionToken>(PostfixNotation)), Variables).BoolValue;
         }
 
-        public object Run(Stack<QueryToken> PostfixNotation, Dictionary<string, object> Variables)
+        public object Run(Stack<ExpressionToken> PostfixNotation, IDictionary<string, object> Variables)
         {
-            QueryToken t = EvaluateStack(new Stack<QueryToken>(new Stack<QueryToken>(PostfixNotation)), Variables);
+            ExpressionToken t = EvaluateStack(new Stack<ExpressionToken>(new Stack<ExpressionToken>(PostfixNotation)), Variables);
 
             switch (t.Type)
             {
-                case QueryTokenType.Null:
+                case ExpressionTokenType.Null:
                     return null;
 
-                case QueryTokenType.Boolean:
+                case ExpressionTokenType.Boolean:
                     return t.BoolValue;
 
-                case QueryTokenType.Double:
+                case ExpressionTokenType.Double:
                     return t.DblValue;
 
-                case QueryTokenType.Number:
+                case ExpressionTokenType.Number:
                     return t.NumValue;
 
                 default:
@@ -264,7 +264,7 @@ namespace Solid.Common
                 return null;
             }
 
-            if (CurrentValue is Dictionary<string, object> dict)
+            if (CurrentValue is IDictionary<string, object> dict)
             {
                 if (dict.TryGetValue(Key, out var output))
                 {
@@ -281,18 +281,18 @@ namespace Solid.Common
             return null;
         }
 
-        private QueryToken EvaluateStack(Stack<QueryToken> TokStack, Dictionary<string, object> Variables)
+        private ExpressionToken EvaluateStack(Stack<ExpressionToken> TokStack, IDictionary<string, object> Variables)
         {
-            QueryToken q, s;
-            QueryToken[] a;
+            ExpressionToken q, s;
+            ExpressionToken[] a;
             string n;
-            Func<QueryToken[], int, QueryToken> m;
+            Func<ExpressionToken[], int, ExpressionToken> m;
 
-            QueryToken qt = TokStack.Pop();
+            ExpressionToken qt = TokStack.Pop();
 
             switch (qt.Type)
             {
-                case QueryTokenType.Variable:
+                case ExpressionTokenType.Variable:
                     var obj = (object)Variables;
 
                     foreach (var key in qt.StrValue.Split('.'))
@@ -326,29 +326,29 @@ namespace Solid.Common
 
                     if (obj == null)
                     {
-                        return new QueryToken(QueryTokenType.Null, qt.Position);
+                        return new ExpressionToken(ExpressionTokenType.Null, qt.Position);
                     }
                     else if ((obj is int) || (obj is float) || (obj is long))
                     {
-                        return new QueryToken(QueryTokenType.Number, qt.Position, obj.ToString());
+                        return new ExpressionToken(ExpressionTokenType.Number, qt.Position, obj.ToString());
                     }
                     else if (IsFloatType(obj))
                     {
-                        return new QueryToken(QueryTokenType.Double, qt.Position, obj.ToString());
+                        return new ExpressionToken(ExpressionTokenType.Double, qt.Position, obj.ToString());
                     }
                     else if (IsNumericType(obj))
                     {
-                        return new QueryToken(QueryTokenType.Number, qt.Position, obj.ToString());
+                        return new ExpressionToken(ExpressionTokenType.Number, qt.Position, obj.ToString());
                     }
-                    else if (obj is List<object> || obj is Dictionary<string, object>)
+                    else if (obj is List<object> || obj is IDictionary<string, object>)
                     {
-                        throw new QueryException(string.Format("{0}: Invalid type for variable ({1})", qt.Position, qt.StrValue));
+                        throw new ExpressionException(string.Format("{0}: Invalid type for variable ({1})", qt.Position, qt.StrValue));
                     }
 
-                    return new QueryToken(QueryTokenType.String, qt.Position, obj.ToString());
+                    return new ExpressionToken(ExpressionTokenType.String, qt.Position, obj.ToString());
 
-                case QueryTokenType.Function:
-                    a = new QueryToken[qt.ArgCount];
+                case ExpressionTokenType.Function:
+                    a = new ExpressionToken[qt.ArgCount];
 
                     for (var k = 0; k < a.Length; k++)
                     {
@@ -361,79 +361,79 @@ namespace Solid.Common
                     n = qt.StrValue.ToLower();
                     if (!Functions.TryGetValue(n, out m))
                     {
-                        throw new QueryException(string.Format("{0}: Function not found ({1})", qt.Position, n));
+                        throw new ExpressionException(string.Format("{0}: Function not found ({1})", qt.Position, n));
                     }
 
                     return m(a, qt.Position);
 
-                case QueryTokenType.Operator:
+                case ExpressionTokenType.Operator:
                     q = EvaluateStack(TokStack, Variables);
                     s = EvaluateStack(TokStack, Variables);   // NOTE the order of evaluation
-                    return (qt.Value as QueryOperator).Evaluate(s, q, qt.Position);
+                    return (qt.Value as ExpressionOperator).Evaluate(s, q, qt.Position);
 
                 default:
                     return qt;
             };
         }
 
-        private QueryToken Identify(string Data, int Position, char Next)
+        private ExpressionToken Identify(string Data, int Position, char Next)
         {
             var dblMatch = Double.Match(Data);
             if (dblMatch.Success)
             {
-                return new QueryToken(QueryTokenType.Double, Position, Data);
+                return new ExpressionToken(ExpressionTokenType.Double, Position, Data);
             }
 
             var numMatch = Number.Match(Data);
             if (numMatch.Success)
             {
-                return new QueryToken(QueryTokenType.Number, Position, Data);
+                return new ExpressionToken(ExpressionTokenType.Number, Position, Data);
             }
 
             else if (string.Compare(Data, "true", true) == 0)
             {
-                return new QueryToken(QueryTokenType.Boolean, Position, true);
+                return new ExpressionToken(ExpressionTokenType.Boolean, Position, true);
             }
 
             else if (string.Compare(Data, "false", true) == 0)
             {
-                return new QueryToken(QueryTokenType.Boolean, Position, false);
+                return new ExpressionToken(ExpressionTokenType.Boolean, Position, false);
             }
 
             else if (string.Compare(Data, "null", true) == 0)
             {
-                return new QueryToken(QueryTokenType.Null, Position);
+                return new ExpressionToken(ExpressionTokenType.Null, Position);
             }
 
             else if (string.Compare(Data, "and", true) == 0)
             {
-                return new QueryToken(QueryTokenType.Operator, Position, new QueryOperator(1, QueryOperator.Association.Left, false, QueryComparisons.And));
+                return new ExpressionToken(ExpressionTokenType.Operator, Position, new ExpressionOperator(1, ExpressionOperator.Association.Left, false, ExpressionComparisons.And));
             }
 
             else if (string.Compare(Data, "or", true) == 0)
             {
-                return new QueryToken(QueryTokenType.Operator, Position, new QueryOperator(1, QueryOperator.Association.Left, false, QueryComparisons.Or));
+                return new ExpressionToken(ExpressionTokenType.Operator, Position, new ExpressionOperator(1, ExpressionOperator.Association.Left, false, ExpressionComparisons.Or));
             }
 
             else if (string.Compare(Data, "match", true) == 0)
             {
-                return new QueryToken(QueryTokenType.Operator, Position, new QueryOperator(2, QueryOperator.Association.Left, false, QueryComparisons.Match));
+                return new ExpressionToken(ExpressionTokenType.Operator, Position, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.Match));
             }
 
             else if (Keyword.Match(Data).Success)
             {
                 if (Next == '(')
                 {
-                    return new QueryToken(QueryTokenType.Function, Position, Data);
+                    return new ExpressionToken(ExpressionTokenType.Function, Position, Data);
                 }
 
-                return new QueryToken(QueryTokenType.Variable, Position, Data);
+                return new ExpressionToken(ExpressionTokenType.Variable, Position, Data);
             }
 
-            throw new QueryException(string.Format("{0}: Unable to identify {1}", Position, Data));
+            throw new ExpressionException(string.Format("{0}: Unable to identify {1}", Position, Data));
         }
 
-        private void ParseBuilderFlush(List<QueryToken> TokenList, StringBuilder Builder, int Position, char Next)
+        private void ParseBuilderFlush(List<ExpressionToken> TokenList, StringBuilder Builder, int Position, char Next)
         {
             if (Builder.Length > 0)
             {
@@ -442,10 +442,10 @@ namespace Solid.Common
             }
         }
 
-        private IEnumerable<QueryToken> Parse(string Data, int Offset, int Count)
+        private IEnumerable<ExpressionToken> Parse(string Data, int Offset, int Count)
         {
             StringBuilder Builder = new StringBuilder();
-            List<QueryToken> TokenList = new List<QueryToken>();
+            List<ExpressionToken> TokenList = new List<ExpressionToken>();
 
             for (var i = Offset; i < Count; ++i)
             {
@@ -467,53 +467,53 @@ namespace Solid.Common
                 {
                     case '+':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(3, QueryOperator.Association.Left, true, QueryOperations.Add)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(3, ExpressionOperator.Association.Left, true, ExpressionOperations.Add)));
                         break;
 
                     case '-':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(3, QueryOperator.Association.Left, true, QueryOperations.Sub)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(3, ExpressionOperator.Association.Left, true, ExpressionOperations.Sub)));
                         break;
 
                     case '*': // Operators
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(4, QueryOperator.Association.Left, false, QueryOperations.Mul)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(4, ExpressionOperator.Association.Left, false, ExpressionOperations.Mul)));
                         break;
 
                     case '/':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(4, QueryOperator.Association.Left, false, QueryOperations.Div)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(4, ExpressionOperator.Association.Left, false, ExpressionOperations.Div)));
                         break;
 
                     case '%':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(4, QueryOperator.Association.Left, false, QueryOperations.Mod)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(4, ExpressionOperator.Association.Left, false, ExpressionOperations.Mod)));
                         break;
 
                     case '^':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(5, QueryOperator.Association.Right, false, QueryOperations.Pow)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(5, ExpressionOperator.Association.Right, false, ExpressionOperations.Pow)));
                         break;
 
                     case '"':
                     case '\'': // String
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.String, i, ParseString(Data, i + 1, Count, Data[i], out chars_read)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.String, i, ParseString(Data, i + 1, Count, Data[i], out chars_read)));
                         break;
 
                     case ',':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Comma, i, string.Empty));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Comma, i, string.Empty));
                         break;
 
                     case '(':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.ParenStart, i, string.Empty));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.ParenStart, i, string.Empty));
                         break;
 
                     case ')':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.ParenEnd, i, string.Empty));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.ParenEnd, i, string.Empty));
                         break;
 
                     case '!':
@@ -521,7 +521,7 @@ namespace Solid.Common
                         {
                             ParseBuilderFlush(TokenList, Builder, i, Data[i]);
                             chars_read = 1;
-                            TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(2, QueryOperator.Association.Left, false, QueryComparisons.NotEqual)));
+                            TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.NotEqual)));
                         }
                         break;
 
@@ -530,11 +530,11 @@ namespace Solid.Common
                         if (chNext == '=')
                         {
                             chars_read = 1;
-                            TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(2, QueryOperator.Association.Left, false, QueryComparisons.GE)));
+                            TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.GE)));
                         }
                         else
                         {
-                            TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(2, QueryOperator.Association.Left, false, QueryComparisons.GT)));
+                            TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.GT)));
                         }
                         break;
 
@@ -543,17 +543,17 @@ namespace Solid.Common
                         if (chNext == '=')
                         {
                             chars_read = 1;
-                            TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(2, QueryOperator.Association.Left, false, QueryComparisons.LE)));
+                            TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.LE)));
                         }
                         else
                         {
-                            TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(2, QueryOperator.Association.Left, false, QueryComparisons.LT)));
+                            TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.LT)));
                         }
                         break;
 
                     case '=':
                         ParseBuilderFlush(TokenList, Builder, i, Data[i]);
-                        TokenList.Add(new QueryToken(QueryTokenType.Operator, i, new QueryOperator(2, QueryOperator.Association.Left, false, QueryComparisons.Equal)));
+                        TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.Equal)));
                         break;
 
                     default:
@@ -563,7 +563,7 @@ namespace Solid.Common
 
                 /* Save Parsed Tokens */
                 i += chars_read;
-                foreach (QueryToken Tok in TokenList)
+                foreach (ExpressionToken Tok in TokenList)
                 {
                     yield return Tok;
                 }
@@ -572,7 +572,7 @@ namespace Solid.Common
             }
 
             ParseBuilderFlush(TokenList, Builder, Count, '\0');
-            foreach (QueryToken Tok in TokenList)
+            foreach (ExpressionToken Tok in TokenList)
             {
                 yield return Tok;
             }
@@ -580,9 +580,9 @@ namespace Solid.Common
             TokenList.Clear();
         }
 
-        private static bool CompareOperators(QueryOperator op1, QueryOperator op2)
+        private static bool CompareOperators(ExpressionOperator op1, ExpressionOperator op2)
         {
-            if (op1.Assoc == QueryOperator.Association.Right)
+            if (op1.Assoc == ExpressionOperator.Association.Right)
             {
                 return op1.Precedence < op2.Precedence;
             }
@@ -590,25 +590,25 @@ namespace Solid.Common
             return op1.Precedence <= op2.Precedence;
         }
 
-        private static IEnumerable<QueryToken> ShuntingYard(IEnumerable<QueryToken> Tokens)
+        private static IEnumerable<ExpressionToken> ShuntingYard(IEnumerable<ExpressionToken> Tokens)
         {
             Expect State = Expect.Operand;
-            Stack<QueryToken> TokenStack = new Stack<QueryToken>();
+            Stack<ExpressionToken> TokenStack = new Stack<ExpressionToken>();
             Stack<int> ArgumentStack = new Stack<int>();
 
-            foreach (QueryToken Tok in Tokens)
+            foreach (ExpressionToken Tok in Tokens)
             {
                 switch (Tok.Type)
                 {
-                    case QueryTokenType.Null:
-                    case QueryTokenType.Number:
-                    case QueryTokenType.Double:
-                    case QueryTokenType.Boolean:
-                    case QueryTokenType.String:
-                    case QueryTokenType.Variable:
+                    case ExpressionTokenType.Null:
+                    case ExpressionTokenType.Number:
+                    case ExpressionTokenType.Double:
+                    case ExpressionTokenType.Boolean:
+                    case ExpressionTokenType.String:
+                    case ExpressionTokenType.Variable:
                         if (State != Expect.Operand)
                         {
-                            throw new QueryException(string.Format("{0}: Expected operand", Tok.Position));
+                            throw new ExpressionException(string.Format("{0}: Expected operand", Tok.Position));
                         }
 
                         State = Expect.Operator;
@@ -616,10 +616,10 @@ namespace Solid.Common
 
                         break;
 
-                    case QueryTokenType.Function:
+                    case ExpressionTokenType.Function:
                         if (State != Expect.Operand)
                         {
-                            throw new QueryException(string.Format("{0}: Expected operand", Tok.Position));
+                            throw new ExpressionException(string.Format("{0}: Expected operand", Tok.Position));
                         }
 
                         TokenStack.Push(Tok);
@@ -627,37 +627,37 @@ namespace Solid.Common
 
                         break;
 
-                    case QueryTokenType.Comma:
+                    case ExpressionTokenType.Comma:
                         if (State != Expect.Operator)
                         {
-                            throw new QueryException(string.Format("{0}: Expected operator", Tok.Position));
+                            throw new ExpressionException(string.Format("{0}: Expected operator", Tok.Position));
                         }
 
                         State = Expect.Operand;
                         ArgumentStack.Push(ArgumentStack.Pop() + 1);
 
-                        while (TokenStack.Peek().Type != QueryTokenType.ParenStart)
+                        while (TokenStack.Peek().Type != ExpressionTokenType.ParenStart)
                         {
                             yield return TokenStack.Pop();
                         }
 
                         break;
 
-                    case QueryTokenType.Operator:
+                    case ExpressionTokenType.Operator:
                         if (State != Expect.Operator)
                         {
-                            var o = (Tok.Value as QueryOperator);
+                            var o = (Tok.Value as ExpressionOperator);
 
                             if (!o.AllowUnary)
                             {
-                                throw new QueryException(string.Format("{0}: Expected operator", Tok.Position));
+                                throw new ExpressionException(string.Format("{0}: Expected operator", Tok.Position));
                             }
 
-                            yield return new QueryToken(QueryTokenType.Number, Tok.Position, 0L);
+                            yield return new ExpressionToken(ExpressionTokenType.Number, Tok.Position, 0L);
                         }
                         else
                         {
-                            while (TokenStack.Any() && TokenStack.Peek().Type == QueryTokenType.Operator && CompareOperators(Tok.Value as QueryOperator, TokenStack.Peek().Value as QueryOperator))
+                            while (TokenStack.Any() && TokenStack.Peek().Type == ExpressionTokenType.Operator && CompareOperators(Tok.Value as ExpressionOperator, TokenStack.Peek().Value as ExpressionOperator))
                             {
                                 yield return TokenStack.Pop();
                             }
@@ -668,26 +668,26 @@ namespace Solid.Common
 
                         break;
 
-                    case QueryTokenType.ParenStart:
+                    case ExpressionTokenType.ParenStart:
                         if (State != Expect.Operand)
                         {
-                            throw new QueryException(string.Format("{0}: Expected operand", Tok.Position));
+                            throw new ExpressionException(string.Format("{0}: Expected operand", Tok.Position));
                         }
 
                         TokenStack.Push(Tok);
 
                         break;
 
-                    case QueryTokenType.ParenEnd:
+                    case ExpressionTokenType.ParenEnd:
                         bool EmptyParenGroup = false;
 
                         if (State != Expect.Operator)
                         {
                             if (TokenStack.Any())
                             {
-                                if (TokenStack.Peek().Type != QueryTokenType.ParenStart)
+                                if (TokenStack.Peek().Type != ExpressionTokenType.ParenStart)
                                 {
-                                    throw new QueryException(string.Format("{0}: Expected operator", Tok.Position));
+                                    throw new ExpressionException(string.Format("{0}: Expected operator", Tok.Position));
                                 }
                             }
 
@@ -695,21 +695,21 @@ namespace Solid.Common
                             State = Expect.Operator;
                         }
 
-                        while (TokenStack.Any() && TokenStack.Peek().Type != QueryTokenType.ParenStart)
+                        while (TokenStack.Any() && TokenStack.Peek().Type != ExpressionTokenType.ParenStart)
                         {
                             yield return TokenStack.Pop();
                         }
 
                         if (!TokenStack.Any())
                         {
-                            throw new QueryException(string.Format("{0}: Mismatched parentheses", Tok.Position));
+                            throw new ExpressionException(string.Format("{0}: Mismatched parentheses", Tok.Position));
                         }
 
                         TokenStack.Pop();
 
                         if (TokenStack.Any())
                         {
-                            if (TokenStack.Peek().Type == QueryTokenType.Function)
+                            if (TokenStack.Peek().Type == ExpressionTokenType.Function)
                             {
                                 var topToken = TokenStack.Pop();
                                 topToken.ArgCount = ArgumentStack.Pop();
@@ -726,7 +726,7 @@ namespace Solid.Common
                         break;
 
                     default:
-                        throw new QueryException(string.Format("{0}: Invalid EvalParserToken", Tok.Position));
+                        throw new ExpressionException(string.Format("{0}: Invalid EvalParserToken", Tok.Position));
                 }
             }
 
@@ -734,9 +734,9 @@ namespace Solid.Common
             {
                 var topToken = TokenStack.Pop();
 
-                if (topToken.Type == QueryTokenType.ParenStart || topToken.Type == QueryTokenType.ParenEnd)
+                if (topToken.Type == ExpressionTokenType.ParenStart || topToken.Type == ExpressionTokenType.ParenEnd)
                 {
-                    throw new QueryException(string.Format("{0}: Mismatched parentheses", topToken.Position));
+                    throw new ExpressionException(string.Format("{0}: Mismatched parentheses", topToken.Position));
                 }
 
                 yield return topToken;

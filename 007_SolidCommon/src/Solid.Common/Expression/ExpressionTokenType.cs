@@ -1,6 +1,6 @@
-namespace Solid.Common
+namespace Solid.Common.Expression
 {
-	public enum QueryTokenType
+	public enum ExpressionTokenType
 	{
 		Null,
 		Number,
@@ -13,6 +13,8 @@ namespace Solid.Common
 		ParenEnd,
 		Operator,
 		Comparison,
-		Comma
+		Comma,
+		List,
+		Object
 	}	
 }

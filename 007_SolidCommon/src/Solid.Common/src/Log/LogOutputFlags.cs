@@ -4,10 +4,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Collections;
 
-namespace Solid.Common
+namespace Solid.Common.Logging
 {
 	[Flags]
-	public enum AsyncStatusOutputFlags
+	public enum LogOutputFlags
 	{
 		JSON			= (1 << 0),
 		Stack			= (1 << 1),

@@ -5,9 +5,9 @@ using System.Diagnostics;
 using Solid.Common;
 using Solid.Common.Extensions;
 
-namespace Solid.Common
+namespace Solid.Common.Logging
 {
-    public enum AsyncStatusType : uint
+    public enum LogMessageType : uint
     {
 		[Description("INFO")]						Info = 0,
 		[Description("DEBUG")]						Debug,
@@ -20,5 +20,11 @@ namespace Solid.Common
 		
 		[Description("START")]						Start,
 		[Description("STOP")]						Stop,
+		[Description("INPUT")]						Input,
+		[Description("PROGRESS")]					Progress,
+		[Description("INFORMATION")]				Information,
+		[Description("VERBOSE")]					Verbose,
+		[Description("GENERAL")]					General,
+		[Description("BUSY")]						Busy,
     }
 }

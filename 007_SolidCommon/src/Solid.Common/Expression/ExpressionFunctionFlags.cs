@@ -2,11 +2,12 @@ using System;
 using System.IO;
 using YamlDotNet.Serialization;
 
-namespace Solid.Common
+namespace Solid.Common.Expression
 {
 	[Flags]
-	public enum QueryFunctionFlags
+	public enum ExpressionFunctionFlags
 	{
+		None = 0,
 		Basic = 0,
 		Directory = (1 << 0)
 	}	

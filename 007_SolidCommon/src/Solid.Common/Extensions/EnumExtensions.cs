@@ -1,0 +1,17 @@
+using System;
+
+namespace Solid.Common.Extensions
+{
+    public static class EnumExtensions
+    {
+        public static bool IsSet(this Enum value, Enum flag)
+        {
+            return value.HasFlag(flag);
+        }
+
+        public static bool IsNotSet(this Enum value, Enum flag)
+        {
+            return !value.HasFlag(flag);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Solid.Common
+{
+    public enum Endianness
+    {
+        LittleEndian,
+        BigEndian,
+        Little = LittleEndian,
+        Big = BigEndian,
+    }
+}

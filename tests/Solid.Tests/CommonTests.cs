@@ -1,0 +1,110 @@
+using Newtonsoft.Json.Linq;
+using Solid.Common;
+using Solid.Common.Expression;
+using Solid.Common.Extensions;
+using Solid.Common.Logging;
+using Xunit;
+
+namespace Solid.Tests;
+
+/// <summary>The start path shared by every program: config, expressions, log output (007 Solid.Common).</summary>
+public class CommonTests
+{
+    class Program : ConsoleProgram
+    {
+        public static string Print(LogOutputFlags flags, LogMessage message)
+        {
+            ProgressOutputFlags = flags;
+            var output = new StringWriter();
+            var previous = Console.Out;
+            Console.SetOut(output);
+            try { ProgressHandler(null!, message); }
+            finally { Console.SetOut(previous); }
+            return output.ToString();
+        }
+    }
+
+    [Fact]
+    public void ConfigFilesInYamlAndJsonReachAppConfig()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "a.yaml"), "test:\n  yaml: from-yaml\n  shared: yaml\n");
+        File.WriteAllText(Path.Combine(dir, "b.json"), "{\"test\": {\"json\": 42, \"shared\": \"json\"}}");
+
+        AppConfig.Add(new Uri(Path.Combine(dir, "a.yaml")));
+        AppConfig.Add(new Uri(Path.Combine(dir, "b.json")));
+
+        Assert.Equal("from-yaml", AppConfig.GetString("test.yaml"));
+        Assert.Equal(42, AppConfig.GetInt("test.json"));
+        Assert.Equal("json", AppConfig.GetString("test.shared"));
+    }
+
+    [Fact]
+    public void DirectoryExpressionExpands()
+    {
+        var expanded = "cache at ${{pathJoin(userHome(), '.snxd', 'cache')}}".ExpandExpression(ExpressionFunctionFlags.Directory, null);
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        Assert.Equal("cache at " + Path.Combine(home, ".snxd", "cache"), expanded);
+    }
+
+    [Fact]
+    public void ExpressionReadsNestedVariablesAndFunctions()
+    {
+        var variables = new Dictionary<string, object> { { "target", new Dictionary<string, object> { { "digest", "abcdef" } } } };
+        Assert.Equal("abc", "${{left(target.digest, 3)}}".ExpandExpression(ExpressionFunctionFlags.None, variables));
+    }
+
+    [Fact]
+    public void LogMessagePrintsAsTextAndJsonAndHidesSecrets()
+    {
+        var message = new LogMessage(LogMessageType.Warning, "hello", new Dictionary<string, object> { { "Count", 3 }, { "Password", "hunter2" } });
+
+        var text = Program.Print(LogOutputFlags.PasswordHidden, message);
+        Assert.StartsWith("Warning - hello", text);
+        Assert.Contains("Count: 3", text);
+        Assert.DoesNotContain("hunter2", text);
+
+        var json = JObject.Parse(Program.Print(LogOutputFlags.PasswordHidden | LogOutputFlags.JSON, message));
+        Assert.Equal("WARNING", json["type"]!.ToString());
+        Assert.Equal("hello", json["message"]!.ToString());
+        Assert.Equal(3, (int)json["count"]!);
+    }
+
+    [Fact]
+    public void DebugLinesAreDroppedUnlessAsked()
+    {
+        var message = new LogMessage(LogMessageType.Debug, "detail");
+        Assert.Equal(string.Empty, Program.Print(ConsoleProgram.ConvertOutputFlags("json"), message));
+        Assert.Contains("detail", Program.Print(ConsoleProgram.ConvertOutputFlags("debug"), message));
+    }
+
+    [Fact]
+    public void UnifiedProgressWeighsSteps()
+    {
+        var seen = new List<LogMessage>();
+        var progress = new UnifiedProgress((_, m) => seen.Add(m));
+        progress.AddStep("Copying", 0.9);
+        progress.AddStep("Deleting", 0.1);
+        progress.SetStep("Copying");
+        ((IProgress<LogMessage>)progress).Report(new LogMessage(0.5));
+        progress.SetStep("Deleting");
+        ((IProgress<LogMessage>)progress).Report(new LogMessage(0.5));
+        var stopInfo = new Dictionary<string, object>();
+        progress.StepsComplete(stopInfo);
+
+        Assert.Contains(seen, m => m.Step == "Copying" && Math.Abs(m.Progress!.Value - 0.45) < 1e-9);
+        Assert.Contains(seen, m => m.Step == "Deleting" && Math.Abs(m.Progress!.Value - 0.95) < 1e-9);
+        var steps = (IDictionary<string, object>)stopInfo["Steps"];
+        Assert.Equal(new[] { "Copying", "Deleting" }, steps.Keys);
+    }
+
+    [Fact]
+    public void HelpListsEveryOptionSetAndLogsAsJson()
+    {
+        var result = StandIns.Run("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp", ["--help", "--log=json"], token: "");
+        Assert.Equal(1, result.ExitCode);
+        foreach (var option in new[] { "--source", "--target", "--add", "--delete", "--config", "--log", "--help" })
+            Assert.Contains(option, result.Output);
+        Assert.Contains("\"type\": \"STOP\"", result.Output);
+    }
+}

@@ -1,0 +1,8 @@
+#!/bin/bash
+# Installs what the tests need, builds every project and runs all tests (the tests start the stand-ins in stubs/ themselves).
+set -e
+cd "$(dirname "$0")/.."
+need=()
+for tool in openssl; do command -v $tool >/dev/null || need+=($tool); done
+if [ ${#need[@]} -gt 0 ]; then apt-get update -qq && apt-get install -y -qq "${need[@]}"; fi
+dotnet test Solid.sln "$@"
