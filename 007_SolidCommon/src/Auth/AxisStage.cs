@@ -64,7 +64,7 @@ public class AxisStage
             }
             else if (split.Length >= 3 && split[0].Equals("axis", StringComparison.OrdinalIgnoreCase) && split[1].StartsWith("ixtator-", StringComparison.OrdinalIgnoreCase))
             {
-                account = split[1][5..].ToLowerInvariant();
+                account = split[1]["ixtator-".Length..].ToLowerInvariant();
             }
 
             if (!IsValidAccount(account))

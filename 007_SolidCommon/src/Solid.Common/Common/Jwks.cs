@@ -13,7 +13,7 @@ namespace Solid.Common
         public static JObject OpenSet(String sourcePath)
         {
             var fi = new FileInfo(sourcePath);
-            if (!fi.Exists)
+            if (!fi.Exists && !Directory.Exists(sourcePath))
             {
                 throw new FileNotFoundException("Cannot open key set", sourcePath);
             }           
@@ -120,9 +120,9 @@ namespace Solid.Common
         public static JObject RemoveFromSet(JObject keySet, String id)
         {
             JArray keys = new JArray();
-            foreach (JToken key in keySet["keys"])
+            foreach (JToken key in keySet.ContainsKey("keys") ? keySet["keys"] : new JArray(keySet))
             {
-                if ((key["kid"].ToString() != id) && (key["x5t"].ToString() != id) && (key["x5t#S256"].ToString() != id))
+                if ((key["kid"]?.ToString() != id) && (key["x5t"]?.ToString() != id) && (key["x5t#S256"]?.ToString() != id))
                 {
                     keys.Add(key);
                 }
