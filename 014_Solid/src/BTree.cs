@@ -87,7 +87,7 @@ public class BTree
 
         /* Start reading node records */
 
-        for (int i = 0; i < HeaderNode.UsedNodes; i++)
+        for (int i = 1; i < HeaderNode.Header.TotalNodes; i++)
         {
             BTREE_NODE_TYPE Type = BTreeNode.PeekType(Reader);
 
@@ -163,7 +163,7 @@ public class BTree
 
             if (Node is BTreeIndexNode IndexNode)
             {
-                if (RootNodeID == 0)
+                if (Node.Descriptor.Height == Depth)
                 {
                     RootNodeID = NodeIndex;
                 }

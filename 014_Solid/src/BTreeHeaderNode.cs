@@ -80,7 +80,7 @@ public class BTreeHeaderNode : BTreeNode
         Position = (uint)Reader.BaseStream.Position;
 
         ReadDescriptor(Reader);
-        Header = Reader.ReadStruct<BTREE_HEADER_RECORD>();
+        Header = Reader.ReadStruct<BTREE_HEADER_RECORD>(Common.Endianness.Big);
 
         Size = Header.NodeSize;
         ReadRecords(Reader);
@@ -98,7 +98,7 @@ public class BTreeHeaderNode : BTreeNode
         byte[] Record0 = Writer.WriteProxy((HeaderWriter) =>
         {
             Header.NodeSize = (ushort)Size;
-            HeaderWriter.WriteStruct(Header);
+            HeaderWriter.WriteStruct(Header, Common.Endianness.Big);
         });
 
         /* Record #1 */

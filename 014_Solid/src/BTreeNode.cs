@@ -76,7 +76,7 @@ public abstract class BTreeNode
 
     public void ReadDescriptor(BinaryReader Reader)
     {
-        Descriptor = Reader.ReadStruct<BTREE_NODE_DESCRIPTOR>();
+        Descriptor = Reader.ReadStruct<BTREE_NODE_DESCRIPTOR>(Common.Endianness.Big);
     }
 
     public void ReadRecords(BinaryReader Reader)
@@ -134,7 +134,7 @@ public abstract class BTreeNode
         Descriptor.RecordCount = (UInt16)Records.Count;
         Descriptor.Reserved = 0;
 
-        Writer.WriteStruct(Descriptor);
+        Writer.WriteStruct(Descriptor, Common.Endianness.Big);
     }
 
     public void WriteRecords(BinaryWriter Writer)
@@ -184,7 +184,7 @@ public abstract class BTreeNode
 
     public static BTREE_NODE_TYPE PeekType(BinaryReader Reader)
     {
-        BTREE_NODE_DESCRIPTOR Descriptor = Reader.ReadStruct<BTREE_NODE_DESCRIPTOR>();
+        BTREE_NODE_DESCRIPTOR Descriptor = Reader.ReadStruct<BTREE_NODE_DESCRIPTOR>(Common.Endianness.Big);
         Reader.Seek(-Marshal.SizeOf(Descriptor), SeekOrigin.Current);
 
         return Descriptor.Type;

@@ -66,7 +66,7 @@ namespace Solid.DMG
         {
             /* Read information block */
 
-            Header = Reader.ReadStruct<BUDDY_ALLOC_HEADER>();
+            Header = Reader.ReadStruct<BUDDY_ALLOC_HEADER>(Common.Endianness.Big);
 
             Reader.Seek(Header.InfoBlockOffset, SeekOrigin.Begin);
 
@@ -125,7 +125,7 @@ namespace Solid.DMG
 
         public void Write(BinaryWriter Writer)
         {
-            Writer.WriteStruct(Header);
+            Writer.WriteStruct(Header, Common.Endianness.Big);
 
             /* Write information block */
 

@@ -25,6 +25,12 @@
 //        exp = lifetime in seconds from now (may be negative; default 86400); aud = the endpoint claim
 //        (default {E}); iss defaults to aud; scope defaults to the token.txt scope; key=other signs with a
 //        second key that is NOT in the JWKS (same kid, so verification fails with "Invalid signature").
+//   GET  /entitlement/publish?method=head|get|put|delete|list&url=s3://<bucket>/<key>[&md5=<b64>]
+//        needs "Authorization: Bearer <token signed by this stand-in>"; answers {"url"} with a presigned URL
+//        (15 min, HMAC with a key made at start) that this stand-in serves itself:
+//   HEAD|GET|PUT|DELETE /s3/<bucket>/<key>?method=..&expires=..&md5=..&signature=..   objects stored in
+//        <dir>/s3/<bucket>/<key>; GET honours Range; PUT checks the signed Content-MD5; method=list is a GET
+//        that answers an S3 ListBucketResult (XML) of the keys under <key> as the prefix.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -32,6 +38,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using System.Xml.Linq;
 
 const string Kid = "stub-1", OrgId = "org_stub", LoginId = "stub-login-client", Secret = "stub-secret";
 const string DevEndpoint = "https://axis.ixtator-dev.com/";
@@ -189,6 +196,68 @@ app.MapPost("/oauth/token", async (HttpContext ctx) =>
     }
 });
 
+// velrerix+s3 entitlements (see top comment).
+string s3Root = Path.Combine(dir, "s3");
+byte[] urlKey = RandomNumberGenerator.GetBytes(32);
+string[] publishMethods = ["head", "get", "put", "delete", "list"];
+
+app.MapGet("/entitlement/publish", (HttpContext ctx) =>
+{
+    if (!Bearer(ctx)) return Error(401, "invalid_token");
+    var q = ctx.Request.Query;
+    string method = q["method"].ToString(), md5 = q["md5"].ToString();
+    if (!publishMethods.Contains(method) || !Uri.TryCreate(q["url"].ToString(), UriKind.Absolute, out var s3) || s3.Scheme != "s3" || s3.Host == "")
+        return Error(400, "invalid_request");
+    string path = s3.Host + Uri.UnescapeDataString(s3.AbsolutePath);
+    long expires = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 900;
+    return Results.Json(new
+    {
+        url = $"{E(ctx)}s3/{s3.Host}{s3.AbsolutePath}?method={method}&expires={expires}&md5={Uri.EscapeDataString(md5)}&signature={SignUrl(method, path, expires, md5)}",
+    });
+});
+
+app.MapMethods("/s3/{**path}", ["GET", "HEAD", "PUT", "DELETE"], async (HttpContext ctx, string path) =>
+{
+    var q = ctx.Request.Query;
+    string method = q["method"].ToString(), md5 = q["md5"].ToString();
+    if (ctx.Request.Method != (method == "list" ? "GET" : method.ToUpperInvariant()) || !long.TryParse(q["expires"], out long expires)
+        || expires < DateTimeOffset.UtcNow.ToUnixTimeSeconds() || q["signature"] != SignUrl(method, path, expires, md5))
+        return Error(403, "AccessDenied");
+    string file = Path.GetFullPath(Path.Combine(s3Root, path));
+    if (!file.StartsWith(s3Root + Path.DirectorySeparatorChar)) return Error(400, "InvalidURI");
+    switch (method)
+    {
+        case "list":
+            string bucket = path.Split('/')[0], prefix = path[bucket.Length..].TrimStart('/');
+            var bucketDir = new DirectoryInfo(Path.Combine(s3Root, bucket));
+            var items = (bucketDir.Exists ? bucketDir.EnumerateFiles("*", SearchOption.AllDirectories) : [])
+                .Select(f => (Key: Path.GetRelativePath(bucketDir.FullName, f.FullName).Replace('\\', '/'), File: f))
+                .Where(i => i.Key.StartsWith(prefix, StringComparison.Ordinal)).OrderBy(i => i.Key, StringComparer.Ordinal).ToList();
+            XNamespace ns = "http://s3.amazonaws.com/doc/2006-03-01/";
+            var xml = new XElement(ns + "ListBucketResult", new XElement(ns + "Name", bucket), new XElement(ns + "Prefix", prefix),
+                new XElement(ns + "KeyCount", items.Count), new XElement(ns + "IsTruncated", "false"),
+                items.Select(i => new XElement(ns + "Contents", new XElement(ns + "Key", i.Key),
+                    new XElement(ns + "LastModified", i.File.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")), new XElement(ns + "Size", i.File.Length))));
+            return Results.Text(xml.ToString(), "application/xml");
+        case "head":
+        case "get":
+            if (!File.Exists(file)) return Error(404, "NoSuchKey");
+            return Results.File(file, "application/octet-stream", lastModified: File.GetLastWriteTimeUtc(file), enableRangeProcessing: true);
+        case "put":
+            using (var body = new MemoryStream())
+            {
+                await ctx.Request.Body.CopyToAsync(body);
+                if (md5 != "" && Convert.ToBase64String(MD5.HashData(body.ToArray())) != md5) return Error(400, "BadDigest");
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                await File.WriteAllBytesAsync(file, body.ToArray());
+            }
+            return Results.Ok();
+        default:
+            File.Delete(file);
+            return Results.NoContent();
+    }
+});
+
 // Test helper only (see top comment).
 app.MapGet("/_stub/token", (HttpContext ctx) =>
 {
@@ -262,6 +331,21 @@ async Task Tunnel(TcpClient client)
     }
     catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or ObjectDisposedException) { }
 }
+
+string SignUrl(string method, string path, long expires, string md5) =>
+    Convert.ToHexString(HMACSHA256.HashData(urlKey, Encoding.UTF8.GetBytes($"{method}\n{path}\n{expires}\n{md5}")));
+
+// A bearer token signed by this stand-in's published key and not expired.
+bool Bearer(HttpContext ctx)
+{
+    string auth = ctx.Request.Headers.Authorization.ToString();
+    string[] p = auth.StartsWith("Bearer ") ? auth[7..].Split('.') : [];
+    if (p.Length != 3 || !signKey.VerifyData(Encoding.ASCII.GetBytes(p[0] + "." + p[1]), FromB64(p[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+        return false;
+    return JsonDocument.Parse(FromB64(p[1])).RootElement.GetProperty("exp").GetInt64() > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+}
+
+static byte[] FromB64(string s) => Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/').PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
 
 static string E(HttpContext ctx) => $"https://{ctx.Request.Host.Value}/";
 

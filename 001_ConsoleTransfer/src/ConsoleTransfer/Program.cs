@@ -110,8 +110,9 @@ namespace Solid.Transfer.ConsoleApp
                         {
                             try
                             {
-                                uris.Clear();
-                                sourceUri.List(uris, listFlags, startAfter, limit);
+                                List<UriInfo> found = new List<UriInfo>();
+                                sourceUri.List(found, listFlags, startAfter, limit);
+                                lock (uris) uris.AddRange(found);
                             }
                             catch (FileNotFoundException)
                             {
@@ -482,6 +483,10 @@ namespace Solid.Transfer.ConsoleApp
                             { "target", targetUri.OriginalString }
                         });
 
+                    // A location that is a file is relative to its folder, as in BasePathTrim.
+                    string sourceBase = sourceUri.AbsoluteUri.Substring(0, sourceUri.AbsoluteUri.LastIndexOf('/') + 1);
+                    string targetBase = targetUri.AbsoluteUri.Substring(0, targetUri.AbsoluteUri.LastIndexOf('/') + 1);
+
                     // First go through all the targets to see if we need to remove any files.
                     HashSet<Uri> deleteTargetUris = new HashSet<Uri>();
                     foreach (UriInfo targetItem in targetList.Values)
@@ -491,7 +496,7 @@ namespace Solid.Transfer.ConsoleApp
                             throw new InvalidDataException($"({targetUri.AbsolutePath}) is not a child of ({targetItem.Location.AbsolutePath})");
                         }
 
-                        string sourceTargetUri = sourceUri.AbsoluteUri.FixUrlSlash(true) + targetItem.Location.AbsoluteUri.Substring(targetUri.AbsoluteUri.Length);
+                        string sourceTargetUri = sourceBase + targetItem.Location.AbsoluteUri.Substring(targetBase.Length);
                         if (!sourceList.ContainsKey(sourceTargetUri))
                         {
                             deleteTargetUris.Add(targetItem.Location);
@@ -516,7 +521,7 @@ namespace Solid.Transfer.ConsoleApp
                         }
 
                         // Assume we need to include this file to transfer.
-                        string targetSourceUri = targetUri.AbsoluteUri.FixUrlSlash(true) + sourceItem.Location.AbsoluteUri.Substring(sourceUri.AbsoluteUri.Length);
+                        string targetSourceUri = targetBase + sourceItem.Location.AbsoluteUri.Substring(sourceBase.Length);
 
                         // Assume we are going to copy the file.
                         bool keep = true;
@@ -840,6 +845,7 @@ namespace Solid.Transfer.ConsoleApp
         {
             TransferArgs parsedArgs = new TransferArgs();
             Log.SetGlobalProgress(appProgress);
+            Progress = appProgress;
 
             Run(
                 startInfo => { MainStart(args, startInfo, parsedArgs); },

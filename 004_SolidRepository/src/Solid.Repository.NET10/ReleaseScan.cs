@@ -3,7 +3,6 @@ using Solid.Common;
 using Solid.Common.Expression;
 using Solid.Common.Extensions;
 using Solid.Common.Logging;
-using Solid.Common.Net;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -22,13 +22,14 @@ namespace Solid.Repository
             meta.InitPadding(false);
             long count = 0;
             var fileIndex = 0;
+            var lastFileIndex = meta.Files.FindLastIndex(f => f.Length > 0); // an empty last file is never reached by Process
             TotalLength = 0;
             foreach (var file in meta.Files)
             {
                 TotalLength += file.Length;
                 count += file.Length;
-                int padLength = (int)(meta.PieceLength - (count % meta.PieceLength));
-                if (fileIndex < (meta.Files.Count - 1))
+                int padLength = (int)((meta.PieceLength - (count % meta.PieceLength)) % meta.PieceLength);
+                if (fileIndex != lastFileIndex)
                 {
                     file.Padding = 0;
                 }

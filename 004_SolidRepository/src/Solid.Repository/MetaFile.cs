@@ -363,16 +363,16 @@ namespace Solid.Repository
         }
 
         public class PiecesContainer {
-            [JsonProperty("algorithm", Order = 1, DefaultValueHandling = DefaultValueHandling.Ignore), DefaultValue("sha1")]
+            [JsonProperty("algorithm", Order = 1, DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate), DefaultValue("sha1")]
             public string PieceHashAlgorithm { get; set; }
 
             [JsonProperty("digests", Order = 2)]
             public List<byte[]> Digests = new List<byte[]>();
 
-            [JsonProperty("hashPadding", Order = 3, DefaultValueHandling = DefaultValueHandling.Ignore), DefaultValue(true)]
+            [JsonProperty("hashPadding", Order = 3, DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate), DefaultValue(true)]
             public bool HashPadding { get; set; }
 
-            [JsonProperty("size", Order = 4, DefaultValueHandling = DefaultValueHandling.Ignore), DefaultValue(4194304)]
+            [JsonProperty("size", Order = 4, DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate), DefaultValue(4194304)]
             public int PieceLength { get; set; }
 
             [JsonIgnore]

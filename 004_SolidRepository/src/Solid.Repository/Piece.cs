@@ -17,6 +17,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using Encoder = Solid.VCDiff.Encoder;
 
 namespace Solid.Repository
 {
@@ -40,7 +41,9 @@ namespace Solid.Repository
             Pad = 1,
             GZip = 2,
             VCDiff = 4,
-            AES256 = 8
+            AES256 = 8,
+            Cleaning = 0x4000,
+            Cleaned = 0x8000
         }
 
         private static readonly byte[] signatureV1 = { 0x6e, 0x2b, 0x3b, 0x61 };
@@ -462,7 +465,7 @@ namespace Solid.Repository
             SourceCount = 0;
         }
 
-        public byte[] Digest(List<MetaFile.PadRange> padding, long offset)
+        public byte[] Digest(List<MetaFile.PadRange> padding, long offset = 0)
         {
             if (meta.Pieces!.HashPadding)
             {
@@ -552,6 +555,7 @@ namespace Solid.Repository
 
         public void Load(ReleaseStream currentStream, List<MetaFile.StorageRequest> requests)
         {
+            flags = Flag.None;
             int index = 0;
             foreach (var request in requests)
             {

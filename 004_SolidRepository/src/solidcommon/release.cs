@@ -3,7 +3,6 @@ using Solid.Common.IO;
 using Solid.Common.Extensions;
 using Solid.Common.Logging;
 using Solid.Common.Uris;
-using Solid.Common.Concurrency;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 
 using Solid.Common.Extensions;
@@ -137,10 +138,10 @@ namespace Solid.MachO
             {
                 targetAppDir.Create();
             }
-            sourceAppDir.Copy(targetAppDir, false, true);
+            sourceAppDir.Copy(targetAppDir, true, true);
         }
 
-        public void Load(string sourceAppDir)
+        public void Load(string sourceAppDir, IProgress<AsyncStatus> progress = null)
         {
             Load(new DirectoryInfo(sourceAppDir));
         }
@@ -174,7 +175,7 @@ namespace Solid.MachO
             Save((DirectoryInfo)null);
         }
 
-        public void Save(string targetAppDir)
+        public void Save(string targetAppDir, IProgress<AsyncStatus> progress = null)
         {
             Save(new DirectoryInfo(targetAppDir));
         }
@@ -223,6 +224,11 @@ namespace Solid.MachO
                 return codeResources.ToHash(algorithm);
             }
             return null;
+        }
+
+        public void Sign(X509Certificate2Collection certificates, Uri timestampUri, byte[] entitlements, IProgress<AsyncStatus> progress = null)
+        {
+            Sign(new LocalKeyStoreSigner(certificates.Cast<X509Certificate2>().First(c => c.HasPrivateKey), certificates) { TimestampUri = timestampUri }, entitlements);
         }
 
         public void Sign(AsymmetricSigner signer, byte[] entitlements = null)

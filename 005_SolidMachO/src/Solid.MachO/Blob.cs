@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 
+using Solid.Common.Extensions;
 using Solid.Common.IO;
 using System.Runtime.InteropServices;
 namespace Solid.MachO

@@ -106,7 +106,7 @@ namespace Solid.MachO
 
         public byte[] ToHash(string algorithm)
         {
-            return StreamExtensions.WriteToArray(new Action<MemoryStream>(Write)).ToHash(algorithm);
+            return Solid.Common.IO.StreamExtensions.WriteToArray(new Action<MemoryStream>(Write)).ToHash(algorithm);
         }
 
         public void AddDefaultRules()

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Solid.Common.Extensions;
 using Solid.Common.IO;
 
 namespace Solid.MachO;
@@ -40,7 +41,7 @@ public class SuperBlob : Blob
   }
   #endregion
   #region Public Methods
-  public void Add(Blob b, uint type)
+  public void Add(Blob b, uint type = 0)
   {
     blobs.Add(b);
     indexes.Add(new Index

@@ -11,6 +11,9 @@ using System.IO;
 
 namespace Solid.UpdatePath.ConsoleApp
 {
+    using Index = Solid.Repository.Index;
+    using VCDiff = Solid.Repository.VCDiff;
+
     class Program : ConsoleProgram
     {
         static void Main(string[] args)

@@ -46,7 +46,7 @@ namespace Solid.MetaFile.ConsoleApp
             stopInfo.Add("BytesTotal", meta.ReleaseSize);
             stopInfo.Add("FilesTotal", meta.Files.Count);
 
-            var duplicates = meta.Pieces.Digests.GroupBy(x => x).Where(g => g.Count() > 1).Select(y => y.Key).ToList();
+            var duplicates = meta.Pieces.Digests.GroupBy(x => x, new ArrayEqualityComparer<byte>()).Where(g => g.Count() > 1).Select(y => y.Key).ToList();
 
         stopInfo.Add("PiecesDuplicated", duplicates.Count);
         stopInfo.Add("PiecesTotal", meta.Pieces.Digests.Count);

@@ -169,6 +169,7 @@ namespace Solid.DMG {
             }
 
             var IndexNode = CreateIndexNode();
+            var Level = new List<BTreeNode> { IndexNode };
             foreach (var Index in Indexes) {
                 var Key = Writer.WriteProxy((KeyWriter) => {
                     Index.Write(KeyWriter);
@@ -182,6 +183,7 @@ namespace Solid.DMG {
                 if (IndexNode.CanContainRecord(KVP) == false) {
                     Nodes.Add(IndexNode);
                     IndexNode = CreateIndexNode();
+                    Level.Add(IndexNode);
                 }
 
                 IndexNode.Records.Add(KVP);
@@ -189,6 +191,32 @@ namespace Solid.DMG {
 
             if (IndexNode.Records.Count > 0) {
                 Nodes.Add(IndexNode);
+            }
+
+            // add index levels above until a single root node is left, and link the nodes of each level
+            while (Level.Count > 1) {
+                var Upper = new List<BTreeNode>();
+                for (var I = 0; I < Level.Count; I++) {
+                    var Child = (BTreeIndexNode)Level[I];
+                    Child.Descriptor.PreviousNode = I > 0 ? (uint)Nodes.IndexOf(Level[I - 1]) + 1 : 0;
+                    Child.Descriptor.NextNode = I < Level.Count - 1 ? (uint)Nodes.IndexOf(Level[I + 1]) + 1 : 0;
+
+                    var ChildID = (uint)Nodes.IndexOf(Child) + 1;
+                    KVP = new KeyValuePair<byte[], byte[]>(Child.Records[0].Key, Writer.WriteProxy((ValueWriter) => {
+                        ValueWriter.WriteUInt32BE(ChildID);
+                    }));
+
+                    if (Upper.Count == 0 || IndexNode.CanContainRecord(KVP) == false) {
+                        IndexNode = CreateIndexNode();
+                        IndexNode.Descriptor.Height = (byte)(Child.Descriptor.Height + 1);
+                        Nodes.Add(IndexNode);
+                        Upper.Add(IndexNode);
+                    }
+
+                    IndexNode.Records.Add(KVP);
+                }
+
+                Level = Upper;
             }
 
             base.Write(Writer);
@@ -219,7 +247,10 @@ namespace Solid.DMG {
                 var Children = Directory.GetFileSystemEntries(Path, "*");
                 foreach (var Child in Children) {
                     var ChildFile = new FileInfo(Child);
-                    if (ChildFile.IsDirectory()) {
+                    if (Parent.Children.Any(C => C.KeyName == ChildFile.Name)) {
+                        continue; // already added (.DS_Store, Applications alias)
+                    }
+                    if (ChildFile.IsDirectory() && !ChildFile.IsSymbolic()) {
                         Node = new CatalogFolder(Parent);
                     }
                     else {
@@ -228,14 +259,20 @@ namespace Solid.DMG {
 
                     Node.Name = ChildFile.Name;
                     Node.Path = ChildFile.FullName;
-                    Node.SyncAttributesFromFileSystem(Node.Path);
+                    if (ChildFile.IsSymbolic()) {
+                        ((CatalogFile)Node).SetAliasAttributes();
+                        ((CatalogFile)Node).Data = Encoding.UTF8.GetBytes(ChildFile.LinkPath());
+                    }
+                    else {
+                        Node.SyncAttributesFromFileSystem(Node.Path);
+                    }
 
                     Progress.Report(AsyncStatusType.Busy, "Adding " + (ChildFile.IsDirectory() ? "folder" : "file"), new OrderedDictionary<string, object> {
                         { "sourcePath", File.FullName },
                         { "targetPath", Node.RelativePath }
                     });
 
-                    if (ChildFile.IsDirectory()) {
+                    if (Node is CatalogFolder) {
                         Add(Node.Path, Node, Progress);
                     }
                 }

@@ -37,10 +37,10 @@ namespace Solid.DMG {
         }
 
         public void Read(BinaryReader Reader) {
-            Header = Reader.ReadStruct<CATALOG_FILE_RECORD>();
+            Header = Reader.ReadStruct<CATALOG_FILE_RECORD>(Common.Endianness.Big);
         }
         public void Write(BinaryWriter Writer) {
-            Writer.WriteStruct(Header);
+            Writer.WriteStruct(Header, Common.Endianness.Big);
         }
 
         public void Write(Stream Out) {

@@ -56,7 +56,7 @@ namespace Solid.DMG {
         }
 
         public void Read(BinaryReader Reader) {
-            Header = Reader.ReadStruct<CATALOG_FOLDER_RECORD>();
+            Header = Reader.ReadStruct<CATALOG_FOLDER_RECORD>(Common.Endianness.Big);
         }
         public void Write(BinaryWriter Writer) {
             // Update Header fields
@@ -68,7 +68,7 @@ namespace Solid.DMG {
                 }
             }
 
-            Writer.WriteStruct(Header);
+            Writer.WriteStruct(Header, Common.Endianness.Big);
         }
 
         public void SyncAttributesToFileSystem(DirectoryInfo Dir) {

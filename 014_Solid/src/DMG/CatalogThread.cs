@@ -26,11 +26,11 @@ namespace Solid.DMG {
         }
 
         public void Read(BinaryReader Reader) {
-            Header = Reader.ReadStruct<CATALOG_THREAD_RECORD>();
+            Header = Reader.ReadStruct<CATALOG_THREAD_RECORD>(Common.Endianness.Big);
             Name = HfsVolume.ReadHfsUnicodeString(Reader);
         }
         public void Write(BinaryWriter Writer) {
-            Writer.WriteStruct(Header);
+            Writer.WriteStruct(Header, Common.Endianness.Big);
             HfsVolume.WriteHfsUnicodeString(Writer, Name);
         }
     }

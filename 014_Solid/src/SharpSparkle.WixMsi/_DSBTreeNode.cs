@@ -118,7 +118,7 @@ namespace Solid.DMG
 
         public void ReadMaster(BinaryReader Reader)
         {
-            Header = Reader.ReadStruct<DSBTREE_HEADER>();
+            Header = Reader.ReadStruct<DSBTREE_HEADER>(Common.Endianness.Big);
         }
 
         public void Read(BinaryReader Reader)
@@ -150,7 +150,7 @@ namespace Solid.DMG
                 Header.RecordCount += (uint)Node.Records.Count;
             }
 
-            Writer.WriteStruct<DSBTREE_HEADER>(Header);
+            Writer.WriteStruct<DSBTREE_HEADER>(Header, Common.Endianness.Big);
         }
 
         public void Write(BinaryWriter Writer)

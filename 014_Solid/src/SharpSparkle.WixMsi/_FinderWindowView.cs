@@ -79,8 +79,8 @@ namespace Solid.DMG
 
             FinderWindowRect Rect = new FinderWindowRect()
             {
-                Top = Convert.ToUInt16(Parameters[0]),
-                Left = Convert.ToUInt16(Parameters[1])
+                Left = Convert.ToUInt16(Parameters[0]),
+                Top = Convert.ToUInt16(Parameters[1])
             };
             Rect.Right = (UInt16)(Rect.Left + Convert.ToUInt16(Parameters[2]));
             Rect.Bottom = (UInt16)(Rect.Top + Convert.ToUInt16(Parameters[3]));

@@ -179,7 +179,7 @@ namespace Solid.DMG
             UserType = Reader.ReadInt32BE();
             Size = Reader.ReadUInt16BE();
             Version = Reader.ReadUInt16BE();
-            Type = (AliasType) Reader.ReadUInt16BE();
+            this.Type = (AliasType) Reader.ReadUInt16BE();
 
             var VolumeNameLength = Reader.ReadByte();
             VolumeName = Reader.ReadStringUTF8(VolumeNameLength);

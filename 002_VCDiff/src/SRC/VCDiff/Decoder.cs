@@ -123,11 +123,14 @@ public class Decoder
                         {
                             addr -= DictionarySize;
                             var sourcePosition = targetStream.Position;
-                            var dataTarget = new byte[size];
-                            targetStream.Seek(addr, SeekOrigin.Begin);
-                            targetStream.Read(dataTarget, 0, size);
-                            targetStream.Seek(sourcePosition, SeekOrigin.Begin);
-                            targetStream.Write(dataTarget, 0, size);
+                            // the copied range may overlap the bytes it produces (RFC 3284 5.3): copy byte by byte
+                            for (var i = 0; i < size; i++)
+                            {
+                                targetStream.Seek(addr + i, SeekOrigin.Begin);
+                                var b = targetStream.ReadByte();
+                                targetStream.Seek(sourcePosition + i, SeekOrigin.Begin);
+                                targetStream.WriteByte((byte) b);
+                            }
                         }
                         targetOffset += size;
                         break;

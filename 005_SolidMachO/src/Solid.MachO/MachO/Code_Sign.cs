@@ -30,8 +30,9 @@ namespace Solid.MachO
         public string TeamId;
         public uint PageSize = 4096;
         private SCATTER scatter;
-        private ulong execSegBase;
-        private ulong execSegLimit;
+        internal ulong execSegBase;
+        internal ulong execSegLimit;
+        internal SecCodeExecSegmentFlags execSegFlags = SecCodeExecSegmentFlags.MainBinary;
         public bool SupportLegacySha1 = false;
         private CODE_DIRECTORY_VERSION version = CODE_DIRECTORY_VERSION.Scatter;
         public byte[] Entitlements;
@@ -306,7 +307,7 @@ namespace Solid.MachO
                 writer.WriteUInt64BE(execSegBase);
                 writer.WriteUInt64BE(execSegLimit);
 
-                SecCodeExecSegmentFlags SecCodeExecSegmentFlags = SecCodeExecSegmentFlags.MainBinary;
+                SecCodeExecSegmentFlags SecCodeExecSegmentFlags = execSegFlags;
 
                 foreach (SecCodeExecSegmentFlags flag in Enum.GetValues(typeof(SecCodeExecSegmentFlags))) {
                     foreach (var key in flag.ToDescriptionString().Split(",")) {
@@ -490,7 +491,8 @@ namespace Solid.MachO
         public RequirementBlob GetRequirementsBlob(SecRequirementType type = SecRequirementType.HostRequirementType)
         {
             var blob = Find<SuperBlob>((uint)CODE_SIGNATURE_MAGIC.CSMAGIC_REQUIREMENTS, (uint)CodeSignSlotType.Requirements);
-            return blob?.FindByIndex<RequirementBlob>((int)type - 1);
+            var index = blob?.indexes.FindIndex(i => i.Type == (uint)type) ?? -1;
+            return index < 0 ? null : blob.FindByIndex<RequirementBlob>(index);
         }
 
         public RequirementBlob CreateRequirements(X509Certificate2 teamCertificate)

@@ -11,6 +11,8 @@ using System.Linq;
 
 namespace Solid.Release.ConsoleApp
 {
+    using Release = Solid.Repository.Release;
+
     internal class Program : ConsoleProgram
     {
         static void Main(string[] args)

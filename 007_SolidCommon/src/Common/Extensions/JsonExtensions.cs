@@ -10,7 +10,7 @@ namespace Solid.Common.Extensions
     {
         public static byte[] Sign(this JToken Token, X509Certificate2Collection Certificates, JObject JWKS = null)
         {
-            return Encoding.UTF8.GetBytes(Jws.EncodeX509(null, Token, new Signing.LocalKeyStoreSigner(Certificates[0], Certificates), JWKS));
+            return Encoding.UTF8.GetBytes(Jws.EncodeX509(null, Token, new Signing.LocalKeyStoreSigner(Certificates.First(c => c.HasPrivateKey), Certificates), JWKS));
         }
 
         public static IDictionary<string, object> ToDictionary(this JObject Json, bool PropertyNameCaseInsensitive = false)

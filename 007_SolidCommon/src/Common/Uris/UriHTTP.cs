@@ -79,6 +79,8 @@ public class UriHTTP
             // Manually check for success since we want to return the stream if the request
             // succeeds otherwise the stream will be closed by the .Dispose() call below.
             httpResponse.EnsureSuccessStatusCodeEx();
+            if (startPosition > 0 && httpResponse.StatusCode != HttpStatusCode.PartialContent)
+                throw new NotSupportedException("Web server ignored the range request (" + location.OriginalString + ")");
 
             var stream = new OwnedStream(httpResponse.Content.ReadAsStream(), httpResponse);
             return new UriStream(stream, httpResponse.Content.Headers.ContentLength ?? -1, location, null);

@@ -48,6 +48,11 @@ namespace Solid.Common.Extensions
             return (uint)crc.Value;
         }
 
+        public static short ToShort(this byte value)
+        {
+            return value;
+        }
+
         public static byte ReverseBits(this byte value)
         {
             byte result = 0;

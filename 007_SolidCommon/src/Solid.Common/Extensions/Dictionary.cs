@@ -26,6 +26,20 @@ namespace Solid.Common.Extensions
             }
         }
 
+        /// <summary>
+        /// LogMessage.FilterDictionary as an extension; 'compress' drops null and empty values.
+        /// </summary>
+        public static IDictionary<string, object> FilterDictionary(this IDictionary<string, object> info, Logging.LogOutputFlags outputFlags, bool compress)
+        {
+            var result = Logging.LogMessage.FilterDictionary(info, outputFlags, true, false);
+            if (compress)
+            {
+                foreach (var key in result.Where(kv => kv.Value == null || (kv.Value is string s && s.Length == 0)).Select(kv => kv.Key).ToList())
+                    result.Remove(key);
+            }
+            return result;
+        }
+
         public static TValue GetOrCreate<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : new()
         {
             if (!dictionary.TryGetValue(key, out var value))

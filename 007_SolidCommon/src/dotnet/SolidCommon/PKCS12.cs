@@ -135,6 +135,12 @@ namespace Solid.Common
 							X509Certificate2 cert = CreateCertificateWithPrivateKey(store.GetCertificate(alias), pk);
 							privateCert = cert.Thumbprint;
 							returnCerts.Add(cert);
+							// the chain certificates (the CA) often have no alias of their own
+							foreach (X509CertificateEntry entry in store.GetCertificateChain(alias) ?? new X509CertificateEntry[0])
+							{
+								X509Certificate2 chainCert = new X509Certificate2(entry.Certificate.ToSystemX509Certificate());
+								if (returnCerts.Find(X509FindType.FindByThumbprint, chainCert.Thumbprint, false).Count == 0) returnCerts.Add(chainCert);
+							}
 							break;
 						}
 					}
@@ -143,7 +149,7 @@ namespace Solid.Common
 						foreach (string alias in store.Aliases)
 						{
 							X509Certificate2 cert = new X509Certificate2(store.GetCertificate(alias).Certificate.ToSystemX509Certificate());
-							if (privateCert != cert.Thumbprint)
+							if (returnCerts.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false).Count == 0)
 							{
 								returnCerts.Add(cert);
 							}

@@ -110,7 +110,7 @@ namespace Solid.Signer.ConsoleApp
 					return;
 				}
 
-				if(Elf.IsValidExtension(SourcePath))
+				if(!Elf.IsValidExtension(SourcePath))
 				{
 					if (string.IsNullOrEmpty(PKCS12File) &&
 						string.IsNullOrEmpty(CertIdentity))
@@ -267,7 +267,7 @@ namespace Solid.Signer.ConsoleApp
 					if (AddDataStore)
 					{
 						Elf.AddSection(".datastore", DataStore.GetBytes(DataStore.DefaultSize,
-								null, DataStore.Version.v51));
+								null, DataStore.Version.V3));
 					}
 
 					Elf.Save(TargetPath, Progress);

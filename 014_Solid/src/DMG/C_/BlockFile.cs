@@ -40,11 +40,11 @@ namespace Solid.DMG
 
                     Table.DecompressSectorCount = Math.Min( Sectors, 2048 );
 
-                    Writer.WriteStruct< BLKX_TABLE >( Table );
+                    Writer.WriteStruct< BLKX_TABLE >( Table, Common.Endianness.Big );
                     
                     foreach( var Chunk in Chunks )
                     {
-                        Writer.WriteStruct< BLKX_CHUNK_ENTRY >( Chunk );
+                        Writer.WriteStruct< BLKX_CHUNK_ENTRY >( Chunk, Common.Endianness.Big );
                     }
 
                     return Stream.ToArray();
@@ -55,7 +55,7 @@ namespace Solid.DMG
                 using( MemoryStream Stream = new MemoryStream( value ) )
                 using( BinaryReader Reader = new BinaryReader( Stream ) )
                 {
-                    Table = Reader.ReadStruct< BLKX_TABLE >();
+                    Table = Reader.ReadStruct< BLKX_TABLE >( Common.Endianness.Big );
                     
                     if( Table.Signature != 0x6D697368 )
                     {
@@ -64,7 +64,7 @@ namespace Solid.DMG
 
                     for( int i = 0; i < Table.NumberOfBlockChunks; i++ )
                     {
-                        BLKX_CHUNK_ENTRY Chunk = Reader.ReadStruct< BLKX_CHUNK_ENTRY >();
+                        BLKX_CHUNK_ENTRY Chunk = Reader.ReadStruct< BLKX_CHUNK_ENTRY >( Common.Endianness.Big );
                         
                         Chunks.Add( Chunk );
                     }
@@ -236,7 +236,7 @@ namespace Solid.DMG
                     }
                     case BLKX_CHUNK_TYPE.ADC:
                     {
-                        using( LimitedStream Stream = new LimitedStream( Reader.BaseStream, Chunk.CompressedLength ) )
+                        using( Common.IO.LimitedStream Stream = new Common.IO.LimitedStream( Reader.BaseStream, ( long )Chunk.CompressedLength ) )
                         {
                             ADCInputStream AdcInputStream = new ADCInputStream( Stream );
                             CopyLimited( AdcInputStream, this.Image, ChunkLength );
@@ -247,7 +247,7 @@ namespace Solid.DMG
                     
                     case BLKX_CHUNK_TYPE.ZLIB:
                     {
-                        using( LimitedStream Stream = new LimitedStream( Reader.BaseStream, Chunk.CompressedLength ) )
+                        using( Common.IO.LimitedStream Stream = new Common.IO.LimitedStream( Reader.BaseStream, ( long )Chunk.CompressedLength ) )
                         {
                             InflaterInputStream ZlibInputStream = new InflaterInputStream( Stream );
                             CopyLimited( ZlibInputStream, this.Image, ChunkLength );
@@ -258,7 +258,7 @@ namespace Solid.DMG
 
                     case BLKX_CHUNK_TYPE.BZIP2:
                     {
-                        using( LimitedStream Stream = new LimitedStream( Reader.BaseStream, Chunk.CompressedLength ) )
+                        using( Common.IO.LimitedStream Stream = new Common.IO.LimitedStream( Reader.BaseStream, ( long )Chunk.CompressedLength ) )
                         {
                             BZip2InputStream Bzip2InputStream = new BZip2InputStream( Stream );
                             CopyLimited( Bzip2InputStream, this.Image, ChunkLength );

@@ -11,7 +11,7 @@ public class Catalog
     public class ConfigContainer
     {
         [JsonProperty("remote", NullValueHandling = NullValueHandling.Ignore)]
-        [JsonConverter(typeof(JsonSingleOrArrayConverter<StorageContainer>))]
+        [JsonConverter(typeof(SingleOrArrayConverter<StorageContainer>))]
         public List<Catalog.StorageContainer>? Remote { get; set; }
 
         [JsonProperty("mask", NullValueHandling = NullValueHandling.Ignore)]
@@ -79,4 +79,9 @@ public class Catalog
 
     [JsonProperty("config")]
     public ConfigContainer Config { get; set; } = new();
+
+    public void Save(Uri location)
+    {
+        JsonSerializerEx.Save(this, location, false);
+    }
 }

@@ -23,7 +23,7 @@ public class Mask
         Piece.RangeForEach(targetMeta.Pieces.Digests.Count,
             AppConstants.ConcurrentRequests,
             AppConstants.UpdateInterval,
-            () => Log.Report(Interlocked.Add(ref processedPieces, 0), totalPieces, label: "Creating"),
+            () => Log.Report(Interlocked.Add(ref processedPieces, 0), totalPieces, "Creating"),
             (start, end) =>
             {
                 using var tpiece = new Piece(targetMeta);

@@ -1,5 +1,6 @@
 using Org.BouncyCastle.Asn1;
 using Solid.Common.Extensions;
+using Solid.Common.IO;
 using System.Diagnostics;
 
 namespace Solid.MachO;
@@ -11,14 +12,14 @@ public class EntitlementBlob : Blob
 {
     public Plist? Plist;
 
-    public bool IsDerEncoding => Magic == (uint)CSMAGIC.EMBEDDED_DER_ENTITLEMENTS;
+    public bool IsDerEncoding => Magic == (uint)CODE_SIGNATURE_MAGIC.CSMAGIC_EMBEDDED_DER_ENTITLEMENTS;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="EntitlementBlob"/> class.
     /// </summary>
     public EntitlementBlob()
     {
-        Magic = (uint)CSMAGIC.EMBEDDED_ENTITLEMENTS;
+        Magic = (uint)CODE_SIGNATURE_MAGIC.CSMAGIC_EMBEDDED_ENTITLEMENTS;
     }
 
     /// <summary>
@@ -26,7 +27,7 @@ public class EntitlementBlob : Blob
     /// </summary>
     public EntitlementBlob(bool derEncoding = false)
     {
-        Magic = derEncoding ? (uint)CSMAGIC.EMBEDDED_DER_ENTITLEMENTS : (uint)CSMAGIC.EMBEDDED_ENTITLEMENTS;
+        Magic = derEncoding ? (uint)CODE_SIGNATURE_MAGIC.CSMAGIC_EMBEDDED_DER_ENTITLEMENTS : (uint)CODE_SIGNATURE_MAGIC.CSMAGIC_EMBEDDED_ENTITLEMENTS;
     }
 
     /// <summary>

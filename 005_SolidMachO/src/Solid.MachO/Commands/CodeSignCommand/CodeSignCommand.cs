@@ -1,3 +1,4 @@
+using Solid.Common.Extensions;
 using Solid.Common.IO;
 
 namespace Solid.MachO;
@@ -39,7 +40,7 @@ public partial class CodeSignCommand : LoadCommand
     /// </summary>
     /// <param name="GetSpecialHash">The get special hash.</param>
     /// <param name="GetCodeHashes">The get code hashes.</param>
-    public CodeSignCommand(GetSpecialHashDelegate GetSpecialHash, GetCodeHashesDelegate GetCodeHashes)
+    public CodeSignCommand(CodeSignBlob.GetSpecialHashDelegate GetSpecialHash, CodeSignBlob.GetCodeHashesDelegate GetCodeHashes)
         : this()
     {
         Blob.GetSpecialHash = GetSpecialHash;
@@ -52,7 +53,7 @@ public partial class CodeSignCommand : LoadCommand
     /// <param name="command">The command.</param>
     /// <param name="GetSpecialHash">The get special hash.</param>
     /// <param name="GetCodeHashes">The get code hashes.</param>
-    public CodeSignCommand(LoadCommand command, GetSpecialHashDelegate GetSpecialHash, GetCodeHashesDelegate GetCodeHashes)
+    public CodeSignCommand(LoadCommand command, CodeSignBlob.GetSpecialHashDelegate GetSpecialHash, CodeSignBlob.GetCodeHashesDelegate GetCodeHashes)
         : this(command)
     {
         Blob.GetSpecialHash = GetSpecialHash;

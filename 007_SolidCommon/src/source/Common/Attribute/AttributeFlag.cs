@@ -17,5 +17,6 @@ namespace Solid.Common
 		SymLink		= (1 << 3),
 		PieceBreak	= (1 << 4),
 		Directory	= (1 << 5),
+		Reparse		= SymLink,
 	}
 }

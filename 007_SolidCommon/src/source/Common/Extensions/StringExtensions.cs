@@ -220,8 +220,8 @@ namespace Solid.Common.Extensions
 #pragma warning disable IDE0059 // Unnecessary assignment of a value
             for (int i = 0; i < (numHexChars * 2); i += 2, j++)
             {
-                toReturn[j] = (byte)(sourceDigits[char.ToUpper(hex[i]) - '0'] << 4);
-                toReturn[j] |= (byte)(sourceDigits[char.ToUpper(hex[i + 1]) - '0']);
+                toReturn[j] = (byte)(sourceDigits.IndexOf(char.ToUpper(hex[i])) << 4);
+                toReturn[j] |= (byte)(sourceDigits.IndexOf(char.ToUpper(hex[i + 1])));
             }
 #pragma warning restore IDE0059 // Unnecessary assignment of a value
             return toReturn;
@@ -330,7 +330,7 @@ namespace Solid.Common.Extensions
         /// To remove a match, mask should be prefixed with a !
         /// To specify a '!' explicitely, use \! at the start of the mask.
         /// </summary>
-        public static bool CompareWildcards(this string wildString, string[] maskList, bool ignoreCase)
+        public static bool CompareWildcards(this string wildString, string[] maskList, bool ignoreCase = true)
         {
             var result = false;
 
@@ -518,6 +518,11 @@ namespace Solid.Common.Extensions
 
                 sourceIndex++;
             }
+        }
+
+        public static string ExpandExpression(this string source)
+        {
+            return source.ExpandExpression(ExpressionFunctionFlags.Directory, null);
         }
 
         public static string ExpandExpression(this string source, ExpressionFunctionFlags flags, IDictionary<string, object> variables)

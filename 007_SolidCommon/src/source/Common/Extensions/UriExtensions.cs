@@ -35,6 +35,11 @@ namespace Solid.Common.Extensions
 
         
 
+        public static Uri FixSlash(this Uri baseLocation)
+        {
+            return baseLocation.FixSlash(true);
+        }
+
         public static Uri FixSlash(this Uri baseLocation, bool append)
         {
             string path = baseLocation.IsImplicitFileUri() ? baseLocation.OriginalString.FixSlash(append) : baseLocation.OriginalString.FixUrlSlash(append);

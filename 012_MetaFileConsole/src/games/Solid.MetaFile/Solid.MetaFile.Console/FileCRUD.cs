@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Solid.Common;
 using Solid.Common.Extensions;
 using Solid.Common.IO;
 using Solid.Common.Uris;

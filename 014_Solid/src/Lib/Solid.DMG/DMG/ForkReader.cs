@@ -86,6 +86,7 @@ namespace Solid.DMG
               CurrentDescriptor = Descriptor;
               break;
             }
+            BlockPosition += Descriptor.BlockCount * BlockSize;
           }
 
           if (CurrentDescriptor.HasValue) break;

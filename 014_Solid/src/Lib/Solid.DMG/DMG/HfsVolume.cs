@@ -113,7 +113,7 @@ namespace Solid.DMG
       StructurePrinter.Print(Header);
       if (Header.Signature != 0x482B) throw new InvalidDataException("Invalid signature for hfs volume");
 
-      Reader.Seek(-Marshal.SizeOf(BackupHeader), SeekOrigin.End);
+      Reader.Seek(-Marshal.SizeOf(BackupHeader) - 512, SeekOrigin.End);
       BackupHeader = Reader.ReadStruct<HFSPLUS_VOLUME_HEADER>(Endianness.Big);
       if (BackupHeader.Signature != 0x482B) System.Diagnostics.Trace.WriteLine("Invalid signature for backup hfs volume");
 
@@ -289,6 +289,14 @@ namespace Solid.DMG
           { "sourcePath", File.RelativePath },
           { "targetPath", Target.FullName },
         });
+
+        if ((File.Header.Permissions.FileMode & (HFSPLUS_FILEMODE_FLAGS)0xF000) == HFSPLUS_FILEMODE_FLAGS.SymbolicLink)
+        {
+          // symbolic link: the data fork holds the target path
+          using var LinkReader = new StreamReader(ReadStream);
+          System.IO.File.CreateSymbolicLink(TargetFile.FullName, LinkReader.ReadToEnd());
+          return;
+        }
 
         using (var WriteStream = System.IO.File.Create(TargetFile.FullName))
         {

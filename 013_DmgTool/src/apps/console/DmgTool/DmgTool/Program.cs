@@ -176,7 +176,7 @@ class Program : Common.ConsoleProgram
 
                     BackgroundImage = BackgroundImage.Replace(@"\", "/").Replace(@"/_", "/.");
 
-                    dsStore.SetBackgroundImage(".", VolumeName, BackgroundImage);
+                    dsStore.SetBackgroundImage(".", string.IsNullOrEmpty(VolumeName) ? "Untitled" : VolumeName, BackgroundImage);
 
                     Progress.Report("Setting finder window background", new Dictionary<string, object?>
                     {

@@ -1,0 +1,211 @@
+using System.Reflection.PortableExecutable;
+using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json.Linq;
+using Solid.Common;
+using Xunit;
+
+namespace Solid.Tests;
+
+/// <summary>The signer console (008, issue 18): each job run from the program with the test PKI and the timestamp stand-in.</summary>
+public class SignerTests
+{
+    readonly string dir = Directory.CreateTempSubdirectory("signer").FullName;
+
+    static string Pki(string name) => SigningStandIns.Pki(name);
+
+    public static readonly string[] Identity = { "--pkcs12=" + SigningStandIns.Pki("codesign.pfx"), "--password=" + SigningStandIns.Password };
+
+    public static StandIns.Result Signer(string workDir, string[] args, string? token = null, IDictionary<string, string>? env = null)
+        => StandIns.Run("008_src", "Solid.Signer.ConsoleApp", args, token: token, workDir: workDir, env: env);
+
+    public static string[] Args(params string[] args) => args;
+
+    /// <summary>A JWKS made by the JWKS console from the code-signing certificate.</summary>
+    public static JObject MakeJwks(string dir, string certificate)
+    {
+        var made = StandIns.Run("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp", new[] { "--source=" + certificate, "--target=keys.jwks.json" }, workDir: dir);
+        Assert.True(made.ExitCode == 0, made.Output);
+        return JObject.Parse(File.ReadAllText(Path.Combine(dir, "keys.jwks.json")));
+    }
+
+    [Fact]
+    public void JsonIsSignedAsACompactJwsWithTheKidFromTheJwks()
+    {
+        var jwks = MakeJwks(dir, Pki("codesign.pem"));
+        File.WriteAllText(Path.Combine(dir, "release.json"), "{\"version\": \"1.2.3\"}");
+
+        // the program's own check asks for --timestamp with .json (it is not used for JSON)
+        var result = Signer(dir, Args("--source=release.json", "--target=release.jws", "--jwks=keys.jwks.json", "--timestamp=" + SigningStandIns.TsaUrl, "--log=json").Concat(Identity).ToArray());
+        Assert.True(result.ExitCode == 0, result.Output);
+        Assert.Contains("\"exitCode\": 0", result.Output);
+
+        var token = File.ReadAllText(Path.Combine(dir, "release.jws"));
+        var header = JObject.Parse(System.Text.Encoding.UTF8.GetString(Jws.Base64UrlDecode(token.Split('.')[0])));
+        Assert.Equal(jwks["kid"]!.ToString(), header["kid"]!.ToString());
+        Assert.Equal("1.2.3", Jws.DecodeX509(token, true, jwks)["version"]!.ToString());
+    }
+
+    [Fact]
+    public void PeIsSignedWithATimestampAndADataStore()
+    {
+        File.Copy(PeTests.RuntimeFile("System.Console.dll"), Path.Combine(dir, "app.exe"));
+
+        var result = Signer(dir, Args("--source=app.exe", "--target=signed.exe", "--timestamp=" + SigningStandIns.TsaUrl, "--datastore").Concat(Identity).ToArray());
+        Assert.True(result.ExitCode == 0, result.Output);
+        Assert.Contains("Sections", result.Output);
+
+        var signed = Path.Combine(dir, "signed.exe");
+        var verify = PeTests.Verify(signed);
+        Assert.True(verify.ExitCode == 0, verify.Output);
+        Assert.Contains("Timestamp Server Signature verification: ok", verify.Output);
+        int securityOffset = new PEHeaders(File.OpenRead(signed)).PEHeader!.CertificateTableDirectory.RelativeVirtualAddress;
+        using var reader = new BinaryReader(File.OpenRead(signed));
+        Assert.Equal(DataStore.Version.V3, DataStore.ReadHeader(reader, DataStore.FindHeaderOffset(reader, securityOffset)).Version);
+    }
+
+    [Fact]
+    public void ElfGetsADataStoreSectionAndStillRuns()
+    {
+        File.Copy("/bin/echo", Path.Combine(dir, "echo"));
+
+        var result = Signer(dir, Args("--source=echo", "--target=echo-signed", "--datastore"));
+        Assert.True(result.ExitCode == 0, result.Output);
+
+        var signed = Path.Combine(dir, "echo-signed");
+        Assert.Contains(".datastore", Tool.Check("readelf", "-S", signed));
+        File.SetUnixFileMode(signed, File.GetUnixFileMode("/bin/echo"));
+        Assert.Equal("hello\n", Tool.Check(signed, "hello"));
+    }
+
+    static bool HasTimestamp(MachOFixtures.Signature signature) =>
+        signature.Cms.GetSignerInfos().GetSigners().Cast<Org.BouncyCastle.Cms.SignerInformation>().Single().UnsignedAttributes?[Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken] != null;
+
+    [Fact]
+    public void AppBundleIsSignedWithAndWithoutDeep()
+    {
+        var contents = Path.Combine(dir, "Test.app", "Contents");
+        var framework = Path.Combine(contents, "Frameworks", "Lib.framework");
+        Directory.CreateDirectory(Path.Combine(contents, "MacOS"));
+        Directory.CreateDirectory(Path.Combine(framework, "Resources"));
+        string Plist(string executable, string identifier) => "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n" +
+            $"\t<key>CFBundleExecutable</key>\n\t<string>{executable}</string>\n\t<key>CFBundleIdentifier</key>\n\t<string>{identifier}</string>\n</dict>\n</plist>\n";
+        File.WriteAllText(Path.Combine(contents, "Info.plist"), Plist("Test", "com.solid.test"));
+        File.Copy(Path.Combine(MachOFixtures.Dir, "arm"), Path.Combine(contents, "MacOS", "Test"));
+        File.WriteAllText(Path.Combine(framework, "Resources", "Info.plist"), Plist("Lib", "com.solid.lib"));
+        File.Copy(Path.Combine(MachOFixtures.Dir, "libf.dylib"), Path.Combine(framework, "Lib"));
+        File.WriteAllText(Path.Combine(dir, "ent.plist"), "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n\t<key>com.apple.security.get-task-allow</key>\n\t<true/>\n</dict>\n</plist>\n");
+
+        var deep = Signer(dir, Args("--source=Test.app", "--target=Deep.app", "--deep", "--entitlements=ent.plist", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
+        Assert.True(deep.ExitCode == 0, deep.Output);
+        var main = MachOFixtures.Verify(Path.Combine(dir, "Deep.app", "Contents", "MacOS", "Test")).Single();
+        Assert.Equal("com.solid.test", main.Identifier);
+        Assert.True(HasTimestamp(main));
+        Assert.True(main.Blobs.ContainsKey(7)); // DER entitlements
+        Assert.True(File.Exists(Path.Combine(dir, "Deep.app", "Contents", "_CodeSignature", "CodeResources")));
+        Assert.Single(MachOFixtures.Verify(Path.Combine(dir, "Deep.app", "Contents", "Frameworks", "Lib.framework", "Lib")));
+
+        var shallow = Signer(dir, Args("--source=Test.app", "--target=Shallow.app").Concat(Identity).ToArray());
+        Assert.True(shallow.ExitCode == 0, shallow.Output);
+        Assert.False(HasTimestamp(MachOFixtures.Verify(Path.Combine(dir, "Shallow.app", "Contents", "MacOS", "Test")).Single()));
+        // without --deep the nested framework keeps the linker's own signature
+        Assert.Equal(File.ReadAllBytes(Path.Combine(framework, "Lib")), File.ReadAllBytes(Path.Combine(dir, "Shallow.app", "Contents", "Frameworks", "Lib.framework", "Lib")));
+        Assert.NotEqual(File.ReadAllBytes(Path.Combine(framework, "Lib")), File.ReadAllBytes(Path.Combine(dir, "Deep.app", "Contents", "Frameworks", "Lib.framework", "Lib")));
+    }
+
+    [Fact]
+    public void ThinAndFatMachOAreSigned()
+    {
+        File.Copy(Path.Combine(MachOFixtures.Dir, "x86"), Path.Combine(dir, "tool"));
+        File.Copy(Path.Combine(MachOFixtures.Dir, "fat"), Path.Combine(dir, "universal"));
+
+        var thin = Signer(dir, Args("--source=tool", "--target=tool-signed", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
+        Assert.True(thin.ExitCode == 0, thin.Output);
+        var signature = MachOFixtures.Verify(Path.Combine(dir, "tool-signed")).Single();
+        Assert.Equal("tool", signature.Identifier);
+        Assert.True(HasTimestamp(signature));
+
+        var fat = Signer(dir, Args("--source=universal", "--target=universal-signed").Concat(Identity).ToArray());
+        Assert.True(fat.ExitCode == 0, fat.Output);
+        Assert.All(MachOFixtures.Verify(Path.Combine(dir, "universal-signed")), s => Assert.Equal("universal", s.Identifier));
+        Assert.Equal(2, MachOFixtures.Verify(Path.Combine(dir, "universal-signed")).Count);
+    }
+
+    [Fact]
+    public void DmgFromTheDmgToolIsSigned()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "src"));
+        File.WriteAllText(Path.Combine(dir, "src", "readme.txt"), "read me");
+        var made = StandIns.Run("013_DmgTool", "Solid.DMG.ConsoleApp", new[] { "--source=src", "--target=out.dmg", "--volume=Vol" }, workDir: dir);
+        Assert.True(made.ExitCode == 0, made.Output);
+
+        var result = Signer(dir, Args("--source=out.dmg", "--target=signed.dmg", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
+        Assert.True(result.ExitCode == 0, result.Output);
+
+        // the koly trailer points at an embedded signature whose CMS signs its code directory (identifier: the target's name)
+        var data = File.ReadAllBytes(Path.Combine(dir, "signed.dmg"));
+        var koly = data.AsSpan(data.Length - 512);
+        Assert.Equal("koly", System.Text.Encoding.ASCII.GetString(koly[..4]));
+        var offset = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(koly[296..]);
+        var signature = data.AsSpan(offset).ToArray();
+        uint U32(byte[] b, int at) => System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(at));
+        Assert.Equal(0xfade0cc0u, U32(signature, 0));
+        var blobs = Enumerable.Range(0, (int)U32(signature, 8)).ToDictionary(i => U32(signature, 12 + 8 * i), i => signature.AsSpan((int)U32(signature, 16 + 8 * i)).ToArray());
+        var cd = blobs[0].AsSpan(0, (int)U32(blobs[0], 4)).ToArray();
+        Assert.Contains("signed", System.Text.Encoding.ASCII.GetString(cd));
+        File.WriteAllBytes(Path.Combine(dir, "cd.bin"), cd);
+        File.WriteAllBytes(Path.Combine(dir, "cms.der"), blobs[0x10000].AsSpan(8, (int)U32(blobs[0x10000], 4) - 8).ToArray());
+        Tool.Check("openssl", "cms", "-verify", "-inform", "DER", "-in", Path.Combine(dir, "cms.der"), "-binary", "-content", Path.Combine(dir, "cd.bin"),
+            "-CAfile", Pki("ca.pem"), "-purpose", "any", "-out", Path.Combine(dir, "cd.out"));
+        Assert.Contains("id-smime-aa-timeStampToken", Tool.Check("openssl", "cms", "-cmsout", "-print", "-inform", "DER", "-in", Path.Combine(dir, "cms.der")));
+    }
+
+    [Fact]
+    public void ErrorsAreReported()
+    {
+        File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a signable file");
+        File.WriteAllText(Path.Combine(dir, "a.json"), "{}");
+
+        var unknown = Signer(dir, Args("--source=notes.txt", "--target=out.txt").Concat(Identity).ToArray());
+        Assert.NotEqual(0, unknown.ExitCode);
+        Assert.Contains("Unsupported or unknown file format", unknown.Output);
+
+        var wrongPassword = Signer(dir, Args("--source=a.json", "--target=a.jws", "--timestamp=" + SigningStandIns.TsaUrl, "--pkcs12=" + Pki("codesign.pfx"), "--password=wrong"));
+        Assert.NotEqual(0, wrongPassword.ExitCode);
+        Assert.Contains("Unable to load pkcs #12 file", wrongPassword.Output);
+
+        // a signing job without an identity gets the usage
+        var noIdentity = Signer(dir, Args("--source=a.json", "--target=a.jws", "--timestamp=" + SigningStandIns.TsaUrl));
+        Assert.Equal(1, noIdentity.ExitCode);
+        Assert.Contains("--identity=VALUE", noIdentity.Output);
+        Assert.False(File.Exists(Path.Combine(dir, "a.jws")));
+
+        var otherScope = Signer(dir, Args("--source=a.json", "--target=a.jws", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray(),
+            token: StandIns.AxisStub.MintToken("scope=execute:dmg-console"));
+        Assert.NotEqual(0, otherScope.ExitCode);
+        Assert.Contains("Missing scope (execute:signer-console)", otherScope.Output);
+        Assert.False(File.Exists(Path.Combine(dir, "a.jws")));
+    }
+
+    [Fact]
+    public void IdentityFromTheCurrentUserStoreSignsBySubjectAndThumbprint()
+    {
+        var home = new Dictionary<string, string> { ["HOME"] = CurrentUserStore.HomeWithIdentity(Pki("codesign-plain.pfx")) };
+        var leaf = X509CertificateLoader.LoadCertificateFromFile(Pki("codesign-plain.pem"));
+        File.WriteAllText(Path.Combine(dir, "a.json"), "{\"n\": 1}");
+
+        foreach (var identity in new[] { "Solid Test Code Signing", leaf.Thumbprint })
+        {
+            var result = Signer(dir, Args("--source=a.json", "--target=a.jws", "--timestamp=" + SigningStandIns.TsaUrl, "--identity=" + identity, "--store=user"), env: home);
+            Assert.True(result.ExitCode == 0, result.Output);
+
+            var token = File.ReadAllText(Path.Combine(dir, "a.jws"));
+            var header = JObject.Parse(System.Text.Encoding.UTF8.GetString(Jws.Base64UrlDecode(token.Split('.')[0])));
+            Assert.Equal(Convert.ToBase64String(leaf.RawData), header["x5c"]![0]!.ToString());
+            Assert.Equal(1, (int)Jws.DecodeX509(token, false)["n"]!);
+            File.Delete(Path.Combine(dir, "a.jws"));
+        }
+
+        var missing = Signer(dir, Args("--source=a.json", "--target=a.jws", "--timestamp=" + SigningStandIns.TsaUrl, "--identity=No Such Identity"), env: home);
+        Assert.Contains("Unable to load cert from store", missing.Output);
+    }
+}
