@@ -34,10 +34,12 @@ public static class StandIns
     /// <summary>The built output of a project, e.g. Dll("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp").</summary>
     public static string Dll(string folder, string name) => Path.Combine(Root, folder, "bin", configuration, "net10.0", name + ".dll");
 
-    public static Process StartBackground(string dll, params string[] args)
+    public static Process StartBackground(string dll, params string[] args) => StartProcess("dotnet", [dll, .. args]);
+
+    /// <summary>Starts a stand-in that is ended when the test run ends.</summary>
+    public static Process StartProcess(string file, params string[] args)
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        info.ArgumentList.Add(dll);
+        var info = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         foreach (var arg in args) info.ArgumentList.Add(arg);
         var process = Process.Start(info)!;
         process.OutputDataReceived += (_, _) => { };

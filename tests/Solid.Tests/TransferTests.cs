@@ -21,7 +21,7 @@ public class TransferTests
     {
         int port = StandIns.FreePort();
         var data = Directory.CreateTempSubdirectory("s3rver").FullName;
-        Start(Path.Combine(StandIns.Root, "stubs", "s3", "node_modules", ".bin", "s3rver"), "-d", data, "-a", "127.0.0.1", "-p", port.ToString(), "--configure-bucket", "testbucket");
+        StandIns.StartProcess(Path.Combine(StandIns.Root, "stubs", "s3", "node_modules", ".bin", "s3rver"), "-d", data, "-a", "127.0.0.1", "-p", port.ToString(), "--configure-bucket", "testbucket");
         WaitForPort(port);
         return port;
     });
@@ -30,22 +30,10 @@ public class TransferTests
     {
         int port = StandIns.FreePort();
         var dir = Directory.CreateTempSubdirectory("ns").FullName;
-        Start("python3", Path.Combine(StandIns.Root, "stubs", "ns", "ns_stub.py"), "--dir", dir, "--port", port.ToString(), "--key-name", "testkey", "--key", "s3cret");
+        StandIns.StartProcess("python3", Path.Combine(StandIns.Root, "stubs", "ns", "ns_stub.py"), "--dir", dir, "--port", port.ToString(), "--key-name", "testkey", "--key", "s3cret");
         StandIns.WaitFor(Path.Combine(dir, "ready"));
         return (port, dir);
     });
-
-    static void Start(string file, params string[] args)
-    {
-        var info = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        var process = Process.Start(info)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(true); } catch { } };
-    }
 
     static void WaitForPort(int port)
     {
@@ -179,7 +167,7 @@ public class TransferTests
     {
         var dir = MakeTree();
         int port = StandIns.FreePort();
-        Start("python3", "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", Path.Combine(dir, "src"));
+        StandIns.StartProcess("python3", "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", Path.Combine(dir, "src"));
         WaitForPort(port);
         string web = $"http://127.0.0.1:{port}/";
 
