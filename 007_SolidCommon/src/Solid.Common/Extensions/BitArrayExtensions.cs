@@ -48,13 +48,6 @@ namespace Solid.Common.Extensions
             return -1;
         }
 
-        public static bool IsEmpty(this BitArray bits)
-        {
-            for (int i = 0; i < bits.Length; i++)
-                if (bits[i]) return false;
-            return true;
-        }
-
         public static void Print(this BitArray bits)
         {
             bits.Print(bits.Length, 64);
