@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
@@ -9,12 +8,11 @@ using Xunit;
 
 namespace Solid.Tests;
 
-/// <summary>Signing .app bundles with nested code, as the signer's bundle branch does (issue 14, 005 Solid.MachO).</summary>
+/// <summary>Signing .app bundles with nested code through the signer console (issues 14 and 18, 005 Solid.MachO).</summary>
 public class AppBundleTests
 {
     public AppBundleTests() => SigningStandIns.UseLog();
 
-    static X509Certificate2Collection Certs() => PKCS12.Load(SigningStandIns.Pki("codesign.pfx"), SigningStandIns.Password);
 
     static string InfoPlist(string executable, string identifier) =>
         "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n" +
@@ -52,41 +50,20 @@ public class AppBundleTests
         return app;
     }
 
-    // the signer console's bundle branch
+    // through the signer console's bundle branch
     static void Sign(string source, string target, bool deep, Uri? timestamp = null, byte[]? entitlements = null)
     {
-        var certs = Certs();
-        Assert.True(AppBundle.IsValidExtension(source));
-        var bundle = new AppBundle();
-        if (deep)
+        var args = new List<string> { "--source=" + source, "--target=" + target, "--pkcs12=" + SigningStandIns.Pki("codesign.pfx"), "--password=" + SigningStandIns.Password };
+        if (deep) args.Add("--deep");
+        if (timestamp != null) args.Add("--timestamp=" + timestamp);
+        if (entitlements != null)
         {
-            AppBundle.Copy(source, target);
-            bundle.Load(target, null);
-            foreach (var resource in bundle.GetNestedResources())
-            {
-                var targetResource = Path.Join(target, resource);
-                if (Solid.MachO.MachO.IsValidExtension(resource))
-                {
-                    var signed = new Universal();
-                    signed.Load(targetResource, null);
-                    signed.Sign(null, Universal.GetTitleFromPath(Path.Join(source, resource)), certs, timestamp, entitlements, null);
-                    signed.Save(targetResource, null);
-                }
-                else
-                {
-                    var nested = new AppBundle();
-                    nested.Load(targetResource, null);
-                    nested.Sign(certs, timestamp, entitlements, null);
-                    nested.Save(targetResource, null);
-                }
-            }
+            var file = Path.Combine(Path.GetDirectoryName(target)!, "entitlements.plist");
+            File.WriteAllBytes(file, entitlements);
+            args.Add("--entitlements=" + file);
         }
-        else
-        {
-            bundle.Load(source, null);
-        }
-        bundle.Sign(certs, timestamp, entitlements, null);
-        bundle.Save(target, null);
+        var result = StandIns.Run("008_src", "Solid.Signer.ConsoleApp", args.ToArray());
+        Assert.True(result.ExitCode == 0, result.Output);
     }
 
     static bool IsSigned(string executable) => Tool.Check("llvm-otool-14", "-l", executable).Contains("LC_CODE_SIGNATURE");

@@ -81,38 +81,6 @@ public class SignerTests
         signature.Cms.GetSignerInfos().GetSigners().Cast<Org.BouncyCastle.Cms.SignerInformation>().Single().UnsignedAttributes?[Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken] != null;
 
     [Fact]
-    public void AppBundleIsSignedWithAndWithoutDeep()
-    {
-        var contents = Path.Combine(dir, "Test.app", "Contents");
-        var framework = Path.Combine(contents, "Frameworks", "Lib.framework");
-        Directory.CreateDirectory(Path.Combine(contents, "MacOS"));
-        Directory.CreateDirectory(Path.Combine(framework, "Resources"));
-        string Plist(string executable, string identifier) => "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n" +
-            $"\t<key>CFBundleExecutable</key>\n\t<string>{executable}</string>\n\t<key>CFBundleIdentifier</key>\n\t<string>{identifier}</string>\n</dict>\n</plist>\n";
-        File.WriteAllText(Path.Combine(contents, "Info.plist"), Plist("Test", "com.solid.test"));
-        File.Copy(Path.Combine(MachOFixtures.Dir, "arm"), Path.Combine(contents, "MacOS", "Test"));
-        File.WriteAllText(Path.Combine(framework, "Resources", "Info.plist"), Plist("Lib", "com.solid.lib"));
-        File.Copy(Path.Combine(MachOFixtures.Dir, "libf.dylib"), Path.Combine(framework, "Lib"));
-        File.WriteAllText(Path.Combine(dir, "ent.plist"), "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n\t<key>com.apple.security.get-task-allow</key>\n\t<true/>\n</dict>\n</plist>\n");
-
-        var deep = Signer(dir, Args("--source=Test.app", "--target=Deep.app", "--deep", "--entitlements=ent.plist", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
-        Assert.True(deep.ExitCode == 0, deep.Output);
-        var main = MachOFixtures.Verify(Path.Combine(dir, "Deep.app", "Contents", "MacOS", "Test")).Single();
-        Assert.Equal("com.solid.test", main.Identifier);
-        Assert.True(HasTimestamp(main));
-        Assert.True(main.Blobs.ContainsKey(7)); // DER entitlements
-        Assert.True(File.Exists(Path.Combine(dir, "Deep.app", "Contents", "_CodeSignature", "CodeResources")));
-        Assert.Single(MachOFixtures.Verify(Path.Combine(dir, "Deep.app", "Contents", "Frameworks", "Lib.framework", "Lib")));
-
-        var shallow = Signer(dir, Args("--source=Test.app", "--target=Shallow.app").Concat(Identity).ToArray());
-        Assert.True(shallow.ExitCode == 0, shallow.Output);
-        Assert.False(HasTimestamp(MachOFixtures.Verify(Path.Combine(dir, "Shallow.app", "Contents", "MacOS", "Test")).Single()));
-        // without --deep the nested framework keeps the linker's own signature
-        Assert.Equal(File.ReadAllBytes(Path.Combine(framework, "Lib")), File.ReadAllBytes(Path.Combine(dir, "Shallow.app", "Contents", "Frameworks", "Lib.framework", "Lib")));
-        Assert.NotEqual(File.ReadAllBytes(Path.Combine(framework, "Lib")), File.ReadAllBytes(Path.Combine(dir, "Deep.app", "Contents", "Frameworks", "Lib.framework", "Lib")));
-    }
-
-    [Fact]
     public void ThinAndFatMachOAreSigned()
     {
         File.Copy(Path.Combine(MachOFixtures.Dir, "x86"), Path.Combine(dir, "tool"));
