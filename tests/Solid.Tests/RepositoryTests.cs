@@ -331,6 +331,29 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         Assert.Contains("Web server ignored the range request (http://127.0.0.1", result.Output);
     }
 
+    [Fact]
+    public void ReleaseCheckOnNsReadsFromAnOffset()
+    {
+        // files and pieces held on ns://; two workers, the second starts reading inside a.bin
+        var (port, nsDir) = TransferTests.Ns.Value;
+        var id = Guid.NewGuid().ToString("N");
+        File.WriteAllText(fx.Path_(id + ".yaml"), $"ns:\n  nsstore:\n    endpoint: http://127.0.0.1:{port}\n    user: testkey\n    password: s3cret\n");
+        RepositoryFixture.Ok(fx.Release("--create", "--source_metafile=v1.json", "--source=v1", $"--target={nsDir}/9/{id}/f"));
+        RepositoryFixture.Ok(fx.Release("--create", "--source_metafile=v1.json", "--source=v1", $"--target={nsDir}/9/{id}/p", "--target_type=piece"));
+        StandIns.Result Check(string type) => fx.Release("--check=full", "--source_metafile=v1.json", $"--source=ns://nsstore/9/{id}/{type}/",
+            "--source_type=" + (type == "f" ? "file" : "piece"), "--requests=2", $"--config={id}.yaml");
+
+        Assert.Contains("Workers: 2", RepositoryFixture.Ok(Check("f")).Output);
+        RepositoryFixture.Ok(Check("p"));
+        var path = Path.Combine(nsDir, "9", id, "f", "a.bin");
+        var bytes = File.ReadAllBytes(path);
+        bytes[140000] ^= 1;
+        File.WriteAllBytes(path, bytes);
+        var result = Check("f");
+        Assert.Equal(3, result.ExitCode);
+        Assert.Contains("PieceIndex: 2", result.Output);
+    }
+
     // ---- update path console (009)
 
     string[] UpdateArgs(params string[] more) =>

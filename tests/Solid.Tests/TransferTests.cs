@@ -26,7 +26,7 @@ public class TransferTests
         return port;
     });
 
-    static readonly Lazy<(int Port, string Dir)> ns = new(() =>
+    internal static readonly Lazy<(int Port, string Dir)> Ns = new(() =>
     {
         int port = StandIns.FreePort();
         var dir = Directory.CreateTempSubdirectory("ns").FullName;
@@ -182,23 +182,38 @@ public class TransferTests
     /// <summary>Sync, delete, list and copy through a storage root (s3, velrerix+s3, ns), checked by reading back.</summary>
     static void RoundTrip(string root, params string[] config)
     {
+        // names and a folder name with characters that typed locations keep as they are
         var dir = MakeTree();
-        var sync = Transfer(dir, $"src/\n{root}sync/\n\n", [.. config, "--sync"]);
+        File.WriteAllText(Path.Combine(dir, "src", "report (1).txt"), "report");
+        File.WriteAllText(Path.Combine(dir, "src", "sub", "a+b.txt"), "a plus b");
+        root += "sync(1)/";
+        var sync = Transfer(dir, $"src/\n{root}\n\n", [.. config, "--sync"]);
         Assert.Equal(0, sync.ExitCode);
-        Assert.Equal(3, (int)sync.Stop["filesCopied"]!);
+        Assert.Equal(5, (int)sync.Stop["filesCopied"]!);
+
+        // synced down; again both ways, nothing is copied or deleted
+        Assert.Equal(0, Transfer(dir, $"{root}\ndown/\n\n", [.. config, "--sync"]).ExitCode);
+        Assert.Equal(Tree(Path.Combine(dir, "src")).Where(f => f[0] != '.'), Tree(Path.Combine(dir, "down")));
+        foreach (var pair in new[] { $"src/\n{root}", $"{root}\ndown/" })
+        {
+            var same = Transfer(dir, pair + "\n\n", [.. config, "--sync"]);
+            Assert.Equal(0, same.ExitCode);
+            Assert.Null(same.Stop["filesCopied"]);
+            Assert.Null(same.Stop["deleted"]);
+        }
 
         // a file gone from the source is deleted from the target, a file deleted from the target is copied again
         File.Delete(Path.Combine(dir, "src", "a.txt"));
-        Assert.Equal(0, Transfer(dir, $"{root}sync/sub/deep/c.txt\n\n", [.. config, "--delete"]).ExitCode);
-        var again = Transfer(dir, $"src/\n{root}sync/\n\n", [.. config, "--sync"]).Stop;
+        Assert.Equal(0, Transfer(dir, $"{root}sub/deep/c.txt\n\n", [.. config, "--delete"]).ExitCode);
+        var again = Transfer(dir, $"src/\n{root}\n\n", [.. config, "--sync"]).Stop;
         Assert.Equal(1, (int)again["filesCopied"]!);
         Assert.Equal(1, (int)again["deleted"]!);
 
-        var list = Transfer(dir, $"{root}sync/\n\n", [.. config, "--list", "--start_after=" + root + "sync/a.txt", "--limit=1"]).Stop;
-        Assert.Equal([root + "sync/sub/b.txt"], Locations(list));
+        var list = Transfer(dir, $"{root}\n\n", [.. config, "--list", "--start_after=" + root + "sub/a+b.txt", "--limit=1"]).Stop;
+        Assert.Equal([root + "sub/b.txt"], Locations(list));
 
         // copy back, with a missing key beside
-        var copy = Transfer(dir, $"{root}sync/nope.txt\nback/\n{root}sync/sub/deep/c.txt\nback/\n\n", [.. config, "--copy"]);
+        var copy = Transfer(dir, $"{root}nope.txt\nback/\n{root}sub/deep/c.txt\nback/\n\n", [.. config, "--copy"]);
         Assert.Equal(2, copy.ExitCode);
         Assert.Equal("Location not found", (string)copy.Stop["error"]!["errorMessage"]!);
         Assert.Equal(["c.txt=charlie"], Tree(Path.Combine(dir, "back")));
@@ -212,16 +227,20 @@ public class TransferTests
     {
         string folder = Guid.NewGuid().ToString("N");
         RoundTrip($"velrerix+s3://vbucket/{folder}/");
-        Assert.Equal("charlie", File.ReadAllText(Path.Combine(StandIns.AxisStub.Dir, "s3", "vbucket", folder, "sync", "sub", "deep", "c.txt")));
+        Assert.Equal("charlie", File.ReadAllText(Path.Combine(StandIns.AxisStub.Dir, "s3", "vbucket", folder, "sync(1)", "sub", "deep", "c.txt")));
     }
 
     [Fact]
     public void NsRoundTripAndBadKeyIsRefused()
     {
-        var (port, nsDir) = ns.Value;
+        var (port, nsDir) = Ns.Value;
         var config = Path.Combine(Directory.CreateTempSubdirectory("nsconfig").FullName, "ns.yaml");
         string Keys(string key) => $"ns:\n  nsstore:\n    endpoint: http://127.0.0.1:{port}\n    user: testkey\n    password: {key}\n";
         File.WriteAllText(config, Keys("s3cret"));
+        // names that sort between the synced folder and its end, beside it
+        Directory.CreateDirectory(Path.Combine(nsDir, "123", "sync(1)-2"));
+        File.WriteAllText(Path.Combine(nsDir, "123", "sync(1)-2", "y.txt"), "y");
+        File.WriteAllText(Path.Combine(nsDir, "123", "sync(1).txt"), "beside");
         RoundTrip("ns://nsstore/123/", "--config=" + config);
 
         File.WriteAllText(config, Keys("wrong"));

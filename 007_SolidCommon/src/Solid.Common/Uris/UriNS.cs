@@ -60,6 +60,7 @@ internal static class UriNS
         // "list" walks the tree in name order from a path up to "end"; a "resume" element gives the next path.
         var path = location.AbsolutePath;
         var end = Uri.UnescapeDataString(path).Trim('/') + "0";
+        var folder = Uri.UnescapeDataString(path).TrimStart('/');
         var startName = startAfter != null ? Uri.UnescapeDataString(startAfter.AbsolutePath).TrimStart('/') : null;
         while (path != null)
         {
@@ -67,12 +68,13 @@ internal static class UriNS
             foreach (var file in list.Elements("file").Where(f => (string?)f.Attribute("type") == "file"))
             {
                 var name = (string)file.Attribute("name")!;
-                if (startName != null && string.CompareOrdinal(name, startName) <= 0)
+                // Names that sort between the folder and "end" but lie beside it ("dir.txt", "dir-2/") are not listed.
+                if (!name.StartsWith(folder, StringComparison.Ordinal) || (startName != null && string.CompareOrdinal(name, startName) <= 0))
                     continue;
 
                 lock (uris)
                 {
-                    uris.Add(new UriInfo(new Uri($"{location.Scheme}://{location.Authority}/{string.Join("/", name.Split('/').Select(Uri.EscapeDataString))}"),
+                    uris.Add(new UriInfo(UriS3.Location(location, name),
                         (long)file.Attribute("size")!, (long)file.Attribute("mtime")!, AttributeFlag.None, null));
 
                     if (limit > 0 && uris.Count >= limit)
@@ -81,7 +83,7 @@ internal static class UriNS
             }
 
             var resume = (string?)list.Element("resume")?.Attribute("start");
-            path = resume != null ? "/" + string.Join("/", resume.Split('/').Select(Uri.EscapeDataString)) : null;
+            path = resume != null ? UriS3.Location(location, resume).AbsolutePath : null;
         }
     }
 
@@ -103,12 +105,13 @@ internal static class UriNS
 
     internal static UriStream ToReadableStream(Uri location, long startPosition)
     {
-        // The download action reads whole files only.
-        if (startPosition > 0)
-            throw new NotSupportedException($"Unsupported start position ({location.OriginalString})");
-
-        var response = Request(location, HttpMethod.Get, location.AbsolutePath, "version=1&action=download");
-        return new UriStream(new OwnedStream(response.Content.ReadAsStream(), response), response.Content.Headers.ContentLength ?? -1, location);
+        // The download action reads whole files only: keep the file and read on from the start position, where
+        // Position is the position in the file (as for local files).
+        using var response = Request(location, HttpMethod.Get, location.AbsolutePath, "version=1&action=download");
+        var stream = new DiskBackedMemoryStream();
+        response.Content.ReadAsStream().CopyTo(stream);
+        stream.Position = startPosition;
+        return new UriStream(stream, stream.Length - startPosition, location);
     }
 
     internal static void Save(Uri location, Stream inputStream)

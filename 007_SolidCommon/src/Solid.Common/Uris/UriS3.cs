@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -27,9 +26,10 @@ internal static class UriS3
         return Uri.UnescapeDataString(location.AbsolutePath).TrimStart('/');
     }
 
-    private static Uri Location(Uri location, string key)
+    // A listed key as the same location typed would be: System.Uri keeps ( ) + ! $ & ' * , ; = : @ as they are.
+    internal static Uri Location(Uri location, string key)
     {
-        return new Uri($"{location.Scheme}://{location.Authority}/{string.Join("/", key.Split('/').Select(Uri.EscapeDataString))}");
+        return new UriBuilder(location.Scheme, location.Host, location.Port, "/" + key).Uri;
     }
 
     internal static void List(Uri location, List<UriInfo> uris, Uri? startAfter, int limit)

@@ -34,7 +34,6 @@ internal static class UriS3Velrerix
         using (var stream = new Uri(url).ToReadableStream())
             result = XDocument.Load(stream);
 
-        var root = $"{location.Scheme}://{location.Authority}/";
         var startKey = startAfter != null ? Uri.UnescapeDataString(startAfter.AbsolutePath).TrimStart('/') : null;
         foreach (var item in result.Descendants().Where(e => e.Name.LocalName == "Contents"))
         {
@@ -46,7 +45,7 @@ internal static class UriS3Velrerix
 
             lock (uris)
             {
-                uris.Add(new UriInfo(new Uri(root + string.Join("/", key.Split('/').Select(Uri.EscapeDataString))), long.Parse(Value("Size")),
+                uris.Add(new UriInfo(UriS3.Location(location, key), long.Parse(Value("Size")),
                     DateTime.Parse(Value("LastModified"), null, System.Globalization.DateTimeStyles.AdjustToUniversal).ToUnixTime(), AttributeFlag.None, null));
 
                 if (limit > 0 && uris.Count >= limit)
