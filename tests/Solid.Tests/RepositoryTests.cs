@@ -25,7 +25,7 @@ public class RepositoryFixture
         var home = Path.Combine(Dir, "home");
         Directory.CreateDirectory(Path.Combine(home, ".snxd"));
         File.WriteAllText(Path.Combine(home, ".snxd", "solid.config.yaml"),
-            "app:\n  retryDelay: [0]\nmetafile:\n  pieceLength: 64kb\npiece:\n  rangeMinimum: 1\n");
+            "app:\n  retryDelay: [0]\n  concurrentRequests: 2\nmetafile:\n  pieceLength: 64kb\npiece:\n  rangeMinimum: 1\n");
         Env = new() { { "HOME", home } };
 
         var random = new Random(7);
@@ -173,12 +173,19 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
     [Fact]
     public void MetaFileRollsumScanDigestsMatchTheBytes()
     {
-        var m = Guid.NewGuid() + ".json";
-        RepositoryFixture.Ok(fx.Meta($"--metafile={m}", "--add=v1/"));
-        RepositoryFixture.Ok(fx.Meta($"--metafile={m}", "--scan=rollsum", "--source=v1"));
-        var meta = fx.Json(m);
-        Assert.NotEmpty(meta["pad"]!);
-        fx.AssertDigests(meta, "v1");
+        // two workers; in "two" the first one finds no point to stitch at and runs on to the end
+        var two = new byte[2 * RepositoryFixture.PieceLength];
+        new Random(2).NextBytes(two);
+        fx.Write("two/two.bin", two);
+        foreach (var folder in new[] { "v1", "two" })
+        {
+            var m = Guid.NewGuid() + ".json";
+            RepositoryFixture.Ok(fx.Meta($"--metafile={m}", $"--add={folder}/"));
+            RepositoryFixture.Ok(fx.Meta($"--metafile={m}", "--scan=rollsum", $"--source={folder}"));
+            var meta = fx.Json(m);
+            Assert.NotEmpty(meta["pad"]!);
+            fx.AssertDigests(meta, folder);
+        }
     }
 
     [Theory]
@@ -248,6 +255,17 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
             RepositoryFixture.Ok(fx.Release("--create", "--source_metafile=v1.json", $"--source={id}p", "--source_type=piece", "--source_password=pw", $"--target={id}f"));
             Assert.True(SameTree(fx.Path_("v1"), fx.Path_(id + "f")), name);
         }
+    }
+
+    [Fact]
+    public void ReleaseCreateOverOlderCopiesGivesTheSourceFiles()
+    {
+        var id = Guid.NewGuid().ToString("N");
+        fx.Write($"{id}/a.bin", new byte[200000]);
+        fx.Write($"{id}/sub/c.txt", [1, 2, 3]);
+        RepositoryFixture.Ok(fx.Release("--create", "--source_metafile=v1.json", "--source=v1", $"--target={id}", "--overwrite"));
+        Assert.True(SameTree(fx.Path_("v1"), fx.Path_(id)));
+        RepositoryFixture.Ok(fx.Release("--check=full", "--source_metafile=v1.json", $"--source={id}"));
     }
 
     [Fact]

@@ -226,7 +226,8 @@ namespace Solid.Repository
                         splitEnd = Math.Min(splitEnd, TotalLength - 1);
                     }
                 }
-                if (workerIndex == (numberOfWorkers - 1))
+                // The last worker, and one that found no point to stitch at, ran to the end: give its last piece.
+                if (workerIndex == (numberOfWorkers - 1) || currentOffset >= TotalLength)
                 {
                     worker.Final();
                 }

@@ -357,6 +357,8 @@ namespace Solid.Repository {
                                                     currentStream = new FileStream(fileUri.LocalPath,
                                                         FileMode.OpenOrCreate,
                                                         FileAccess.Write, FileShare.ReadWrite);
+                                                    // An older, longer copy keeps no tail.
+                                                    currentStream.SetLength(request.File.Length);
                                                     currentFileUri = fileUri;
                                                 }
                                                 , AppConstants.RetryDelay);
