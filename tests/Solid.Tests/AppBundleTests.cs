@@ -135,6 +135,28 @@ public class AppBundleTests
     }
 
     [Fact]
+    public void DeepSigningKeepsTheLinksOfAVersionedFramework()
+    {
+        var source = MakeBundle();
+        var framework = Path.Combine(source, "Contents", "Frameworks", "Versioned.framework");
+        Copy("libf.dylib", Path.Combine(framework, "Versions", "A", "Versioned"));
+        Write(Path.Combine(framework, "Versions", "A", "Resources", "Info.plist"), InfoPlist("Versioned", "com.solid.versioned"));
+        string[] links = ["Versions/Current", "Versioned", "Resources"];
+        string[] targets = ["A", "Versions/Current/Versioned", "Versions/Current/Resources"];
+        for (int i = 0; i < links.Length; i++) File.CreateSymbolicLink(Path.Combine(framework, links[i]), targets[i]);
+        var target = Path.Combine(Path.GetDirectoryName(source)!, "Signed.app");
+        Sign(source, target, true);
+
+        framework = Path.Combine(target, "Contents", "Frameworks", "Versioned.framework");
+        Assert.Equal(targets, links.Select(l => new FileInfo(Path.Combine(framework, l)).LinkTarget));
+        var version = Path.Combine(framework, "Versions", "A");
+        CheckCodeResources(version, Path.Combine(version, "Versioned"));
+        Assert.Equal("com.solid.versioned", MachOFixtures.Verify(Path.Combine(version, "Versioned")).Single().Identifier);
+        var contents = Path.Combine(target, "Contents");
+        Assert.True(((Dictionary<string, object>)CheckCodeResources(contents, Path.Combine(contents, "MacOS", "Test"))["Frameworks/Versioned.framework"]).ContainsKey("cdhash"));
+    }
+
+    [Fact]
     public void BundleSignedWithoutDeepCanBeSignedAgain()
     {
         var source = MakeBundle();

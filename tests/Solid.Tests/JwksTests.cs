@@ -10,7 +10,9 @@ public class JwksTests
 {
     readonly string dir = Directory.CreateTempSubdirectory("jwks").FullName;
     static readonly RSA rsa = RSA.Create(2048);
-    static readonly ECDsa ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    // a fixed P-256 key whose x coordinate begins with a zero byte
+    static readonly ECDsa ec = Ec("MIGHAgEAMBMGByqGSM49AgEGCCqGSM49AwEHBG0wawIBAQQgqRRkmv2fx90gKEkRTXiCMCNllzM3ME8Bfoiz66J1n96hRANCAAQAWgv+cZz00qyVdkvxbfzv7CBXaXIqUnHtqmE57ZI2bcsQPASViDh3CiwWFB/MS909G+xXiekY9oqWom3FD+6M");
+    static ECDsa Ec(string pkcs8) { var key = ECDsa.Create(); key.ImportPkcs8PrivateKey(Convert.FromBase64String(pkcs8), out _); return key; }
 
     static X509Certificate2 Certificate(CertificateRequest request) => request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
     static readonly X509Certificate2 rsaCert = Certificate(new CertificateRequest("CN=rsa", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
@@ -42,6 +44,11 @@ public class JwksTests
         var q = ec.ExportParameters(false).Q;
         Assert.Equal(("EC", "ES256", "P-256"), (key["kty"]!.ToString(), key["alg"]!.ToString(), key["crv"]!.ToString()));
         Assert.Equal((B64Url(q.X!), B64Url(q.Y!)), (key["x"]!.ToString(), key["y"]!.ToString()));
+
+        // a JWS signed with the key verifies through the set
+        var signed = B64Url(System.Text.Encoding.UTF8.GetBytes($"{{\"alg\":\"ES256\",\"kid\":\"{key["kid"]}\"}}")) + "." + B64Url("{\"n\":1}"u8.ToArray());
+        var token = signed + "." + B64Url(ec.SignData(System.Text.Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256));
+        Assert.Equal(1, (int)Solid.Common.Jws.DecodeX509(token, true, Read("ec.jwks.json"))["n"]!);
     }
 
     [Fact]

@@ -178,8 +178,8 @@ namespace Solid.Common
         private static JObject CreateFromECDSACertificate(X509Certificate certificate)
         {
             var publicKey = (Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters)certificate.GetPublicKey();
-            String x = Solid.Common.Jws.Base64UrlEncode(publicKey.Q.Normalize().XCoord.ToBigInteger().ToByteArrayUnsigned());
-            String y = Solid.Common.Jws.Base64UrlEncode(publicKey.Q.Normalize().YCoord.ToBigInteger().ToByteArrayUnsigned());
+            String x = Solid.Common.Jws.Base64UrlEncode(publicKey.Q.Normalize().XCoord.GetEncoded());
+            String y = Solid.Common.Jws.Base64UrlEncode(publicKey.Q.Normalize().YCoord.GetEncoded());
             String sha1 = Solid.Common.Jws.Base64UrlEncode(certificate.GetEncoded().ToSHA1());
             String alg;
             String crv;

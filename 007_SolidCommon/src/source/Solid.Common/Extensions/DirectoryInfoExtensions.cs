@@ -126,6 +126,10 @@ public static class DirectoryInfoExtensions {
                 if (!CopyHidden) {
                     if (!sourceChildInfo.IsVisible()) continue;
                 }
+                if (sourceChildInfo.IsSymbolic()) {
+                    new FileInfo(sourceChildInfo.FullName).CopyLinkTo(new FileInfo(Path.Combine(Target.ToString(), sourceChildInfo.Name)));
+                    continue;
+                }
                 var childInfo = Target.CreateSubdirectory(sourceChildInfo.Name);
                 sourceChildInfo.Copy(childInfo, CopyHidden, Recursive);
                 Directory.SetCreationTime(childInfo.FullName, sourceChildInfo.CreationTime);
