@@ -35,9 +35,8 @@ public class SignerTests
         File.WriteAllText(Path.Combine(dir, "release.json"), "{\"version\": \"1.2.3\"}");
 
         // the program's own check asks for --timestamp with .json (it is not used for JSON)
-        var result = Signer(dir, Args("--source=release.json", "--target=release.jws", "--jwks=keys.jwks.json", "--timestamp=" + SigningStandIns.TsaUrl, "--log=json").Concat(Identity).ToArray());
+        var result = Signer(dir, Args("--source=release.json", "--target=release.jws", "--jwks=keys.jwks.json", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
         Assert.True(result.ExitCode == 0, result.Output);
-        Assert.Contains("\"exitCode\": 0", result.Output);
 
         var token = File.ReadAllText(Path.Combine(dir, "release.jws"));
         var header = JObject.Parse(System.Text.Encoding.UTF8.GetString(Jws.Base64UrlDecode(token.Split('.')[0])));

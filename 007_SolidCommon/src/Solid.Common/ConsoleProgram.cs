@@ -408,7 +408,6 @@ namespace Solid.Common
             try
             {
                 startFunc(startParams);
-                AddDefaultOptionSets();
                 VerifyArguments();
 
                 if (Help)
