@@ -465,8 +465,7 @@ namespace Solid.Common
                         { "sub", AccessToken.Payload["sub"].ToString() }
                     });
 
-                    var grantedScopes = (AccessToken.Payload["scope"]?.ToString() ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                        .Concat(AccessToken.Payload["permissions"]?.Values<string>() ?? []);
+                    var grantedScopes = (AccessToken.Payload["scope"]?.ToString() ?? string.Empty).Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     foreach (string scope in scopes.Where(s => !grantedScopes.Contains(s)))
                     {
                         throw new AuthenticationException($"Missing scope ({scope})");
