@@ -21,9 +21,6 @@ namespace Solid.Builder.ConsoleApp
         public static bool Build(string hostPath, string skinPath, string outputPath, IDictionary<string, string> versionInfo,
             string iconPath, X509Certificate2Collection certificates, Uri timestampUri, bool addDataStore, IProgress<AsyncStatus> progress)
         {
-            if (iconPath != null || certificates != null || timestampUri != null || addDataStore)
-                throw new NotSupportedException("Icons, signing and data stores are not supported when building a host");
-
             if (!Directory.Exists(skinPath))
                 throw new DirectoryNotFoundException($"Skin not found ({skinPath})");
 
