@@ -32,7 +32,6 @@ namespace Solid.MachO
         private SCATTER scatter;
         internal ulong execSegBase;
         internal ulong execSegLimit;
-        internal SecCodeExecSegmentFlags execSegFlags = SecCodeExecSegmentFlags.MainBinary;
         public bool SupportLegacySha1 = false;
         private CODE_DIRECTORY_VERSION version = CODE_DIRECTORY_VERSION.Scatter;
         public byte[] Entitlements;
@@ -307,7 +306,7 @@ namespace Solid.MachO
                 writer.WriteUInt64BE(execSegBase);
                 writer.WriteUInt64BE(execSegLimit);
 
-                SecCodeExecSegmentFlags SecCodeExecSegmentFlags = execSegFlags;
+                SecCodeExecSegmentFlags SecCodeExecSegmentFlags = SecCodeExecSegmentFlags.MainBinary;
 
                 foreach (SecCodeExecSegmentFlags flag in Enum.GetValues(typeof(SecCodeExecSegmentFlags))) {
                     foreach (var key in flag.ToDescriptionString().Split(",")) {

@@ -16,7 +16,6 @@ namespace Solid.MachO
         public const uint MH_CIGAM = 0xcefaedfe;
         public const uint MH_CIGAM_64 = 0xcffaedfe;
         public const uint CPU_TYPE_ARM64 = 0x0100000c;
-        public const uint MH_EXECUTE = 0x2;
 
         public MACH_HEADER Header;
         public List<LoadCommand> Commands = new List<LoadCommand>();
@@ -138,7 +137,6 @@ namespace Solid.MachO
             {
                 codeSign.Blob.execSegBase = GetSegmentValue(text, 2);
                 codeSign.Blob.execSegLimit = GetSegmentValue(text, 3);
-                codeSign.Blob.execSegFlags = Header.FileType == MH_EXECUTE ? SecCodeExecSegmentFlags.MainBinary : 0;
             }
 
             codeSign.InitializeCodeHashes(codeSign.Offset);
