@@ -1,16 +1,12 @@
-using System;
+namespace Solid.Common.Extensions {
+    using System;
 
-namespace Solid.Common.Extensions
-{
-    public static class EnumExtensions
-    {
-        public static bool IsSet(this Enum value, Enum flag)
-        {
+    public static class EnumExtensions {
+        public static bool IsSet(this Enum value, Enum flag) {
             return value.HasFlag(flag);
         }
 
-        public static bool IsNotSet(this Enum value, Enum flag)
-        {
+        public static bool IsNotSet(this Enum value, Enum flag) {
             return !value.HasFlag(flag);
         }
     }
