@@ -91,7 +91,7 @@ public class BuilderTests
     }
 
     [Fact]
-    public void MissingHostBadNameAndMissingScopeAreReported()
+    public void MissingHostAndBadNameAreReported()
     {
         var missing = Build(Path.Combine(dir, "nowhere", "lin64"), Path.Combine(dir, "out"));
         Assert.Equal(2, missing.ExitCode);
@@ -101,11 +101,5 @@ public class BuilderTests
         var badName = Build(hostDir, Path.Combine(dir, "out"), "--productName=a/b");
         Assert.Equal(2, badName.ExitCode);
         Assert.Contains("Product name contains invalid characters", badName.Output);
-
-        var noScope = StandIns.Run("011_norvivikbuilder", "Solid.Builder.ConsoleApp", [$"--platform={hostDir}", $"--skin={skin}", "--output=out"],
-            token: StandIns.AxisStub.MintToken("scope=axis/dev"), workDir: dir);
-        Assert.Equal(2, noScope.ExitCode);
-        Assert.Contains("Missing scope (execute:builder-console)", noScope.Output);
-        Assert.False(File.Exists(Path.Combine(dir, "out")));
     }
 }

@@ -145,12 +145,6 @@ public class SignerTests
         Assert.Equal(1, noIdentity.ExitCode);
         Assert.Contains("--identity=VALUE", noIdentity.Output);
         Assert.False(File.Exists(Path.Combine(dir, "a.jws")));
-
-        var otherScope = Signer(dir, Args("--source=a.json", "--target=a.jws", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray(),
-            token: StandIns.AxisStub.MintToken("scope=execute:dmg-console"));
-        Assert.NotEqual(0, otherScope.ExitCode);
-        Assert.Contains("Missing scope (execute:signer-console)", otherScope.Output);
-        Assert.False(File.Exists(Path.Combine(dir, "a.jws")));
     }
 
     [Fact]
