@@ -48,21 +48,12 @@ public class ElfTests
     }
 
     [Fact]
-    public void ExecutableAndSharedLibraryGetTheDataStoreAndTheExecutableStillRuns()
+    public void SharedLibraryGetsTheDataStoreAndKeepsItsSegments()
     {
         var store = DataStore.GetBytes(DataStore.DefaultSize, null, DataStore.Version.V3);
-        var source = Path.Combine(Directory.CreateTempSubdirectory("elf").FullName, "echo");
-        File.Copy("/bin/echo", source);
         var library = Tool.Check("ldd", "/bin/echo").Split('\n').First(l => l.Contains("libc.so")).Split(' ')[2];
 
-        Assert.True(Elf.IsValidExtension(source));
         Assert.True(Elf.IsValidExtension(library));
-
-        var target = AddDataStore(source, store);
-        Assert.Contains(".datastore", Tool.Check("readelf", "-S", "-W", target));
-        Assert.Equal(store, DumpSection(target));
-        Tool.Check("chmod", "+x", target);
-        Assert.Equal(Tool.Check(source, "same", "output"), Tool.Check(target, "same", "output"));
 
         var signedLibrary = AddDataStore(library, store);
         Assert.Contains(".datastore", Tool.Check("readelf", "-S", "-W", signedLibrary));

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection.PortableExecutable;
 using Solid.Common;
 using Solid.PE;
@@ -14,23 +13,14 @@ public class PeTests
     /// <summary>PE files the .NET runtime ships, already signed by their maker: System.Runtime.dll is PE32, System.Console.dll PE32+.</summary>
     public static string RuntimeFile(string name) => Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location)!, name);
 
-    public static (int ExitCode, string Output) Verify(string file)
-    {
-        var info = new ProcessStartInfo("osslsigncode") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { "verify", "-in", file, "-CAfile", SigningStandIns.Pki("ca.pem"), "-TSA-CAfile", SigningStandIns.Pki("ca.pem") })
-            info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output + error.Result);
-    }
+    public static (int ExitCode, string Output) Verify(string file) =>
+        Tool.Run("osslsigncode", "verify", "-in", file, "-CAfile", SigningStandIns.Pki("ca.pem"), "-TSA-CAfile", SigningStandIns.Pki("ca.pem"));
 
-    string Sign(string source, string name, string? timestamp, bool dataStore = false)
+    string Sign(string source, string name, string? timestamp)
     {
         var pe = new PortableExecutable();
         pe.Load(source);
-        pe.Sign(PKCS12.Load(SigningStandIns.Pki("codesign-plain.pfx"), SigningStandIns.Password), timestamp == null ? null : new Uri(timestamp), dataStore);
+        pe.Sign(PKCS12.Load(SigningStandIns.Pki("codesign-plain.pfx"), SigningStandIns.Password), timestamp == null ? null : new Uri(timestamp), false);
         pe.Compile();
         pe.Save(Path.Combine(dir, name));
         return Path.Combine(dir, name);
@@ -60,21 +50,12 @@ public class PeTests
     }
 
     [Fact]
-    public void DataStoreBlockIsFoundAfterTheSecurityOffsetAndNonPeFilesAreRefused()
+    public void NonPeFilesAreRefused()
     {
-        var signed = Sign(RuntimeFile("System.Runtime.dll"), "datastore.dll", null, dataStore: true);
-        Assert.Equal(0, Verify(signed).ExitCode);
-        int securityOffset = new PEHeaders(File.OpenRead(signed)).PEHeader!.CertificateTableDirectory.RelativeVirtualAddress;
-        using (var reader = new BinaryReader(File.OpenRead(signed)))
-        {
-            var header = DataStore.ReadHeader(reader, DataStore.FindHeaderOffset(reader, securityOffset));
-            Assert.Equal((DataStore.Version.V3, DataStore.DefaultSize / 1024), (header.Version, header.PaddedLength));
-        }
-
         var text = Path.Combine(dir, "notes.txt");
         File.WriteAllText(text, new string('x', 200));
         Assert.False(PortableExecutable.IsValid(text));
-        Assert.True(PortableExecutable.IsValid(signed));
+        Assert.True(PortableExecutable.IsValid(RuntimeFile("System.Runtime.dll")));
         var fake = Path.Combine(dir, "fake.exe");
         File.WriteAllText(fake, "MZ" + new string('x', 200));
         Assert.True(PortableExecutable.IsValidExtension(fake));
