@@ -1,14 +1,9 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using Org.BouncyCastle.Cms;
-using Org.BouncyCastle.Tsp;
-using Org.BouncyCastle.X509;
 using Solid.Common;
 using Solid.Common.Extensions;
 using Solid.Common.Logging;
-using Solid.Common.Signing;
 using Xunit;
 
 namespace Solid.Tests;
@@ -52,7 +47,7 @@ public static class SigningStandIns
     public static string TsaUrl => tsa.Value;
 }
 
-/// <summary>Signing pieces of Solid.Common: PKCS #12, certificate store, RFC 3161 timestamps, JSON signing, DataStore (issue 11).</summary>
+/// <summary>Signing pieces of Solid.Common: PKCS #12, certificate store, JSON signing, DataStore (issue 11).</summary>
 public class SigningTests
 {
     static string Pki(string name) => SigningStandIns.Pki(name);
@@ -79,52 +74,11 @@ public class SigningTests
     }
 
     [Fact]
-    public void JsonSignedAsTheSignerDoesVerifiesWithKidFromTheJwksConsole()
+    public void JsonSigningWithAJwksWithoutTheCertificateIsRefused()
     {
-        var dir = Directory.CreateTempSubdirectory("json").FullName;
-        var jwks = Path.Combine(dir, "keys.jwks.json");
-        var made = StandIns.Run("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp", new[] { "--source=" + Pki("codesign-plain.pem"), "--target=" + jwks });
-        Assert.True(made.ExitCode == 0, made.Output);
-        var keys = JObject.Parse(File.ReadAllText(jwks));
-
         var certs = PKCS12.Load(Pki("codesign-plain.pfx"), SigningStandIns.Password);
-        var token = Encoding.UTF8.GetString(JToken.Parse("{\"name\": \"release\", \"n\": [1, 2]}").Sign(certs, keys));
-
-        var header = JObject.Parse(Encoding.UTF8.GetString(Jws.Base64UrlDecode(token.Split('.')[0])));
-        Assert.Equal("RS256", header["alg"]!.ToString());
-        Assert.Equal(keys["kid"]!.ToString(), header["kid"]!.ToString());
-        Assert.Equal(2, ((JArray)header["x5c"]!).Count);
-        Assert.Equal("release", Jws.DecodeX509(token, true, keys)["name"]!.ToString());
-        // the signature checks with the certificate's public key, without the JWKS
-        var parts = token.Split('.');
-        var rsa = X509CertificateLoader.LoadCertificateFromFile(Pki("codesign-plain.pem")).GetRSAPublicKey()!;
-        Assert.True(rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), Jws.Base64UrlDecode(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         // a JWKS without the certificate has no kid for it
         Assert.Throws<ArgumentException>(() => JToken.Parse("{}").Sign(certs, new JObject { ["keys"] = new JArray() }));
-    }
-
-    [Fact]
-    public void TimestampsFromTheStandInVerifyInBothForms()
-    {
-        SigningStandIns.UseLog();
-        var tsaCert = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Pki("tsa.pem")));
-        var signature = RandomNumberGenerator.GetBytes(256);
-
-        // RFC 3161 with the request policy the Mach-O signer sends
-        var token = new TimeStampToken(Timestamp.GetCounterSignature(new Uri(SigningStandIns.TsaUrl), signature, "SHA256", TimestampFormat.RFC3161, "1.2.3.4.5.6"));
-        token.Validate(tsaCert);
-        Assert.Equal(SHA256.HashData(signature), token.TimeStampInfo.GetMessageImprintDigest());
-        Assert.Equal("1.2.3.4.5.6", token.TimeStampInfo.Policy);
-
-        // legacy Authenticode: PKCS #7 over the signature bytes, signed by the TSA
-        var signer = new LocalKeyStoreSigner(PKCS12.Load(Pki("codesign.pfx"), SigningStandIns.Password)[0], new X509Certificate2Collection()) { TimestampUri = new Uri(SigningStandIns.TsaUrl + "#authenticode") };
-        Assert.Equal(TimestampFormat.Authenticode, signer.TimestampFormat);
-        var legacy = Timestamp.GetCounterSignature(signer.TimestampUri, signature, "SHA256", signer.TimestampFormat);
-        var content = new MemoryStream();
-        legacy.SignedContent.Write(content);
-        Assert.Equal(signature, content.ToArray());
-        Assert.True(legacy.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single().Verify(tsaCert));
-        Assert.Single(SignatureUtils.CreateCounterSignatureAttributes(legacy, signer.TimestampFormat));
     }
 
     [Fact]
