@@ -50,10 +50,10 @@ public class AppBundleTests
         return app;
     }
 
-    // through the signer console's bundle branch
-    static void Sign(string source, string target, bool deep, Uri? timestamp = null, byte[]? entitlements = null)
+    // through the signer console
+    internal static void Sign(string source, string target, bool deep, Uri? timestamp = null, byte[]? entitlements = null, string pfx = "codesign.pfx")
     {
-        var args = new List<string> { "--source=" + source, "--target=" + target, "--pkcs12=" + SigningStandIns.Pki("codesign.pfx"), "--password=" + SigningStandIns.Password };
+        var args = new List<string> { "--source=" + source, "--target=" + target, "--pkcs12=" + SigningStandIns.Pki(pfx), "--password=" + SigningStandIns.Password };
         if (deep) args.Add("--deep");
         if (timestamp != null) args.Add("--timestamp=" + timestamp);
         if (entitlements != null)

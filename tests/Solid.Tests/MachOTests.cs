@@ -1,10 +1,8 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
-using Solid.Common;
 using Solid.MachO;
 using Xunit;
 
@@ -128,22 +126,15 @@ public static class MachOFixtures
     }
 }
 
-/// <summary>Signing standalone Mach-O files as the signer's Mach-O branch does (issue 13, 005 Solid.MachO).</summary>
+/// <summary>Signing standalone Mach-O files through the signer console (issues 13 and 18, 005 Solid.MachO).</summary>
 public class MachOTests
 {
     public MachOTests() => SigningStandIns.UseLog();
 
-    static X509Certificate2Collection Certs(string pfx = "codesign.pfx") => PKCS12.Load(SigningStandIns.Pki(pfx), SigningStandIns.Password);
-
-    // the signer console's Mach-O branch
-    static List<MachOFixtures.Signature> Sign(string source, string target, X509Certificate2Collection certs, Uri? timestamp = null, byte[]? entitlements = null)
+    // through the signer console's Mach-O branch
+    static List<MachOFixtures.Signature> Sign(string source, string target, string pfx = "codesign.pfx", Uri? timestamp = null, byte[]? entitlements = null)
     {
-        Assert.True(Solid.MachO.MachO.IsValid(source));
-        var title = Universal.GetTitleFromPath(source);
-        var macho = new Universal();
-        macho.Load(source);
-        macho.Sign(null, title, certs, timestamp, entitlements, null);
-        macho.Save(target);
+        AppBundleTests.Sign(source, target, false, timestamp, entitlements, pfx);
         return MachOFixtures.Verify(target);
     }
 
@@ -153,11 +144,10 @@ public class MachOTests
     [Fact]
     public void ThinFatAndDylibFilesSignWithTheTestPki()
     {
-        var certs = Certs();
         foreach (var name in new[] { "arm", "x86", "libf.dylib", "fat" })
         {
             var source = MachOFixtures.Copy(name);
-            var signatures = Sign(source, source + ".signed", certs);
+            var signatures = Sign(source, source + ".signed");
             Assert.Equal(name == "fat" ? 2 : 1, signatures.Count);
             foreach (var signature in signatures)
             {
@@ -175,7 +165,7 @@ public class MachOTests
     {
         var source = MachOFixtures.Copy("arm");
         var entitlements = Encoding.UTF8.GetBytes(Entitlements);
-        var signature = Sign(source, source + ".signed", Certs(), new Uri(SigningStandIns.TsaUrl), entitlements).Single();
+        var signature = Sign(source, source + ".signed", timestamp: new Uri(SigningStandIns.TsaUrl), entitlements: entitlements).Single();
 
         var signer = signature.Cms.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
         Assert.NotNull(signer.UnsignedAttributes?[PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);
@@ -194,11 +184,11 @@ public class MachOTests
     {
         var source = MachOFixtures.Copy("fat");
         var entitlements = Encoding.UTF8.GetBytes(Entitlements);
-        Sign(source, source + ".1", Certs());
+        Sign(source, source + ".1");
         var first = new FileInfo(source + ".1").Length;
 
         // again with a certificate without team id: a self-signed requirement and both entitlement forms
-        var signatures = Sign(source + ".1", source + ".2", Certs("codesign-plain.pfx"), null, entitlements);
+        var signatures = Sign(source + ".1", source + ".2", "codesign-plain.pfx", null, entitlements);
         foreach (var signature in signatures)
         {
             Assert.Equal(1, signature.CodeDirectories);

@@ -76,27 +76,6 @@ public class SignerTests
         Assert.Equal("hello\n", Tool.Check(signed, "hello"));
     }
 
-    static bool HasTimestamp(MachOFixtures.Signature signature) =>
-        signature.Cms.GetSignerInfos().GetSigners().Cast<Org.BouncyCastle.Cms.SignerInformation>().Single().UnsignedAttributes?[Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASignatureTimeStampToken] != null;
-
-    [Fact]
-    public void ThinAndFatMachOAreSigned()
-    {
-        File.Copy(Path.Combine(MachOFixtures.Dir, "x86"), Path.Combine(dir, "tool"));
-        File.Copy(Path.Combine(MachOFixtures.Dir, "fat"), Path.Combine(dir, "universal"));
-
-        var thin = Signer(dir, Args("--source=tool", "--target=tool-signed", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
-        Assert.True(thin.ExitCode == 0, thin.Output);
-        var signature = MachOFixtures.Verify(Path.Combine(dir, "tool-signed")).Single();
-        Assert.Equal("tool", signature.Identifier);
-        Assert.True(HasTimestamp(signature));
-
-        var fat = Signer(dir, Args("--source=universal", "--target=universal-signed").Concat(Identity).ToArray());
-        Assert.True(fat.ExitCode == 0, fat.Output);
-        Assert.All(MachOFixtures.Verify(Path.Combine(dir, "universal-signed")), s => Assert.Equal("universal", s.Identifier));
-        Assert.Equal(2, MachOFixtures.Verify(Path.Combine(dir, "universal-signed")).Count);
-    }
-
     [Fact]
     public void DmgFromTheDmgToolIsSigned()
     {
