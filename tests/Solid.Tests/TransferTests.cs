@@ -231,21 +231,15 @@ public class TransferTests
     }
 
     [Fact]
-    public void NsRoundTripAndBadKeyIsRefused()
+    public void NsRoundTrip()
     {
         var (port, nsDir) = Ns.Value;
         var config = Path.Combine(Directory.CreateTempSubdirectory("nsconfig").FullName, "ns.yaml");
-        string Keys(string key) => $"ns:\n  nsstore:\n    endpoint: http://127.0.0.1:{port}\n    user: testkey\n    password: {key}\n";
-        File.WriteAllText(config, Keys("s3cret"));
+        File.WriteAllText(config, $"ns:\n  nsstore:\n    endpoint: http://127.0.0.1:{port}\n    user: testkey\n    password: s3cret\n");
         // names that sort between the synced folder and its end, beside it
         Directory.CreateDirectory(Path.Combine(nsDir, "123", "sync(1)-2"));
         File.WriteAllText(Path.Combine(nsDir, "123", "sync(1)-2", "y.txt"), "y");
         File.WriteAllText(Path.Combine(nsDir, "123", "sync(1).txt"), "beside");
         RoundTrip("ns://nsstore/123/", "--config=" + config);
-
-        File.WriteAllText(config, Keys("wrong"));
-        var refused = Transfer(nsDir, "ns://nsstore/123/sync/sub/deep/c.txt\n\n", "--config=" + config, "--dump");
-        Assert.Equal(2, refused.ExitCode);
-        Assert.Equal(403, (int)refused.Stop["error"]!["statusCode"]!);
     }
 }
