@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using Solid.Common;
@@ -324,11 +323,7 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         using var server = Process.Start(info)!;
         try
         {
-            for (int i = 0; i < 100; i++)
-            {
-                try { using var client = new TcpClient("127.0.0.1", port); break; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+            StandIns.WaitForPort(port);
             return fx.Release("--check=full", $"--source_metafile=http://127.0.0.1:{port}/v1.json", $"--source=http://127.0.0.1:{port}/v1/", "--requests=2");
         }
         finally

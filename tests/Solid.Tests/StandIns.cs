@@ -56,6 +56,16 @@ public static class StandIns
         if (!File.Exists(file)) throw new TimeoutException("Stand-in did not start: " + file);
     }
 
+    public static void WaitForPort(int port)
+    {
+        for (int i = 0; i < 300; i++)
+        {
+            try { using var client = new TcpClient("127.0.0.1", port); return; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        throw new TimeoutException($"nothing listens on {port}");
+    }
+
     public class Axis
     {
         public readonly string Dir = Directory.CreateTempSubdirectory("axis").FullName;

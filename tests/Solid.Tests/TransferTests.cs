@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -22,7 +21,7 @@ public class TransferTests
         int port = StandIns.FreePort();
         var data = Directory.CreateTempSubdirectory("s3rver").FullName;
         StandIns.StartProcess(Path.Combine(StandIns.Root, "stubs", "s3", "node_modules", ".bin", "s3rver"), "-d", data, "-a", "127.0.0.1", "-p", port.ToString(), "--configure-bucket", "testbucket");
-        WaitForPort(port);
+        StandIns.WaitForPort(port);
         return port;
     });
 
@@ -34,16 +33,6 @@ public class TransferTests
         StandIns.WaitFor(Path.Combine(dir, "ready"));
         return (port, dir);
     });
-
-    static void WaitForPort(int port)
-    {
-        for (int i = 0; i < 300; i++)
-        {
-            try { using var client = new TcpClient("127.0.0.1", port); return; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        throw new TimeoutException($"nothing listens on {port}");
-    }
 
     /// <summary>Runs the program in dir with stdin lines; returns the exit code, the STOP record and the whole output.</summary>
     static (int ExitCode, JObject Stop, string Output) Transfer(string dir, string stdin, params string[] args)
@@ -168,7 +157,7 @@ public class TransferTests
         var dir = MakeTree();
         int port = StandIns.FreePort();
         StandIns.StartProcess("python3", "-m", "http.server", port.ToString(), "--bind", "127.0.0.1", "--directory", Path.Combine(dir, "src"));
-        WaitForPort(port);
+        StandIns.WaitForPort(port);
         string web = $"http://127.0.0.1:{port}/";
 
         Assert.Equal(0, Transfer(dir, $"{web}sub/b.txt\ndst/\n\n", "--copy").ExitCode);
