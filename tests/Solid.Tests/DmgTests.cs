@@ -134,8 +134,9 @@ public class DmgTests
     }
 
     /// <summary>Checks the signature that the koly trailer points at: the code directory's hashes and the CMS (with the test CA); returns the CMS as openssl prints it.</summary>
-    string CheckSignature(string image, string ident)
+    internal static string CheckSignature(string dir, string image, string ident)
     {
+        string At(string name) => Path.Combine(dir, name);
         var data = File.ReadAllBytes(At(image));
         var koly = data.AsSpan(data.Length - 512);
         Assert.Equal("koly", Encoding.ASCII.GetString(koly[..4]));
@@ -183,14 +184,14 @@ public class DmgTests
 
         Check(Dmg("--source=out.dmg", "--target=signed.dmg", pfx, password, "--timestamp=" + SigningStandIns.TsaUrl, "--datastore"));
         Assert.Contains("Everything is Ok", Tool.Check("7zz", "t", At("signed.dmg")));
-        var cms = CheckSignature("signed.dmg", "signed");
+        var cms = CheckSignature(dir, "signed.dmg", "signed");
         Assert.Contains("id-smime-aa-timeStampToken", cms);
         Assert.Contains("SSNDS3", cms);
 
         // in place, twice: the earlier signature is replaced, not signed over
         Check(Dmg("--source=signed.dmg", pfx, password));
         Check(Dmg("--source=signed.dmg", pfx, password));
-        cms = CheckSignature("signed.dmg", "signed");
+        cms = CheckSignature(dir, "signed.dmg", "signed");
         Assert.DoesNotContain("id-smime-aa-timeStampToken", cms);
         Assert.Contains("Everything is Ok", Tool.Check("7zz", "t", At("signed.dmg")));
 

@@ -87,22 +87,7 @@ public class SignerTests
         var result = Signer(dir, Args("--source=out.dmg", "--target=signed.dmg", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
         Assert.True(result.ExitCode == 0, result.Output);
 
-        // the koly trailer points at an embedded signature whose CMS signs its code directory (identifier: the target's name)
-        var data = File.ReadAllBytes(Path.Combine(dir, "signed.dmg"));
-        var koly = data.AsSpan(data.Length - 512);
-        Assert.Equal("koly", System.Text.Encoding.ASCII.GetString(koly[..4]));
-        var offset = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(koly[296..]);
-        var signature = data.AsSpan(offset).ToArray();
-        uint U32(byte[] b, int at) => System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(at));
-        Assert.Equal(0xfade0cc0u, U32(signature, 0));
-        var blobs = Enumerable.Range(0, (int)U32(signature, 8)).ToDictionary(i => U32(signature, 12 + 8 * i), i => signature.AsSpan((int)U32(signature, 16 + 8 * i)).ToArray());
-        var cd = blobs[0].AsSpan(0, (int)U32(blobs[0], 4)).ToArray();
-        Assert.Contains("signed", System.Text.Encoding.ASCII.GetString(cd));
-        File.WriteAllBytes(Path.Combine(dir, "cd.bin"), cd);
-        File.WriteAllBytes(Path.Combine(dir, "cms.der"), blobs[0x10000].AsSpan(8, (int)U32(blobs[0x10000], 4) - 8).ToArray());
-        Tool.Check("openssl", "cms", "-verify", "-inform", "DER", "-in", Path.Combine(dir, "cms.der"), "-binary", "-content", Path.Combine(dir, "cd.bin"),
-            "-CAfile", Pki("ca.pem"), "-purpose", "any", "-out", Path.Combine(dir, "cd.out"));
-        Assert.Contains("id-smime-aa-timeStampToken", Tool.Check("openssl", "cms", "-cmsout", "-print", "-inform", "DER", "-in", Path.Combine(dir, "cms.der")));
+        Assert.Contains("id-smime-aa-timeStampToken", DmgTests.CheckSignature(dir, "signed.dmg", "signed"));
     }
 
     [Fact]
