@@ -106,12 +106,12 @@ internal static class UriNS
     internal static UriStream ToReadableStream(Uri location, long startPosition)
     {
         // The download action reads whole files only: keep the file and read on from the start position, where
-        // Position is the position in the file (as for local files).
+        // Position and Length are those of the file (as for local files).
         using var response = Request(location, HttpMethod.Get, location.AbsolutePath, "version=1&action=download");
         var stream = new DiskBackedMemoryStream();
         response.Content.ReadAsStream().CopyTo(stream);
         stream.Position = startPosition;
-        return new UriStream(stream, stream.Length - startPosition, location);
+        return new UriStream(stream, stream.Length, location);
     }
 
     internal static void Save(Uri location, Stream inputStream)
