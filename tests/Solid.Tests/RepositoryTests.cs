@@ -324,7 +324,7 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         try
         {
             StandIns.WaitForPort(port);
-            return fx.Release("--check=full", $"--source_metafile=http://127.0.0.1:{port}/v1.json", $"--source=http://127.0.0.1:{port}/v1/", "--requests=2");
+            return fx.Release("--check=full", $"--source_metafile=http://127.0.0.1:{port}/v3.json", $"--source=http://127.0.0.1:{port}/v3/", "--requests=2");
         }
         finally
         {
@@ -335,7 +335,12 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
     [Fact]
     public void ReleaseCheckOverHttpUsesRanges()
     {
-        // busybox httpd answers Range requests with 206; two workers start reading in the middle of a.bin
+        // busybox httpd answers Range requests with 206; the second worker starts in the middle of a.bin and reads on
+        var bytes = new byte[450000];
+        new Random(3).NextBytes(bytes);
+        fx.Write("v3/a.bin", bytes);
+        RepositoryFixture.Ok(fx.Meta("--metafile=v3.json", "--add=v3/"));
+        RepositoryFixture.Ok(fx.Meta("--metafile=v3.json", "--scan=fixed", "--source=v3"));
         var output = RepositoryFixture.Ok(CheckOverHttp("busybox", "httpd", "-f", "-p", "127.0.0.1:PORT", "-h", fx.Dir)).Output;
         Assert.Contains("Workers: 2", output);
         // python's http.server ignores Range: the read starting mid-file must fail instead of giving the wrong bytes
@@ -365,6 +370,16 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         var result = Check("f");
         Assert.Equal(3, result.ExitCode);
         Assert.Contains("PieceIndex: 2", result.Output);
+    }
+
+    [Fact]
+    public void ReleaseOnS3ReadsFromAnOffset()
+    {
+        var env = TransferTests.S3Env(fx.Env["HOME"]);
+        StandIns.Result Release(params string[] args) => StandIns.Run("006_SolidReleaseConsoleApp", "Solid.Release.ConsoleApp", args, workDir: fx.Dir, env: env);
+        var s3 = $"s3://testbucket/{Guid.NewGuid():N}/";
+        RepositoryFixture.Ok(Release("--create", "--source_metafile=v1.json", "--source=v1", "--target=" + s3));
+        Assert.Contains("Workers: 2", RepositoryFixture.Ok(Release("--check=full", "--source_metafile=v1.json", "--source=" + s3, "--requests=2")).Output);
     }
 
     // ---- update path console (009)

@@ -34,18 +34,20 @@ public class TransferTests
         return (port, dir);
     });
 
+    /// <summary>The environment that points the AWS SDK at the s3rver stand-in (bucket testbucket), with HOME.</summary>
+    internal static Dictionary<string, string> S3Env(string homeDir) => new()
+    {
+        ["HOME"] = homeDir,
+        ["AWS_ENDPOINT_URL_S3"] = $"http://127.0.0.1:{s3Port.Value}",
+        ["AWS_REGION"] = "us-east-1",
+        ["AWS_ACCESS_KEY_ID"] = "S3RVER",
+        ["AWS_SECRET_ACCESS_KEY"] = "S3RVER",
+    };
+
     /// <summary>Runs the program in dir with stdin lines; returns the exit code, the STOP record and the whole output.</summary>
     static (int ExitCode, JObject Stop, string Output) Transfer(string dir, string stdin, params string[] args)
     {
-        var env = new Dictionary<string, string>
-        {
-            ["HOME"] = home.Value,
-            ["AWS_ENDPOINT_URL_S3"] = $"http://127.0.0.1:{s3Port.Value}",
-            ["AWS_REGION"] = "us-east-1",
-            ["AWS_ACCESS_KEY_ID"] = "S3RVER",
-            ["AWS_SECRET_ACCESS_KEY"] = "S3RVER",
-        };
-        var result = StandIns.Run("001_ConsoleTransfer", "Solid.Transfer.ConsoleApp", [.. args, "--log=json,minify"], stdin, null, dir, env);
+        var result = StandIns.Run("001_ConsoleTransfer", "Solid.Transfer.ConsoleApp", [.. args, "--log=json,minify"], stdin, null, dir, S3Env(home.Value));
         var stop = result.Output.Split('\n').Where(l => l.StartsWith('{')).Select(JObject.Parse).Last(o => (string?)o["type"] == "STOP");
         return (result.ExitCode, stop, result.Output);
     }

@@ -82,7 +82,7 @@ public class UriHTTP
             if (startPosition > 0 && httpResponse.StatusCode != HttpStatusCode.PartialContent)
                 throw new NotSupportedException("Web server ignored the range request (" + location.OriginalString + ")");
 
-            var stream = new OwnedStream(httpResponse.Content.ReadAsStream(), httpResponse);
+            var stream = new OwnedStream(httpResponse.Content.ReadAsStream(), httpResponse, startPosition);
             return new UriStream(stream, httpResponse.Content.Headers.ContentLength ?? -1, location, null);
         }
         catch

@@ -97,7 +97,7 @@ internal static class UriS3
         try
         {
             var response = Client(location).GetObjectAsync(request).GetAwaiter().GetResult();
-            return new UriStream(new OwnedStream(response.ResponseStream, response), response.ContentLength, location);
+            return new UriStream(new OwnedStream(response.ResponseStream, response, startPosition), response.ContentLength, location);
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {

@@ -67,7 +67,7 @@ internal static class UriS3Velrerix
     internal static UriStream ToReadableStream(Uri location, long startPosition)
     {
         var response = NotFound(location, () => AxisClient.EntitlementGetAsync(location, startPosition).GetAwaiter().GetResult());
-        return new UriStream(new OwnedStream(response.Content.ReadAsStream(), response), response.Content.Headers.ContentLength ?? -1, location);
+        return new UriStream(new OwnedStream(response.Content.ReadAsStream(), response, startPosition), response.Content.Headers.ContentLength ?? -1, location);
     }
 
     internal static void Save(Uri location, Stream inputStream)
