@@ -13,7 +13,7 @@ namespace Solid.Common.IO
         readonly IDisposable owner;
         long position;
 
-        public OwnedStream(Stream inner, IDisposable owner, long start = 0)
+        public OwnedStream(Stream inner, IDisposable owner, long start)
         {
             this.inner = inner;
             this.owner = owner;
@@ -39,6 +39,7 @@ namespace Solid.Common.IO
             position += read;
             return read;
         }
+
         public override long Seek(long offset, SeekOrigin origin) => inner.Seek(offset, origin);
         public override void SetLength(long value) => inner.SetLength(value);
         public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
