@@ -198,6 +198,20 @@ public class MachOTests
             Assert.Contains("get-task-allow", Encoding.UTF8.GetString(signature.Blobs[5]));
         }
         Assert.True(Math.Abs(new FileInfo(source + ".2").Length - first) < 8192);
+
+        // a requirement as Apple's tools write it (a certificate field matched against a value, Apple's anchor) reads and writes back
+        var requirement = new MemoryStream();
+        var writer = new BinaryWriter(requirement);
+        void Word(uint value) => writer.Write(BinaryPrimitives.ReverseEndianness(value));
+        void Data(byte[] data) { Word((uint)data.Length); writer.Write(data); writer.Write(new byte[(4 - data.Length % 4) % 4]); }
+        Word(1); Word(6); Word(6); Word(14); Word(0); Data(Convert.FromHexString("2a864886f76364060109")); Word(1); Data("1"u8.ToArray());
+        Word(2); Data("com.apple.ls"u8.ToArray()); Word(3);
+        var blob = new RequirementBlob(new Blob(0xfade0c00) { Data = requirement.ToArray() });
+        Assert.Equal("1", blob.Expression.Operand1!.Operand1!.ValueString);
+        Assert.Equal("identifier \"com.apple.ls\"", blob.Expression.Operand1.Operand2!.ToString());
+        Assert.Equal("anchor apple", blob.Expression.Operand2!.ToString());
+        blob.Calculate();
+        Assert.Equal(requirement.ToArray(), blob.Data);
     }
 
     [Fact]

@@ -94,15 +94,25 @@ public class ExpressionOperand
 			{
 				case ExpressionOperation.opFalse:
 				case ExpressionOperation.opTrue:
+				case ExpressionOperation.opAppleAnchor:
 				case ExpressionOperation.opAppleGenericAnchor:
+				case ExpressionOperation.opTrustedCerts:
 					break;
 				case ExpressionOperation.opIdent:
 					ReadKey(reader);
 					break;
+				case ExpressionOperation.opNamedAnchor:
+				case ExpressionOperation.opNamedCode:
+					ReadValue(reader);
+					break;
+				case ExpressionOperation.opTrustedCert:
+					ReadKeyMatch(reader);
+					break;
 				case ExpressionOperation.opCertGeneric:
 					ReadKeyMatch(reader);
 					ReadKey(reader);
-					ReadValue(reader);
+					ReadValueMatch(reader);
+					if (ValueMatch != MatchOperation.matchExists) ReadValue(reader);
 					break;
 				case ExpressionOperation.opCertField:
 					ReadKeyMatch(reader);
@@ -177,15 +187,25 @@ public class ExpressionOperand
 			{
 				case ExpressionOperation.opFalse:
 				case ExpressionOperation.opTrue:
+				case ExpressionOperation.opAppleAnchor:
 				case ExpressionOperation.opAppleGenericAnchor:
+				case ExpressionOperation.opTrustedCerts:
 					break;
 				case ExpressionOperation.opIdent:
 					WriteKey(writer);
 					break;
+				case ExpressionOperation.opNamedAnchor:
+				case ExpressionOperation.opNamedCode:
+					WriteValue(writer);
+					break;
+				case ExpressionOperation.opTrustedCert:
+					WriteKeyMatch(writer);
+					break;
 				case ExpressionOperation.opCertGeneric:
 					WriteKeyMatch(writer);
 					WriteKey(writer);
-					WriteValue(writer);
+					WriteValueMatch(writer);
+					if (ValueMatch != MatchOperation.matchExists) WriteValue(writer);
 					break;
 				case ExpressionOperation.opCertField:
 					WriteKeyMatch(writer);
