@@ -59,6 +59,11 @@ public class ElfTests
         Assert.Contains(".datastore", Tool.Check("readelf", "-S", "-W", signedLibrary));
         Assert.Equal(store, DumpSection(signedLibrary));
         Assert.Equal(Tool.Check("readelf", "-l", "-W", library).Replace(library, ""), Tool.Check("readelf", "-l", "-W", signedLibrary).Replace(signedLibrary, ""));
+
+        // a copy without section headers: the section follows the null section
+        var stripped = Path.Combine(Directory.CreateTempSubdirectory("elf").FullName, Path.GetFileName(library));
+        Tool.Check("llvm-objcopy-14", "--strip-sections", library, stripped);
+        Assert.Equal(store, DumpSection(AddDataStore(stripped, store)));
     }
 
     [Fact]

@@ -91,6 +91,10 @@ public class Elf
         var index = sections.FindIndex(s => GetName(s.NameOffset) == name);
         if (index < 0)
         {
+            if (sections.Count == 0)
+            {
+                sections.Add(new ELF_SECTION_HEADER_64());
+            }
             sections.Add(new ELF_SECTION_HEADER_64 { Type = ELF_SECTION_TYPE.ProgramData, Alignment = 1, NameOffset = AddName(name) });
             index = sections.Count - 1;
         }
