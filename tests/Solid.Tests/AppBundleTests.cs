@@ -132,6 +132,12 @@ public class AppBundleTests
         var framework = Path.Combine(contents, "Frameworks", "Lib.framework");
         CheckCodeResources(framework, Path.Combine(framework, "Lib"));
         Assert.Equal("com.solid.lib", MachOFixtures.Verify(Path.Combine(framework, "Lib")).Single().Identifier);
+
+        // the localization is sealed as optional: the resources still verify without it
+        File.Delete(Path.Combine(contents, "Resources", "en.lproj", "Localizable.strings"));
+        var resources = new CodeResources();
+        resources.Open(Path.Combine(contents, "_CodeSignature", "CodeResources"));
+        resources.VerifyResources(contents);
     }
 
     [Fact]

@@ -30,7 +30,7 @@ namespace Solid.MachO
 
         public string SourcePath => Path.Combine(Root ?? string.Empty, RelativePath);
 
-        // false for entries that are not sealed (directories that are not signed bundles)
+        // false for entries that are not sealed (directories that are not signed bundles, missing files)
         public bool Populate()
         {
             var info = new FileInfo(SourcePath);
@@ -50,6 +50,11 @@ namespace Solid.MachO
                 CdHash = nested.GetCdHash();
                 Requirement = nested.GetDesignatedRequirement();
                 return CdHash != null;
+            }
+
+            if (!File.Exists(SourcePath))
+            {
+                return false;
             }
 
             var data = File.ReadAllBytes(SourcePath);
