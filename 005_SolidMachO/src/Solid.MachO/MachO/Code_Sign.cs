@@ -551,9 +551,10 @@ namespace Solid.MachO
 
             //Entitlements
             if (Entitlements != null) {
-                if (EnableHardenedRuntime)
+                if (EnableHardenedRuntime) {
                     Remove((uint)CODE_SIGNATURE_MAGIC.CSMAGIC_EMBEDDED_ENTITLEMENTS, (uint)CodeSignSlotType.Entitlement);
-                else
+                    entitlementBlob = null;
+                } else
                     entitlementBlob = new EntitlementBlob(Entitlements, false);
                 
                 entitlementDerBlob = new EntitlementBlob(Entitlements, true);
