@@ -42,11 +42,14 @@ public class DySymbolTableCommand : LoadCommand
         long pos = reader.BaseStream.Position;
 
         int elementSize = Marshal.SizeOf(typeof(NLIST));
+        // table of contents and relocation entries are two 32-bit words, reference and indirect symbol entries one
+        int pairSize = sizeof(uint) * 2;
+        int indexSize = sizeof(uint);
 
         if (symbolTable.TableContentsOffset > 0 && symbolTable.TableContentsEntries > 0)
         {
             reader.Seek(symbolTable.TableContentsOffset, SeekOrigin.Begin);
-            tableContentsData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.TableContentsEntries * elementSize));
+            tableContentsData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.TableContentsEntries * pairSize));
         }
         if (symbolTable.ModuleTableOffset > 0 && symbolTable.ModuleTableEntries > 0)
         {
@@ -58,22 +61,22 @@ public class DySymbolTableCommand : LoadCommand
         if (symbolTable.ExternalReferencesOffset > 0 && symbolTable.ExternalReferencesEntries > 0)
         {
             reader.Seek(symbolTable.ExternalReferencesOffset, SeekOrigin.Begin);
-            externalReferencesData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.ExternalReferencesEntries * elementSize));
+            externalReferencesData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.ExternalReferencesEntries * indexSize));
         }
         if (symbolTable.IndirectOffset > 0 && symbolTable.IndirectEntries > 0)
         {
             reader.Seek(symbolTable.IndirectOffset, SeekOrigin.Begin);
-            indirectData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.IndirectEntries * elementSize));
+            indirectData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.IndirectEntries * indexSize));
         }
         if (symbolTable.ExternalRelocationOffset > 0 && symbolTable.ExternalRelocationEntries > 0)
         {
             reader.Seek(symbolTable.ExternalRelocationOffset, SeekOrigin.Begin);
-            externalRelocationData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.ExternalRelocationEntries * elementSize));
+            externalRelocationData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.ExternalRelocationEntries * pairSize));
         }
         if (symbolTable.LocalRelocationOffset > 0 && symbolTable.LocalRelocationEntries > 0)
         {
             reader.Seek(symbolTable.LocalRelocationOffset, SeekOrigin.Begin);
-            localRelocationData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.LocalRelocationEntries * elementSize));
+            localRelocationData = reader.ReadBytes(GetReadLength(reader, (long)symbolTable.LocalRelocationEntries * pairSize));
         }
 
         // Seek to where we started
