@@ -99,6 +99,7 @@ namespace Solid.MachO
         public void Clear()
         {
             Files.Clear();
+            Files2.Clear();
 
             Rules.Clear();
             Rules2.Clear();
