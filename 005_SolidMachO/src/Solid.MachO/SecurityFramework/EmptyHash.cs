@@ -29,7 +29,7 @@ public class EmptyHash
     {
         using HashAlgorithm hasher = SupportedAlgorithms.CreateHash(algorithm);
 
-        return new string('0', hasher.HashSize / 8);
+        return new string('0', hasher.HashSize / 4);
     }
 
     /// <summary>
