@@ -114,6 +114,16 @@ public class DmgTests
         Create(MakeSource());
         Check(Dmg("--source=out.dmg", "--target=raw.hfs"));
         Assert.True(File.ReadAllBytes(At("raw.hfs")).SequenceEqual(File.ReadAllBytes(At("out.hfs"))));
+
+        // the same image with no CFName in its partition entry: the Name (after Data) names the partition
+        var data = File.ReadAllBytes(At("out.dmg"));
+        var koly = data.AsSpan(data.Length - 512).ToArray();
+        var (xmlOffset, xmlLength) = ((int)BinaryPrimitives.ReadUInt64BigEndian(koly.AsSpan(216)), (int)BinaryPrimitives.ReadUInt64BigEndian(koly.AsSpan(224)));
+        var xml = Encoding.UTF8.GetBytes(System.Text.RegularExpressions.Regex.Replace(Encoding.UTF8.GetString(data, xmlOffset, xmlLength), @"\s*<key>CFName</key>\s*<string>[^<]*</string>", ""));
+        BinaryPrimitives.WriteUInt64BigEndian(koly.AsSpan(224), (ulong)xml.Length);
+        File.WriteAllBytes(At("nocfname.dmg"), Concat(data[..xmlOffset], xml, koly));
+        Check(Dmg("--source=nocfname.dmg", "--target=nocfname.hfs"));
+        Assert.True(File.ReadAllBytes(At("nocfname.hfs")).SequenceEqual(File.ReadAllBytes(At("out.hfs"))));
     }
 
     [Fact]

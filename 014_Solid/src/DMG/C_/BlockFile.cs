@@ -127,7 +127,6 @@ namespace Solid.DMG
                 else if( Pair.Key == "Data" )
                 {
                     this.Data = ( byte[] )Pair.Value;
-                    break;
                 }
             }
         }
