@@ -211,7 +211,7 @@ namespace Solid.DMG
                 
                 if( Chunk.CompressedOffset > 0 )
                 {
-                    Reader.Seek( ( int )( Table.DataOffset + Chunk.CompressedOffset ), SeekOrigin.Begin );
+                    Reader.Seek( ( long )( Table.DataOffset + Chunk.CompressedOffset ), SeekOrigin.Begin );
                 }
 
                 switch( Chunk.EntryType )
