@@ -81,12 +81,12 @@ namespace Solid.DMG
         {
           foreach (var Descriptor in Item.Descriptors)
           {
-            if (BlockPosition + (Descriptor.BlockCount * BlockSize) > Position)
+            if (BlockPosition + ((long)Descriptor.BlockCount * BlockSize) > Position)
             {
               CurrentDescriptor = Descriptor;
               break;
             }
-            BlockPosition += Descriptor.BlockCount * BlockSize;
+            BlockPosition += (long)Descriptor.BlockCount * BlockSize;
           }
 
           if (CurrentDescriptor.HasValue) break;
@@ -97,11 +97,11 @@ namespace Solid.DMG
 
         // calculate the amount of bytes we should read from the stream
         ExtentOffset = Position - BlockPosition;
-        DesiredByteCount = Math.Min(Count, (CurrentDescriptor.Value.BlockCount * BlockSize) - ExtentOffset);
+        DesiredByteCount = Math.Min(Count, ((long)CurrentDescriptor.Value.BlockCount * BlockSize) - ExtentOffset);
         DesiredByteCount = Math.Min(DesiredByteCount, Length - Position);
 
         // seek to the stream location and read
-        BaseStream.Seek((CurrentDescriptor.Value.StartBlock * BlockSize) + ExtentOffset, SeekOrigin.Begin);
+        BaseStream.Seek(((long)CurrentDescriptor.Value.StartBlock * BlockSize) + ExtentOffset, SeekOrigin.Begin);
         Read = BaseStream.Read(Buffer, Offset, (int)DesiredByteCount);
 
         // update position etc
