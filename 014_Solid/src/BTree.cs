@@ -159,6 +159,11 @@ public class BTree
                 {
                     HeaderNode.Header.FirstLeafNode = NodeIndex;
                 }
+
+                if (RootNodeID == 0)
+                {
+                    RootNodeID = NodeIndex; // a lone leaf is the root, until an index node is found
+                }
             }
 
             if (Node is BTreeIndexNode IndexNode)
