@@ -86,7 +86,7 @@ public class BTreeHeaderNode : BTreeNode
         ReadRecords(Reader);
 
         UserData = Records[1];
-        Map = new BitArray(Records[2]);
+        Map = new BitArray(Records[2].Select(B => B.ReverseBits()).ToArray());
     }
 
     public void Write(BinaryWriter Writer)
