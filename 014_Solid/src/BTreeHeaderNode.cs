@@ -63,7 +63,7 @@ public class BTreeHeaderNode : BTreeNode
         get
         {
             int KeyLength = 0;
-            if ((Header.Attributes & BTREE_ATTRIBUTES_TYPE.VariableIndexKeys) == 0 && Descriptor.Type == BTREE_NODE_TYPE.Index)
+            if ((Header.Attributes & BTREE_ATTRIBUTES_TYPE.VariableIndexKeys) == 0)
             {
                 KeyLength = Header.MaxKeyLength;
             }

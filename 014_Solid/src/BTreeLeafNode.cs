@@ -13,7 +13,7 @@ public class BTreeLeafNode : BTreeIndexOrLeafNode
         Descriptor.Height = 1;
     }
 
-    public BTreeLeafNode(BTreeHeaderNode HeaderNode) : this(HeaderNode.Size, HeaderNode.KeySize, HeaderNode.KeyLength)
+    public BTreeLeafNode(BTreeHeaderNode HeaderNode) : this(HeaderNode.Size, HeaderNode.KeySize)
     {
     }
     #endregion
