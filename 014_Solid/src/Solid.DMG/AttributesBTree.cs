@@ -40,9 +40,9 @@ namespace Solid.DMG
 
                     Record.Key.ReaderProxy(KeyReader =>
                     {
+                        KeyReader.ReadUInt16BE(); // pad
+                        KeyID = KeyReader.ReadUInt32BE();
                         StartBlock = KeyReader.ReadUInt32BE();
-                        KeyID = KeyReader.ReadUInt16BE();
-                        var KeyLength = KeyReader.ReadUInt32BE();
 
                         KeyName = HfsVolume.ReadHfsUnicodeString(KeyReader);
                     });
