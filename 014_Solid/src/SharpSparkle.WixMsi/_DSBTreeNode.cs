@@ -19,7 +19,7 @@ namespace Solid.DMG
 
     public class DSBTreeIndexOrLeafNode : DSBTreeNode
     {
-        public uint BlockID;
+        public List<uint> BlockIDs = new List<uint>(); // the child block of each record in an index node
 
         public DSBTreeIndexOrLeafNode()
         {
@@ -37,7 +37,7 @@ namespace Solid.DMG
             {
                 if (Type == 0)
                 {
-                    BlockID = Reader.ReadUInt32BE();
+                    BlockIDs.Add(Reader.ReadUInt32BE());
                 }
 
                 DSRecord Record = new DSRecord(Reader);
@@ -52,7 +52,7 @@ namespace Solid.DMG
             {
                 if (Type == 0)
                 {
-                    Writer.WriteUInt32BE(BlockID);
+                    Writer.WriteUInt32BE(BlockIDs.ElementAtOrDefault(Records.IndexOf(Record)));
                 }
 
                 Record.Write(Writer);
