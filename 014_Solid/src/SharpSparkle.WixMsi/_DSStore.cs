@@ -26,7 +26,7 @@ namespace Solid.DMG
                 { "type", () => new DSRecordDataType() },
                 { "ustr", () => new DSRecordDataUnicodeString() },
                 { "comp", () => new DSRecordDataUInt64() },
-                { "utc", () => new DSRecordDataDateTimeUTC() }
+                { "dutc", () => new DSRecordDataDateTimeUTC() }
             };
 
             return RecordCreators[Type.ToLower()]();
