@@ -82,7 +82,7 @@ namespace Solid.DMG
                 Blocks.Add(Block);
             }
 
-            for (int i = 0; i < (256 - BlockCount); i++)
+            for (int i = 0; i < (256 - BlockCount % 256) % 256; i++)
             {
                 Padding = Reader.ReadUInt32BE();
             }
@@ -140,7 +140,7 @@ namespace Solid.DMG
                 Block.Write(Writer);
             }
 
-            for (int i = 0; i < (256 - Blocks.Count); i++)
+            for (int i = 0; i < (256 - Blocks.Count % 256) % 256; i++)
             {
                 Writer.WriteUInt32BE(0);
             }
