@@ -247,7 +247,7 @@ namespace Solid.DMG
             var Absolute = VolumeName;
 
             if (!string.IsNullOrEmpty(Directory))
-                Absolute += ":" + Directory.Replace("/", ":");
+                Absolute += ":" + Directory.Replace(Path.DirectorySeparatorChar, '/').Replace("/", ":");
 
             Absolute += ":\0" + FileName;
 
