@@ -308,8 +308,6 @@ namespace Solid.DMG
                     if (Length % 2 != 0) Writer.Write((byte) 0);
                 }
             }
-            Writer.WriteUInt16BE(0xFFFF);
-            Writer.WriteUInt16BE(0x0000);
         }
 
         public AliasExtraData GetOrCreateExtraData (AliasExtraDataType Type)
