@@ -103,6 +103,23 @@ public class TransferTests
 
         // stdin that ends without the empty line
         Assert.Equal(["alpha"], Transfer(dir, "src/a.txt", "--dump").Stop["dump"]!.Select(d => (string)d!).ToArray());
+
+        // an s3 read that breaks off after five bytes is tried again and gives the content once
+        int port = StandIns.FreePort();
+        StandIns.StartProcess("python3", "-c", """
+            import http.server, sys
+            class H(http.server.BaseHTTPRequestHandler):
+                def do_GET(self):
+                    self.send_response(200); self.send_header("Content-Length", "10"); self.end_headers()
+                    self.wfile.write(b"hello" if self.server.first else b"helloworld"); self.server.first = False
+            server = http.server.HTTPServer(("127.0.0.1", int(sys.argv[1])), H); server.first = True; server.serve_forever()
+            """, port.ToString());
+        StandIns.WaitForPort(port);
+        var env = S3Env(home.Value);
+        env["AWS_ENDPOINT_URL_S3"] = $"http://127.0.0.1:{port}";
+        var output = StandIns.Run("001_ConsoleTransfer", "Solid.Transfer.ConsoleApp", ["--dump", "--log=json,minify"], "s3://testbucket/x\n\n", null, dir, env).Output;
+        stop = output.Split('\n').Where(l => l.StartsWith('{')).Select(JObject.Parse).Last(o => (string?)o["type"] == "STOP");
+        Assert.Equal(["helloworld"], stop["dump"]!.Select(d => (string)d!).ToArray());
     }
 
     [Fact]

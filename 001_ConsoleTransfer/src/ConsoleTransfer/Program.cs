@@ -156,6 +156,8 @@ namespace Solid.Transfer.ConsoleApp
                          {
                              Retry.Do(() =>
                              {
+                                 // A failed attempt may have left part of the content.
+                                 outputStream.SetLength(0);
                                  using (UriStream source = sourceUri.ToReadableStream())
                                  {
                                      source.CopyTo(outputStream);
