@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using Solid.Common;
@@ -393,7 +394,12 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         var index = Guid.NewGuid() + ".idx";
         var first = RepositoryFixture.Ok(fx.UpdatePath(UpdateArgs($"--source_index={index}"))).Output;
         Assert.Contains("IndexSize:", first);
-        Assert.Equal([0xdd, 0x30, 0xf3, 0x31], File.ReadAllBytes(fx.Path_(index)).Take(4));
+        var file = File.ReadAllBytes(fx.Path_(index));
+        Assert.Equal([0xdd, 0x30, 0xf3, 0x31], file.Take(4));
+        // after the signature a whole gzip stream, whose trailer holds the length it unpacks to
+        using var unpacked = new MemoryStream();
+        new GZipStream(new MemoryStream(file, 4, file.Length - 4), CompressionMode.Decompress).CopyTo(unpacked);
+        Assert.Equal(unpacked.Length, BitConverter.ToInt32(file, file.Length - 4));
         var second = RepositoryFixture.Ok(fx.UpdatePath(UpdateArgs($"--source_index={index}"))).Output;
         Assert.Contains("IndexLoading:", second);
         Assert.DoesNotContain("IndexSize:", second);

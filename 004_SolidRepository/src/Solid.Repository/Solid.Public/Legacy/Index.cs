@@ -194,7 +194,7 @@ public class Index
             using var workStream = new MemoryStream(FilterSizeBytes * indexFilter.Length + signatureV1.Length + FilterSizeBytes);
             workStream.Write(signatureV1);
 
-            using (var gzip = new GZipStream(workStream, CompressionLevel.Optimal))
+            using (var gzip = new GZipStream(workStream, CompressionLevel.Optimal, true))
             {
                 gzip.WriteInt32BE(indexFilter.Length);
                 for (var i = 0; i < indexFilter.Length; i++)
@@ -203,13 +203,13 @@ public class Index
                     gzip.Write(bits, 0, bits.Length);
                 }
                 gzip.Flush();
-                
-                // upload
-                workStream.Flush();
-                indexSize = workStream.Position;
-                workStream.Position = 0;
-                indexUri.Save(workStream);
             }
+
+            // upload, once the compressor has written its last block and trailer
+            workStream.Flush();
+            indexSize = workStream.Position;
+            workStream.Position = 0;
+            indexUri.Save(workStream);
         }, AppConstants.RetryDelay);
 
         return indexSize;
