@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Solid.Common;
 using Solid.VCDiff;
 using Xunit;
+using Flag = Solid.Repository.Piece.Flag;
 
 namespace Solid.Tests;
 
@@ -255,6 +256,16 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
             RepositoryFixture.Ok(fx.Release("--create", "--source_metafile=v1.json", $"--source={id}p", "--source_type=piece", "--source_password=pw", $"--target={id}f"));
             Assert.True(SameTree(fx.Path_("v1"), fx.Path_(id + "f")), name);
         }
+
+        // a piece read from the release changes its stored form layer by layer and still gives its digest
+        var meta = Repository.MetaFile.Load(new Uri(fx.Path_("v1.json")), [0]);
+        using var release = new Repository.ReleaseStream(meta, new Repository.StorageSettings(new Uri(fx.Path_("v1/")), Repository.StorageType.File));
+        using var piece = new Repository.Piece(meta);
+        piece.Load(release, 3);
+        piece.Password = "pw";
+        foreach (var flags in new[] { Flag.Pad | Flag.GZip, Flag.GZip, Flag.GZip | Flag.AES256, Flag.AES256 })
+            piece.ApplyFlags(flags, 3);
+        Assert.Equal(meta.Pieces.Digests[3], piece.Digest(3));
     }
 
     [Fact]

@@ -490,11 +490,12 @@ namespace Solid.Repository
 
         public void ApplyFlags(Flag storageFlags, List<MetaFile.PadRange> padding, long offset)
         {
-            if (!storageFlags.HasFlag(Flag.AES256))
+            // An inner layer (pad, then gzip) changes only once the layers over it are undone.
+            if (!storageFlags.HasFlag(Flag.AES256) || (flags & (Flag.GZip | Flag.Pad)) != (storageFlags & (Flag.GZip | Flag.Pad)))
             {
                 AESDecrypt(256);
             }
-            if (!storageFlags.HasFlag(Flag.GZip))
+            if (!storageFlags.HasFlag(Flag.GZip) || (flags & Flag.Pad) != (storageFlags & Flag.Pad))
             {
                 GZipInflate();
             }
