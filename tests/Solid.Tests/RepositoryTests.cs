@@ -266,6 +266,12 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         foreach (var flags in new[] { Flag.Pad | Flag.GZip, Flag.GZip, Flag.GZip | Flag.AES256, Flag.AES256 })
             piece.ApplyFlags(flags, 3);
         Assert.Equal(meta.Pieces.Digests[3], piece.Digest(3));
+
+        // the release's last bytes, sought from its end
+        var tail = new byte[5];
+        release.Seek(-5, SeekOrigin.End);
+        release.ReadExactly(tail);
+        Assert.Equal(File.ReadAllBytes(fx.Path_("v1/sub/c.txt"))[^5..], tail);
     }
 
     [Fact]

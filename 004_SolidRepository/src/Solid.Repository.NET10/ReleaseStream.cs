@@ -185,7 +185,7 @@ namespace Solid.Repository
                     break;
 
                 case SeekOrigin.End:
-                    seekToPosition = this.Length - offset;
+                    seekToPosition = this.Length + offset;
                     break;
 
                 case SeekOrigin.Current:
