@@ -77,7 +77,7 @@ public class AddressCache(short nearSize, short sameSize)
         {
             address = near[mode - 2] + VarInt.ReadVarInt64(addressStream!);
         }
-        else if (mode <= near.Length + same.Length + 1)
+        else if (mode <= LastMode())
         {
             var b = addressStream!.ReadByte();
             if (b < 0)
