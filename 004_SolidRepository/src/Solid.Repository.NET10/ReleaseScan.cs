@@ -252,6 +252,7 @@ namespace Solid.Repository
             }
 
             totalOverlap = 0;
+            totalProcessed = 0;
             numberOfWorkers = CalculateSplit(numberOfWorkers);
             this.numberOfWorkers = numberOfWorkers;
             splitSize = (TotalLength / numberOfWorkers);
