@@ -124,7 +124,7 @@ namespace Solid.Repository
 
         bool HasSignatureVersion1()
         {
-            if (Data.Length < signatureV1.Length)
+            if (DataUsed < signatureV1.Length + sizeof(ushort))
             {
                 return false;
             }
