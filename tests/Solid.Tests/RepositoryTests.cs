@@ -131,6 +131,10 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         Assert.Equal(["a.bin", "b.bin", "z_empty"], files.Select(f => (string)f["name"]!));
         Assert.Equal([150000L, 65536L, 0L], files.Select(f => (long)f["size"]!));
         Assert.All(files, f => Assert.Equal(1700000000L, (long)f["mtime"]!));
+
+        // attributes given as a number with the link bit, on files that are no links
+        RepositoryFixture.Ok(fx.Meta($"--metafile={m}", "--add=v1/sub/", "--attr=8"));
+        Assert.Equal(8, (int)fx.Json(m)["files"]![3]!["attr"]!);
     }
 
     [Fact]

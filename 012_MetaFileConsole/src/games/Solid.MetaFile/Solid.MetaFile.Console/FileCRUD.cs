@@ -86,7 +86,7 @@ namespace Solid.MetaFile.ConsoleApp
 
                 if ((attributes & AttributeFlag.Reparse) == AttributeFlag.Reparse)
                 {
-                    file.Link = locationInfo.Link.Replace('\\', '/');
+                    file.Link = locationInfo.Link?.Replace('\\', '/');
                 }
 
                 meta.Files.Add(file);
