@@ -153,6 +153,10 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
         var files = fx.Json(m)["files"]!;
         Assert.Equal([5, 5, null, null], files.Select(f => (int?)f["attr"]));
         Assert.Equal([42L, 42L, null, null], files.Select(f => (long?)f["mtime"]));
+
+        // several letters without a sign set all of them
+        RepositoryFixture.Ok(fx.Meta($"--metafile={m}", "--modify=*.bin", "--attr=hx"));
+        Assert.Equal([6, 6, null, null], fx.Json(m)["files"]!.Select(f => (int?)f["attr"]));
     }
 
     [Fact]

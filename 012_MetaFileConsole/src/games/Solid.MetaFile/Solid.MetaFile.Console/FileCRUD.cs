@@ -242,6 +242,12 @@ namespace Solid.MetaFile.ConsoleApp
                                 default:
                                     break;
                             }
+
+                            // Letters after the first one without a sign add to it.
+                            if (found && flag == UpdateFlags.None)
+                            {
+                                flag = UpdateFlags.Add;
+                            }
                         }
 
                         if (found == false)
