@@ -236,6 +236,14 @@ public class TransferTests
         string folder = Guid.NewGuid().ToString("N");
         RoundTrip($"velrerix+s3://vbucket/{folder}/");
         Assert.Equal("charlie", File.ReadAllText(Path.Combine(StandIns.AxisStub.Dir, "s3", "vbucket", folder, "sync(1)", "sub", "deep", "c.txt")));
+
+        // a token about to run out is renewed from stdin, also after a new token that fails
+        var dir = Directory.CreateTempSubdirectory("renew").FullName;
+        var stdin = $"velrerix+s3://vbucket/{folder}/sync(1)/sub/b.txt\nback/\n\n{StandIns.AxisStub.MintToken("exp=-60")}\n{StandIns.AxisStub.MintToken("exp=86400")}\n";
+        var renew = StandIns.Run("001_ConsoleTransfer", "Solid.Transfer.ConsoleApp", ["--copy"], stdin, StandIns.AxisStub.MintToken("exp=200"), dir, S3Env(home.Value));
+        Assert.Equal(0, renew.ExitCode);
+        Assert.Contains("Waiting for new access token", renew.Output);
+        Assert.Equal("bravo!", File.ReadAllText(Path.Combine(dir, "back", "b.txt")));
     }
 
     [Fact]

@@ -353,7 +353,7 @@ namespace Solid.Common
                 }
 
                 PreviousAccessTokenEndpoint = AccessToken.Endpoint;
-                accessTokenLazy = new Lazy<AxisAccessToken>(RefreshPopulateAccessToken);
+                accessTokenLazy = new Lazy<AxisAccessToken>(RefreshPopulateAccessToken, LazyThreadSafetyMode.PublicationOnly);
             }
         }
 
