@@ -45,6 +45,8 @@ public class CommonTests
         var expanded = "cache at ${{pathJoin(userHome(), '.snxd', 'cache')}}".ExpandExpression(ExpressionFunctionFlags.Directory, null);
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         Assert.Equal("cache at " + Path.Combine(home, ".snxd", "cache"), expanded);
+        // a backslash stays unless an expression follows it
+        Assert.Equal(@"C:\$Recycle.Bin ${{x}}", @"C:\$Recycle.Bin \${{x}}".ExpandExpression(ExpressionFunctionFlags.Directory, null));
     }
 
     [Fact]
@@ -52,6 +54,7 @@ public class CommonTests
     {
         var variables = new Dictionary<string, object> { { "target", new Dictionary<string, object> { { "digest", "abcdef" } } } };
         Assert.Equal("abc", "${{left(target.digest, 3)}}".ExpandExpression(ExpressionFunctionFlags.None, variables));
+        Assert.Equal("True False True", "${{null != 'v1'}} ${{null != null}} ${{target.digest != null}}".ExpandExpression(ExpressionFunctionFlags.None, variables));
     }
 
     [Fact]

@@ -172,11 +172,11 @@ namespace Solid.Common.Expression
                 case ExpressionTokenType.Null:
                     if (rhs.Type != ExpressionTokenType.Null)
                     {
-                        return new ExpressionToken(ExpressionTokenType.Boolean, position, false);
+                        return new ExpressionToken(ExpressionTokenType.Boolean, position, true);
                     }
                     else
                     {
-                        return new ExpressionToken(ExpressionTokenType.Boolean, position, true);
+                        return new ExpressionToken(ExpressionTokenType.Boolean, position, false);
                     }
 
                 case ExpressionTokenType.String:
@@ -186,7 +186,7 @@ namespace Solid.Common.Expression
                     }
                     else if (rhs.Type == ExpressionTokenType.Null)
                     {
-                        return new ExpressionToken(ExpressionTokenType.Boolean, position, false);
+                        return new ExpressionToken(ExpressionTokenType.Boolean, position, true);
                     }
 
                     break;

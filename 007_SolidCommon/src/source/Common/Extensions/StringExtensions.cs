@@ -496,7 +496,7 @@ namespace Solid.Common.Extensions
 
                 if (source[sourceIndex] == ExprPrefix[prefixCount])
                 {
-                    if( prefixCount == 0 && sourceIndex > 0 && source[sourceIndex-1] == '\\')
+                    if( prefixCount == 0 && sourceIndex > 0 && source[sourceIndex-1] == '\\' && source.AsSpan(sourceIndex).StartsWith(ExprPrefix))
                     {
                         source = source.Remove(sourceIndex-1,1);
                     }
