@@ -71,6 +71,10 @@ public class CommonTests
         Assert.Equal("WARNING", json["type"]!.ToString());
         Assert.Equal("hello", json["message"]!.ToString());
         Assert.Equal(3, (int)json["count"]!);
+
+        // the class is the one that made the message, through any constructor
+        Assert.Equal(nameof(CommonTests), new LogMessage("made here").Info["class"]);
+        Assert.Equal(nameof(CommonTests), new LogMessage(LogMessageType.Debug).Info["class"]);
     }
 
     [Fact]

@@ -73,7 +73,7 @@ namespace Solid.Common.Logging
             Type = LogMessageType.Info;
 
             Info["thread"] = Environment.CurrentManagedThreadId;
-            StackFrame frame = new StackTrace().GetFrame(3);
+            StackFrame frame = new StackTrace().GetFrames().FirstOrDefault(f => f.GetMethod()?.DeclaringType is Type t && t.Namespace != typeof(LogMessage).Namespace && t != typeof(AsyncStatusExtensions));
             if (frame != null)
             {
                 System.Reflection.MethodBase methBase = frame.GetMethod();
