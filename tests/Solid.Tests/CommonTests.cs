@@ -58,6 +58,28 @@ public class CommonTests
     }
 
     [Fact]
+    public void HelpersKeepPlainValues()
+    {
+        // JSON arrays hold plain values, as objects do
+        var json = JObject.Parse("{\"list\": [\"a\", 1]}").ToDictionary();
+        Assert.Equal(new object[] { "a", 1L }, json["list"]);
+
+        // a relative location that the converter wrote is read back
+        var converter = new JsonUriConverter();
+        var relative = new Uri("pieces/a.bin", UriKind.Relative);
+        Assert.Equal(relative, Newtonsoft.Json.JsonConvert.DeserializeObject<Uri>(Newtonsoft.Json.JsonConvert.SerializeObject(relative, converter), converter));
+
+        // properties the target lacks are skipped
+        var builder = new UriBuilder();
+        builder.CopyProperties(new { Host = "example.com", Size = 3 });
+        Assert.Equal("example.com", builder.Host);
+
+        // a struct is not read past the end of the data
+        using var reader = new BinaryReader(new MemoryStream(new byte[] { 0xcf, 0xfa, 0xed, 0xfe }));
+        Assert.Equal(0u, reader.ReadStruct<Solid.MachO.MACH_HEADER>().CommandCount);
+    }
+
+    [Fact]
     public void LogMessagePrintsAsTextAndJsonAndHidesSecrets()
     {
         var message = new LogMessage(LogMessageType.Warning, "hello", new Dictionary<string, object> { { "Count", 3 }, { "Password", "hunter2" } });

@@ -52,7 +52,7 @@ namespace Solid.Common.Extensions
                 else if (Current is JArray)
                     Result[i] = ((JArray)Current).ToArray(PropertyNameCaseInsensitive);
                 else
-                    Result[i] = Current;
+                    Result[i] = Current.ToObject<object>();
             }
             return Result;
         }

@@ -13,7 +13,7 @@ namespace Solid.Common
         {
             if (reader.TokenType == JsonToken.String)
             {
-                return new Uri((String)reader.Value);
+                return new Uri((String)reader.Value, UriKind.RelativeOrAbsolute);
             }
             else if (reader.TokenType == JsonToken.Null)
             {

@@ -16,6 +16,7 @@ namespace Solid.Common.Extensions {
         }
         public static T ReadStruct<T>(this BinaryReader reader, Endianness endianness = Endianness.LittleEndian, int startOffset = 0) where T : struct {
             var data = reader.ReadBytes(Marshal.SizeOf(typeof(T)));
+            Array.Resize(ref data, Marshal.SizeOf(typeof(T))); // past the end of the data the struct reads zeros
             return ToStruct<T>(data, endianness, startOffset);
         }
 

@@ -67,7 +67,7 @@ namespace Solid.Common.Extensions {
                 // Get the matching property in the destination object  
                 var targetProperty = targetInstance.GetType().GetProperty(sourceProperty.Name);
                 // value from source assigned to the destination  
-                targetProperty.SetValue(targetInstance, sourceProperty.GetValue(sourceInstance, null), null);
+                targetProperty?.SetValue(targetInstance, sourceProperty.GetValue(sourceInstance, null), null);
             }
         }
     }
