@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
+using Solid.Common.Extensions;
+using Solid.Common.Uris;
 using Xunit;
 
 namespace Solid.Tests;
@@ -147,6 +149,11 @@ public class TransferTests
         stop = Transfer(dir, "src/\n\n", "--list", "--hidden", "--start_after=src/sub/deep/c.txt", "--limit=1").Stop;
         Assert.Single(stop["found"]!);
         Assert.DoesNotContain("deep", (string)stop["found"]![0]!["location"]!);
+
+        // a plain folder is no link; an entry without attributes still lists
+        var folder = new Uri(Path.Combine(dir, "src", "sub")).Info(true);
+        Assert.False(folder.Attributes!.Value.HasFlag(Solid.Common.AttributeFlag.SymLink));
+        Assert.Equal(string.Empty, new UriInfo(folder.Location, 0, null, null, null).ToDictionary()["Attributes"]);
     }
 
     [Fact]
@@ -185,6 +192,10 @@ public class TransferTests
 
         var list = Transfer(dir, $"{web}sub/deep/c.txt\n{web}nope.txt\n\n", "--list", "--ignore_404").Stop;
         Assert.Equal(7, (int)list["found"]!.Single()["length"]!);
+
+        // a generated page has no Last-Modified: its time is left out
+        var page = Transfer(dir, $"{web}sub\n\n", "--list").Stop["found"]!.Single();
+        Assert.Null(page["modifiedTime"]);
     }
 
     /// <summary>Sync, delete, list and copy through a storage root (s3, velrerix+s3, ns), checked by reading back.</summary>

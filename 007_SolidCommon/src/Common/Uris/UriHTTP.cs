@@ -56,7 +56,7 @@ public class UriHTTP
         return new UriInfo(
             location,
             httpResponse.Content.Headers.ContentLength.GetValueOrDefault(),
-            httpResponse.Content.Headers.LastModified.GetValueOrDefault().ToUniversalTime().ToUnixTimeSeconds(),
+            httpResponse.Content.Headers.LastModified?.ToUniversalTime().ToUnixTimeSeconds(),
             AttributeFlag.None,
             null);
     }

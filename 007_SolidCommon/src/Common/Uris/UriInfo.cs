@@ -58,7 +58,7 @@ public class UriInfo
         if (ModifiedTime.HasValue)
             info.Add("ModifiedTime", ModifiedTime);
 
-        if (Attributes!.Value.HasFlag(AttributeFlag.SymLink))
+        if (Attributes.HasValue && Attributes.Value.HasFlag(AttributeFlag.SymLink))
             info.Add("Link", Link);
 
         return info;

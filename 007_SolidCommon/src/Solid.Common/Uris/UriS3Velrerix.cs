@@ -61,7 +61,7 @@ internal static class UriS3Velrerix
 
         using var response = NotFound(location, () => AxisClient.EntitlementHeadAsync(location).GetAwaiter().GetResult());
         return new UriInfo(location, response.Content.Headers.ContentLength.GetValueOrDefault(),
-            response.Content.Headers.LastModified.GetValueOrDefault().ToUnixTimeSeconds(), AttributeFlag.None, null);
+            response.Content.Headers.LastModified?.ToUnixTimeSeconds(), AttributeFlag.None, null);
     }
 
     internal static UriStream ToReadableStream(Uri location, long startPosition)

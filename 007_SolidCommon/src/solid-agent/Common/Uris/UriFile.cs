@@ -122,7 +122,7 @@ internal class UriFile
 
             return new UriInfo(location, 0,
                 dirInfo.LastWriteTimeUtc.ToUnixTime(),
-                attributes | AttributeFlag.SymLink | AttributeFlag.Directory,
+                attributes | (dirInfo.IsSymbolic() ? AttributeFlag.SymLink : AttributeFlag.None) | AttributeFlag.Directory,
                 dirInfo.LinkPath()
             );
         }
