@@ -116,7 +116,7 @@ namespace Solid.Common.Signing
                 var payload = new JObject
                 {
                     { "alg", GetSignatureAlgorithm(algorithm) },
-                    { "value", Convert.ToBase64String(data.ToHash(algorithm)) }
+                    { "value", Jws.Base64UrlEncode(data.ToHash(algorithm)) }
                 };
 
                 request.Content = new StringContent(payload.ToString(Newtonsoft.Json.Formatting.None), Encoding.UTF8, "application/json");

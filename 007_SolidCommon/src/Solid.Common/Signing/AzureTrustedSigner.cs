@@ -34,6 +34,7 @@ namespace Solid.Common.Signing
         private string regionEndpointUrl;
         private string account;
         private string profile;
+        private AuthenticationHeaderValue authorization;
 
         private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(Common.Uris.UriHTTP.Timeout) };
 
@@ -72,7 +73,7 @@ namespace Solid.Common.Signing
             regionEndpointUrl = endpoint.TrimEnd('/');
             this.account = account;
             this.profile = profile;
-            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(accessToken.TokenType, accessToken.Token);
+            authorization = new AuthenticationHeaderValue(accessToken.TokenType, accessToken.Token);
 
             // Acquire work certificates
             using RandomNumberGenerator rng = RandomNumberGenerator.Create();
@@ -96,7 +97,7 @@ namespace Solid.Common.Signing
             // https://codesigningaccounts.{region}.codesigning.azure.net/codesigningaccounts/{codeSigningAccountName}/certificateprofiles/{certificateProfileName}/sign/{operationId}?api-version=2022-06-15-preview
 
             string requestUri = $"{regionEndpointUrl}/codesigningaccounts/{account}/certificateprofiles/{profile}/sign/{operationId}?api-version=2022-06-15-preview";
-            using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
+            using var request = new HttpRequestMessage(HttpMethod.Get, requestUri) { Headers = { Authorization = authorization } };
             using var response = httpClient.Send(request);
             response.EnsureSuccessStatusCodeEx();
             var responseTask = response.Content.ReadAsStringAsync();
@@ -135,7 +136,7 @@ namespace Solid.Common.Signing
                 ["digest"] = Convert.ToBase64String(data.ToHash(algorithm)),
             };
             string requestUri = $"{regionEndpointUrl}/codesigningaccounts/{account}/certificateprofiles/{profile}/sign?api-version=2022-06-15-preview";
-            using var request = new HttpRequestMessage(HttpMethod.Post, requestUri) { Content = new StringContent(requestJson.ToString(), Encoding.UTF8, "application/json") };
+            using var request = new HttpRequestMessage(HttpMethod.Post, requestUri) { Content = new StringContent(requestJson.ToString(), Encoding.UTF8, "application/json"), Headers = { Authorization = authorization } };
             using var response = httpClient.Send(request);
             response.EnsureSuccessStatusCodeEx();
             var responseTask = response.Content.ReadAsStringAsync();

@@ -372,7 +372,7 @@ namespace Solid.Common.Signing
                 throw new FileLoadException("Certificate not found in store.", identity);
             }
 
-            X509Certificate2? cert = certificates.SingleOrDefault(certificate => certificate.HasPrivateKey);
+            X509Certificate2? cert = certificates.FirstOrDefault(certificate => certificate.HasPrivateKey);
             if (cert == null)
             {
                 throw new FileLoadException("Certificate must contain a private key.");
@@ -559,7 +559,7 @@ namespace Solid.Common.Signing
         {
             using HMAC hmac = SupportedAlgorithms.CreateHMAC(algorithm);
             hmac.Key = key;
-            return ((ReadOnlySpan<byte>)hmac.ComputeHash(data)).SequenceEqual(signature);
+            return CryptographicOperations.FixedTimeEquals(hmac.ComputeHash(data), signature);
         }
 
         public byte[] Encrypt(byte[] data, RSAEncryptionPadding padding)
