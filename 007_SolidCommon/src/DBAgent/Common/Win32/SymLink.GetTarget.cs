@@ -50,15 +50,16 @@ public static class SymLink
                     IoctlCommandGetReparsePoint, IntPtr.Zero, 0,
                     outBuffer, outBufferSize,
                     out var bytesReturned, IntPtr.Zero);
+                var lastError = Marshal.GetHRForLastWin32Error();
 
                 fileHandle.Close();
 
                 if (!success)
                 {
-                    if (Marshal.GetHRForLastWin32Error() == unchecked((int)PathNotAReparsePoint))
+                    if (lastError == unchecked((int)PathNotAReparsePoint))
                         return null;
 
-                    Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                    Marshal.ThrowExceptionForHR(lastError);
                 }
 
                 reparseData = (ReparseData)Marshal.PtrToStructure(outBuffer, typeof(ReparseData))!;
