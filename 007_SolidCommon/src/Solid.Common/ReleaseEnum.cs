@@ -67,7 +67,7 @@ namespace Solid.Common
 						{
 							tmLast = tmNow;
 							dbLastProgress = dbProgress;
-							OnProgress(dbProgress);
+							OnProgress?.Invoke(dbProgress);
 						}
 					}
 				}
@@ -128,18 +128,23 @@ namespace Solid.Common
 			}
 
 			// Produce jobs
-			new ReleaseEnum()
+			try
 			{
-				OnProgress = OnProgress,
-				OnPiece = (Index, Buffer, BufferUsed) =>
+				new ReleaseEnum()
 				{
-					if (OnPiece != null)
-						OnPiece(Index, Buffer, BufferUsed);
-					ConcurrentJobs.Add(new PieceTask(Index, Buffer, BufferUsed, Release.Meta.PieceLength), CancelTokenSource.Token);
-				}
-			}.PieceLinear(Worker, Release, Scan);
-
-			ConcurrentJobs.CompleteAdding();
+					OnProgress = OnProgress,
+					OnPiece = (Index, Buffer, BufferUsed) =>
+					{
+						if (OnPiece != null)
+							OnPiece(Index, Buffer, BufferUsed);
+						ConcurrentJobs.Add(new PieceTask(Index, Buffer, BufferUsed, Release.Meta.PieceLength), CancelTokenSource.Token);
+					}
+				}.PieceLinear(Worker, Release, Scan);
+			}
+			finally
+			{
+				ConcurrentJobs.CompleteAdding();
+			}
 			Task.WaitAll(lstTask.ToArray());
 		}
 	}

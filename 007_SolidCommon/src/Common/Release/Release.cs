@@ -363,7 +363,7 @@ namespace Solid.Common
 
                 if (Target != null)
                 {
-                    if (MetaFileUri.AbsolutePath.ToLower().StartsWith(Target.AbsoluteUri.ToLower().FixUrlSlash(true)))
+                    if (MetaFileUri.AbsoluteUri.ToLower().StartsWith(Target.AbsoluteUri.ToLower().FixUrlSlash(true)))
                     {
                         foreach (var DirUri in MetaFileUri.Ancestors(Target))
                             DirsToDelete.Add(DirUri);

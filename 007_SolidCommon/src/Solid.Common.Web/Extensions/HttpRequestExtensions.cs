@@ -20,11 +20,14 @@ namespace Solid.Common.Extensions
                 }
             }
 
-            foreach (var Address in Dns.GetHostAddresses(Dns.GetHostName()))
+            if (Request.IsLocal)
             {
-                if (Address.AddressFamily == AddressFamily.InterNetwork)
+                foreach (var Address in Dns.GetHostAddresses(Dns.GetHostName()))
                 {
-                    return Address;
+                    if (Address.AddressFamily == AddressFamily.InterNetwork)
+                    {
+                        return Address;
+                    }
                 }
             }
 

@@ -68,7 +68,14 @@ namespace Solid.Common.Dictionary
                     // foreach line after splitting
                     foreach (object s in str.Split('\n'))
                     {
-                        l.Add((T)s);
+                        if ((s.GetType() != typeof(T)) && Parse(s, out object retVal))
+                        {
+                            l.Add((T)retVal);
+                        }
+                        else
+                        {
+                            l.Add((T)s);
+                        }
                     }
                 }
                 else
@@ -88,6 +95,11 @@ namespace Solid.Common.Dictionary
                 }
 
                 return l;
+            }
+
+            if ((source != null) && (source.GetType() != typeof(T)) && Parse(source, out object value))
+            {
+                return new List<T> { (T)value };
             }
 
             return new List<T> { (T)source };

@@ -122,6 +122,7 @@ namespace Solid.Common.Limelight {
             }
 
             if (HttpStatusCode != 200 || ApiStatus != 0) {
+                Response.Dispose();
                 throw new AgileException(ApiStatus, HttpStatusCode, $"HTTP {Request.Method} failed Url={Request.RequestUri.OriginalString}, ApiStatus={ApiStatus}, HttpStatus={HttpStatusCode}");
             }
 
