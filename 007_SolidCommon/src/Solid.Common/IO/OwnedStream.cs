@@ -40,7 +40,12 @@ namespace Solid.Common.IO
             return read;
         }
 
-        public override long Seek(long offset, SeekOrigin origin) => inner.Seek(offset, origin);
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            var before = inner.Position;
+            position += inner.Seek(offset, origin) - before;
+            return position;
+        }
         public override void SetLength(long value) => inner.SetLength(value);
         public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
 

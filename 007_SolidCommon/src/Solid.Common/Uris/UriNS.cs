@@ -109,7 +109,15 @@ internal static class UriNS
         // Position and Length are those of the file (as for local files).
         using var response = Request(location, HttpMethod.Get, location.AbsolutePath, "version=1&action=download");
         var stream = new DiskBackedMemoryStream();
-        response.Content.ReadAsStream().CopyTo(stream);
+        try
+        {
+            response.Content.ReadAsStream().CopyTo(stream);
+        }
+        catch
+        {
+            stream.Dispose();
+            throw;
+        }
         stream.Position = startPosition;
         return new UriStream(stream, stream.Length, location);
     }

@@ -28,7 +28,7 @@ namespace Solid.Common
 
             if (rhs == null)
             {
-                return creator(lhs, comparer);
+                return lhs == null ? null : creator(lhs, comparer);
             }
 
             if (lhs == null)

@@ -40,7 +40,7 @@ namespace Solid.Common.Json {
                 foreach (var SubToken in Token as JArray) {
                     Objects.Add(ParseToken(SubToken));
                 }
-                return Token.ToObject<List<T>>();
+                return Objects;
             }
             return new List<T>() { ParseToken(Token) };
         }
