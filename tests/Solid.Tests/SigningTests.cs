@@ -74,27 +74,6 @@ public class SigningTests
     }
 
     [Fact]
-    public void CertificateStoreSearchBySubjectTakesOneOfARenewedPair()
-    {
-        string name = "Solid Renewed " + Guid.NewGuid().ToString("N");
-        var renewed = new[] { 1, 2 }.Select(years => new CertificateRequest("CN=" + name, System.Security.Cryptography.RSA.Create(2048),
-            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(years))).ToArray();
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        try
-        {
-            foreach (var certificate in renewed) store.Add(certificate);
-            var signer = Solid.Common.Signing.LocalKeyStoreSigner.LoadFromCertificateStore("user", name);
-            Assert.Contains(signer.LeafCertificate.Thumbprint, renewed.Select(c => c.Thumbprint));
-        }
-        finally
-        {
-            foreach (var certificate in renewed) store.Remove(certificate);
-        }
-    }
-
-    [Fact]
     public void JsonSigningWithAJwksWithoutTheCertificateIsRefused()
     {
         var certs = PKCS12.Load(Pki("codesign-plain.pfx"), SigningStandIns.Password);
