@@ -30,7 +30,8 @@
 //        (15 min, HMAC with a key made at start) that this stand-in serves itself:
 //   HEAD|GET|PUT|DELETE /s3/<bucket>/<key>?method=..&expires=..&md5=..&signature=..   objects stored in
 //        <dir>/s3/<bucket>/<key>; GET honours Range; PUT checks the signed Content-MD5; method=list is a GET
-//        that answers an S3 ListBucketResult (XML) of the keys under <key> as the prefix.
+//        that answers an S3 ListBucketResult (XML) of the keys under <key> as the prefix, 1000 keys a page: a
+//        truncated page gives a NextContinuationToken, which &continuation-token=<token> takes for the next page.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -228,14 +229,18 @@ app.MapMethods("/s3/{**path}", ["GET", "HEAD", "PUT", "DELETE"], async (HttpCont
     switch (method)
     {
         case "list":
-            string bucket = path.Split('/')[0], prefix = path[bucket.Length..].TrimStart('/');
+            string bucket = path.Split('/')[0], prefix = path[bucket.Length..].TrimStart('/'), after = q["continuation-token"].ToString();
             var bucketDir = new DirectoryInfo(Path.Combine(s3Root, bucket));
             var items = (bucketDir.Exists ? bucketDir.EnumerateFiles("*", SearchOption.AllDirectories) : [])
                 .Select(f => (Key: Path.GetRelativePath(bucketDir.FullName, f.FullName).Replace('\\', '/'), File: f))
-                .Where(i => i.Key.StartsWith(prefix, StringComparison.Ordinal)).OrderBy(i => i.Key, StringComparer.Ordinal).ToList();
+                .Where(i => i.Key.StartsWith(prefix, StringComparison.Ordinal) && string.CompareOrdinal(i.Key, after) > 0).OrderBy(i => i.Key, StringComparer.Ordinal).ToList();
+            // pages of at most 1000 keys, as S3 answers; the last key of a page is the token for the next
+            bool truncated = items.Count > 1000;
+            items = items.Take(1000).ToList();
             XNamespace ns = "http://s3.amazonaws.com/doc/2006-03-01/";
             var xml = new XElement(ns + "ListBucketResult", new XElement(ns + "Name", bucket), new XElement(ns + "Prefix", prefix),
-                new XElement(ns + "KeyCount", items.Count), new XElement(ns + "IsTruncated", "false"),
+                new XElement(ns + "KeyCount", items.Count), new XElement(ns + "IsTruncated", truncated ? "true" : "false"),
+                truncated ? new XElement(ns + "NextContinuationToken", items[^1].Key) : null,
                 items.Select(i => new XElement(ns + "Contents", new XElement(ns + "Key", i.Key),
                     new XElement(ns + "LastModified", i.File.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")), new XElement(ns + "Size", i.File.Length))));
             return Results.Text(xml.ToString(), "application/xml");

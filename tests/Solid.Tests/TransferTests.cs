@@ -255,6 +255,12 @@ public class TransferTests
         Assert.Equal(0, renew.ExitCode);
         Assert.Contains("Waiting for new access token", renew.Output);
         Assert.Equal("bravo!", File.ReadAllText(Path.Combine(dir, "back", "b.txt")));
+
+        // more keys than one listing page holds
+        var many = Directory.CreateDirectory(Path.Combine(StandIns.AxisStub.Dir, "s3", "vbucket", folder, "many")).FullName;
+        for (int i = 0; i < 1001; i++)
+            File.WriteAllText(Path.Combine(many, $"{i:D4}.txt"), "x");
+        Assert.Equal(1001, (int)Transfer(MakeTree(), $"velrerix+s3://vbucket/{folder}/many/\n\n", "--list").Stop["filesFound"]!);
     }
 
     [Fact]

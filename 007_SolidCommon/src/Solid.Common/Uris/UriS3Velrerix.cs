@@ -28,30 +28,38 @@ internal static class UriS3Velrerix
 
     internal static void List(Uri location, List<UriInfo> uris, Uri? startAfter, int limit)
     {
-        // The "list" URL answers an S3 ListBucketResult of the keys under the location's path.
+        // The "list" URL answers an S3 ListBucketResult of the keys under the location's path, a page at a time:
+        // a truncated page gives a NextContinuationToken, which the same URL takes as continuation-token.
         var url = AxisClient.EntitlementPublishAsync("list", location).GetAwaiter().GetResult();
-        XDocument result;
-        using (var stream = new Uri(url).ToReadableStream())
-            result = XDocument.Load(stream);
-
-        var startKey = startAfter != null ? Uri.UnescapeDataString(startAfter.AbsolutePath).TrimStart('/') : null;
-        foreach (var item in result.Descendants().Where(e => e.Name.LocalName == "Contents"))
+        string? token = null;
+        do
         {
-            string Value(string name) => item.Elements().First(e => e.Name.LocalName == name).Value;
+            XDocument result;
+            using (var stream = new Uri(token == null ? url : $"{url}&continuation-token={Uri.EscapeDataString(token)}").ToReadableStream())
+                result = XDocument.Load(stream);
 
-            var key = Value("Key");
-            if (key.EndsWith('/') || (startKey != null && string.CompareOrdinal(key, startKey) <= 0))
-                continue;
-
-            lock (uris)
+            var startKey = startAfter != null ? Uri.UnescapeDataString(startAfter.AbsolutePath).TrimStart('/') : null;
+            foreach (var item in result.Descendants().Where(e => e.Name.LocalName == "Contents"))
             {
-                uris.Add(new UriInfo(UriS3.Location(location, key), long.Parse(Value("Size")),
-                    DateTime.Parse(Value("LastModified"), null, System.Globalization.DateTimeStyles.AdjustToUniversal).ToUnixTime(), AttributeFlag.None, null));
+                string Value(string name) => item.Elements().First(e => e.Name.LocalName == name).Value;
 
-                if (limit > 0 && uris.Count >= limit)
-                    return;
+                var key = Value("Key");
+                if (key.EndsWith('/') || (startKey != null && string.CompareOrdinal(key, startKey) <= 0))
+                    continue;
+
+                lock (uris)
+                {
+                    uris.Add(new UriInfo(UriS3.Location(location, key), long.Parse(Value("Size")),
+                        DateTime.Parse(Value("LastModified"), null, System.Globalization.DateTimeStyles.AdjustToUniversal).ToUnixTime(), AttributeFlag.None, null));
+
+                    if (limit > 0 && uris.Count >= limit)
+                        return;
+                }
             }
-        }
+
+            token = result.Descendants().FirstOrDefault(e => e.Name.LocalName == "IsTruncated")?.Value == "true"
+                ? result.Descendants().First(e => e.Name.LocalName == "NextContinuationToken").Value : null;
+        } while (token != null);
     }
 
     internal static UriInfo Info(Uri location, bool allowDirectory)
