@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Newtonsoft.Json.Linq;
 using Solid.Common;
 using Solid.Common.Expression;
@@ -77,6 +78,32 @@ public class CommonTests
         // a struct is not read past the end of the data
         using var reader = new BinaryReader(new MemoryStream(new byte[] { 0xcf, 0xfa, 0xed, 0xfe }));
         Assert.Equal(0u, reader.ReadStruct<Solid.MachO.MACH_HEADER>().CommandCount);
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    struct Pair
+    {
+        [Endian(Endianness.BigEndian)] public uint Big;
+        public uint Plain;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    struct Nested
+    {
+        public Pair Host;
+        [Endian(Endianness.BigEndian)] public Pair Big;
+        [Endian(Endianness.BigEndian), MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)] public Pair[] BigArray;
+    }
+
+    [Fact]
+    public void ReadStructSwapsNestedFieldsByTheirOwnEndianness()
+    {
+        // every uint is 01 02 03 04; only Host.Plain is little endian
+        var data = Enumerable.Repeat(new byte[] { 1, 2, 3, 4 }, 8).SelectMany(b => b).ToArray();
+        var nested = data.ToStruct<Nested>(Endianness.LittleEndian);
+        Assert.Equal((0x01020304u, 0x04030201u), (nested.Host.Big, nested.Host.Plain));
+        Assert.Equal((0x01020304u, 0x01020304u), (nested.Big.Big, nested.Big.Plain));
+        Assert.All(nested.BigArray, p => Assert.Equal((0x01020304u, 0x01020304u), (p.Big, p.Plain)));
     }
 
     [Fact]

@@ -61,7 +61,8 @@ namespace Solid.Common
                 Object[] attrs = field.GetCustomAttributes(typeof(EndianAttribute), false);
                 if (attrs != null && attrs.Length > 0)
                     fieldEndianness = ((EndianAttribute)attrs[0]).Endian;
-                if (BitConverter.IsLittleEndian == (fieldEndianness == Endianness.LittleEndian))
+                Type leafType = fieldType.IsArray ? fieldType.GetElementType() : fieldType;
+                if (BitConverter.IsLittleEndian == (fieldEndianness == Endianness.LittleEndian) && (leafType.IsPrimitive || leafType.IsEnum))
                     continue;
 
                 int offset = (int)Marshal.OffsetOf(type, field.Name);
@@ -91,14 +92,14 @@ namespace Solid.Common
                                 if (elementType.IsPrimitive)
                                     Array.Reverse(data, currentOffset, Marshal.SizeOf(elementType));
                                 else
-                                    Swap(fieldType.GetElementType(), data, endianness, currentOffset);
+                                    Swap(fieldType.GetElementType(), data, fieldEndianness, currentOffset);
                                 currentOffset += Marshal.SizeOf(elementType);
                             }
                         }
                     }
                 }
                 else
-                    Swap(fieldType, data, endianness, currentOffset);
+                    Swap(fieldType, data, fieldEndianness, currentOffset);
             }
         }
     }
