@@ -56,6 +56,16 @@ public class CommonTests
         var variables = new Dictionary<string, object> { { "target", new Dictionary<string, object> { { "digest", "abcdef" } } } };
         Assert.Equal("abc", "${{left(target.digest, 3)}}".ExpandExpression(ExpressionFunctionFlags.None, variables));
         Assert.Equal("True False True", "${{null != 'v1'}} ${{null != null}} ${{target.digest != null}}".ExpandExpression(ExpressionFunctionFlags.None, variables));
+
+        // a float variable keeps its fraction; a "!" without "=" is refused, not dropped
+        Assert.Equal("1.5", "${{ratio}}".ExpandExpression(ExpressionFunctionFlags.None, new Dictionary<string, object> { { "ratio", 1.5f } }));
+        Assert.Throws<ExpressionException>(() => "${{!true}}".ExpandExpression(ExpressionFunctionFlags.None, variables));
+
+        // numbers and booleans in an expanded dictionary or list stay as they are
+        var expanded = Expression.ExpandDictionary(ExpressionFunctionFlags.None,
+            new Dictionary<string, object> { { "count", 3 }, { "list", new List<object> { true, "left(target.digest, 2)" } } }, variables);
+        Assert.Equal(3, expanded["count"]);
+        Assert.Equal(new List<object> { true, "ab" }, expanded["list"]);
     }
 
     [Fact]

@@ -136,7 +136,7 @@ namespace Solid.Common.Expression
                 return ExpandList(Flags, listObject, Variables);
             }
 
-            return null;
+            return Token;
         }
 
         public bool Compare(Stack<ExpressionToken> PostfixNotation, IDictionary<string, object> Variables)
@@ -328,7 +328,7 @@ namespace Solid.Common.Expression
                     {
                         return new ExpressionToken(ExpressionTokenType.Null, qt.Position);
                     }
-                    else if ((obj is int) || (obj is float) || (obj is long))
+                    else if ((obj is int) || (obj is long))
                     {
                         return new ExpressionToken(ExpressionTokenType.Number, qt.Position, obj.ToString());
                     }
@@ -522,6 +522,10 @@ namespace Solid.Common.Expression
                             ParseBuilderFlush(TokenList, Builder, i, Data[i]);
                             chars_read = 1;
                             TokenList.Add(new ExpressionToken(ExpressionTokenType.Operator, i, new ExpressionOperator(2, ExpressionOperator.Association.Left, false, ExpressionComparisons.NotEqual)));
+                        }
+                        else
+                        {
+                            throw new ExpressionException(string.Format("{0}: Unable to identify {1}", i, Data[i]));
                         }
                         break;
 

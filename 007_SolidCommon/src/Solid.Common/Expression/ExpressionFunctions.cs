@@ -270,7 +270,7 @@ namespace Solid.Common.Expression
             }
 
             var s = arguments[0].StrValue;
-            var len = Math.Min(s.Length, (int)arguments[1].NumValue);
+            var len = Math.Min(s.Length, Math.Max((int)arguments[1].NumValue, 0));
             return new ExpressionToken(ExpressionTokenType.String, position, s.Substring(0, len));
         }
 
