@@ -117,6 +117,16 @@ public class CommonTests
     }
 
     [Fact]
+    public void SizesTakeAFractionAndWritersSeekPastTwoGigabytes()
+    {
+        Assert.Equal(1536L * 1024 * 1024, "1.5GB".ToByteSize());
+        Assert.Equal(4L * 1024 * 1024, "4mb".ToByteSize());
+
+        using var writer = new BinaryWriter(new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose));
+        Assert.Equal(5L << 30, writer.Seek(5L << 30, SeekOrigin.Begin));
+    }
+
+    [Fact]
     public void LogMessagePrintsAsTextAndJsonAndHidesSecrets()
     {
         var message = new LogMessage(LogMessageType.Warning, "hello", new Dictionary<string, object> { { "Count", 3 }, { "Password", "hunter2" } });

@@ -27,7 +27,7 @@ namespace Solid.Common.Extensions
 
         public static long Seek(this BinaryWriter Writer, long Offset, SeekOrigin Origin)
         {
-            return Writer.BaseStream.Seek((int)Offset, Origin);
+            return Writer.BaseStream.Seek(Offset, Origin);
         }
 
         public static void SeekPadding(this BinaryWriter Writer, uint Base, uint Offset)
@@ -750,7 +750,7 @@ namespace Solid.Common.Extensions
 
             Output = new StringBuilder();
             
-            while (Reader.BaseStream.Position < (Reader.BaseStream.Length - 2)) 
+            while (Reader.BaseStream.Position <= (Reader.BaseStream.Length - 2)) 
             {
                 Character = Encoding.Unicode.GetString(Reader.ReadBytes(2));
 
@@ -774,7 +774,7 @@ namespace Solid.Common.Extensions
 
             Output = new StringBuilder();
             
-            while (Reader.BaseStream.Position < (Reader.BaseStream.Length - 1)) 
+            while (Reader.BaseStream.Position <= (Reader.BaseStream.Length - 1)) 
             {
                 Character = (char)Reader.ReadByte();
 
@@ -823,7 +823,7 @@ namespace Solid.Common.Extensions
         {
             T Result;
 
-            using (FileStream Source = new FileStream(Path, FileMode.Open))
+            using (FileStream Source = new FileStream(Path, FileMode.Open, FileAccess.Read))
             {
                 Result = FromJsonStream<T>(Source);
             }
@@ -948,7 +948,7 @@ namespace Solid.Common.Extensions
 			
 			var Current = (long)0;
 
-			var Total = Input.Length;
+			var Total = Input.CanSeek ? Input.Length : 0;
 			
 			DateTime Now;
 			DateTime Prev;

@@ -121,7 +121,7 @@ namespace Solid.Common.Extensions
             var suffix = string.Empty;
             foreach (var ch in source)
             {
-                if (char.IsNumber(ch))
+                if (char.IsNumber(ch) || ch == '.')
                 {
                     numeric += ch;
                 }
@@ -131,7 +131,7 @@ namespace Solid.Common.Extensions
                 }
             }
 
-            long ret = Convert.ToInt64(numeric);
+            decimal ret = Convert.ToDecimal(numeric, CultureInfo.InvariantCulture);
             if (string.Compare(suffix, "GB", true) == 0)
             {
                 ret *= 1024 * 1024 * 1024;
@@ -149,7 +149,7 @@ namespace Solid.Common.Extensions
                 throw new ArgumentException("Unable to convert " + source);
             }
 
-            return ret;
+            return (long)ret;
         }
 
         public static string ToNoNullString(this char[] chars)
