@@ -134,6 +134,9 @@ public class TransferTests
         Assert.Equal(2, (int)stop["deleted"]!);
         Assert.False(Directory.Exists(Path.Combine(dir, "src", "sub")));
         Assert.Equal([".hidden=hidden", "a.txt=alpha"], Tree(Path.Combine(dir, "src")));
+
+        // the parent of a location with a query is its folder
+        Assert.Equal(new Uri("https://host/a/"), Solid.Common.Extensions.UriExtensions.Parent(new Uri("https://host/a/b.txt?version=2")));
     }
 
     [Fact]

@@ -150,7 +150,7 @@ namespace Solid.Common.Extensions
                 return null;
             }
 
-            var absoluteUri = uri.AbsoluteUri;
+            var absoluteUri = uri.GetLeftPart(UriPartial.Path);
             var _child_path_length = uri.Segments.Last().Length;
             return new Uri(absoluteUri.Substring(0, absoluteUri.Length - _child_path_length));
         }
