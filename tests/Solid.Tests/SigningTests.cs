@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -71,6 +72,18 @@ public class SigningTests
         var progress = new Collect();
         Assert.Null(PKCS12.Load(Pki("codesign.pfx"), "wrong", progress));
         Assert.Contains(progress.Messages, m => m.Type == LogMessageType.Error);
+    }
+
+    [Fact]
+    public void PemEcKeyWhosePrivateScalarStartsWithAZeroByteLoads()
+    {
+        ECParameters parameters;
+        do
+            parameters = ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportParameters(true);
+        while (parameters.D![0] != 0);
+
+        var key = (ECDsa)Solid.Common.Signing.LocalKeyStoreSigner.LoadPrivateKeyFromPem(ECDsa.Create(parameters).ExportECPrivateKeyPem());
+        Assert.Equal(parameters.D, key.ExportParameters(true).D);
     }
 
     [Fact]

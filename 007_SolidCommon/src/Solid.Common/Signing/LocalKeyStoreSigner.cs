@@ -185,7 +185,7 @@ namespace Solid.Common.Signing
                     key = ECDsa.Create(new ECParameters
                     {
                         Curve = curve.Value,
-                        D = ecKey.D.ToByteArrayUnsigned(),
+                        D = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray((ecKey.Parameters.Curve.FieldSize + 7) / 8, ecKey.D),
                         Q = new System.Security.Cryptography.ECPoint
                         {
                             X = point.AffineXCoord.GetEncoded(),
@@ -282,6 +282,7 @@ namespace Solid.Common.Signing
                     using MemoryStream certMemoryStream = new();
                     Retry.Do(() =>
                     {
+                        certMemoryStream.SetLength(0);
                         Uri uri;
                         FileInfo fileInfo = new(path);
                         if (fileInfo.Exists)
