@@ -311,7 +311,7 @@ namespace Solid.Common
                 throw new QueryException(String.Format("{0}: Invalid argument count", Position));
 
             string source = Arguments[0].StrValue;
-            int length = Math.Min(source.Length, (int)Arguments[1].NumValue);
+            int length = Math.Min(source.Length, Math.Max((int)Arguments[1].NumValue, 0));
             return new QueryToken(QueryTokenType.String, Position, source.Substring(0, length));
         }
 

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -108,31 +109,31 @@ namespace Solid.Common.Extensions
         public override void WriteValue(DateTime value)
         {
             base.WriteValue(value);
-            Write(Convert.ToString(value));
+            Write(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         public override void WriteValue(DateTimeOffset value)
         {
             base.WriteValue(value);
-            Write(Convert.ToString(value));
+            Write(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         public override void WriteValue(decimal value)
         {
             base.WriteValue(value);
-            Write(Convert.ToString(value));
+            Write(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         public override void WriteValue(double value)
         {
             base.WriteValue(value);
-            Write(Convert.ToString(value));
+            Write(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         public override void WriteValue(float value)
         {
             base.WriteValue(value);
-            Write(Convert.ToString(value));
+            Write(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
         public override void WriteValue(Guid value)

@@ -29,7 +29,7 @@ namespace Solid.Common
 
 		private int CalculateProgress(long Value, long Max)
 		{
-			int intPercentComplete = (int)((float)Value / (float)Max * 100);
+			int intPercentComplete = Max == 0 ? 0 : (int)((float)Value / (float)Max * 100);
 			return intPercentComplete;
 		}
 

@@ -24,7 +24,7 @@ namespace Solid.Common
             {
                 Status MyStatus = null;
 
-                if (Target.Scheme.ToLower() == "s3")
+                if (Target?.Scheme.ToLower() == "s3")
                 {
                     MyStatus = new Status();
                     MyStatus.User = Target.User();
@@ -334,7 +334,8 @@ namespace Solid.Common
                     FilesToDelete = DeletePieces(Meta, Target);
 
                 HashSet<Uri> DirsToDelete = new HashSet<Uri>();
-                DirsToDelete.Add(Target);
+                if (Target != null)
+                    DirsToDelete.Add(Target);
 
                 foreach (var FileUri in FilesToDelete)
                 {
@@ -342,8 +343,9 @@ namespace Solid.Common
                         FileUri.Delete();
                     }, TimeSpan.FromSeconds(RetryDelay), RetryCount);
 
-                    foreach (var DirUri in FileUri.Ancestors(Target))
-                        DirsToDelete.Add(DirUri);
+                    if (Target != null)
+                        foreach (var DirUri in FileUri.Ancestors(Target))
+                            DirsToDelete.Add(DirUri);
 
                     CurrentCount++;
 
