@@ -5,7 +5,7 @@ namespace Solid.Common.IO
 {
     /// <summary>
     /// Passes every call to the inner stream; disposing it also disposes the owner of that stream (e.g. an HttpResponseMessage).
-    /// Its Position is the start the inner stream was opened at plus the bytes read, as for a local file.
+    /// Its Position is the start the inner stream was opened at plus the bytes read and sought, as for a local file.
     /// </summary>
     public class OwnedStream : Stream
     {
