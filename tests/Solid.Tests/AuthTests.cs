@@ -5,7 +5,7 @@ namespace Solid.Tests;
 /// <summary>The access-token check every program runs, and the login console (003) against the sign-in stand-in.</summary>
 public class AuthTests
 {
-    const string Login = "003_SolidLoginConsole", LoginApp = "Solid.Login.ConsoleApp";
+    const string Login = "Solid.Login.ConsoleApp", LoginApp = "Solid.Login.ConsoleApp";
 
     static string StopToken(string output)
     {
