@@ -16,7 +16,7 @@ public class SignerTests
     public static readonly string[] Identity = { "--pkcs12=" + SigningStandIns.Pki("codesign.pfx"), "--password=" + SigningStandIns.Password };
 
     public static StandIns.Result Signer(string workDir, string[] args, string? token = null, IDictionary<string, string>? env = null)
-        => StandIns.Run("008_src", "Solid.Signer.ConsoleApp", args, token: token, workDir: workDir, env: env);
+        => StandIns.Run("Solid.Signer.ConsoleApp", "Solid.Signer.ConsoleApp", args, token: token, workDir: workDir, env: env);
 
     public static string[] Args(params string[] args) => args;
 
