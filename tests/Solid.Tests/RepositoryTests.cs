@@ -62,7 +62,7 @@ public class RepositoryFixture
 
     public StandIns.Result Meta(params string[] args) => StandIns.Run("012_MetaFileConsole", "Solid.MetaFile.ConsoleApp", args, workDir: Dir, env: Env);
     public StandIns.Result Release(params string[] args) => StandIns.Run("Solid.Release.ConsoleApp", "Solid.Release.ConsoleApp", args, workDir: Dir, env: Env);
-    public StandIns.Result UpdatePath(params string[] args) => StandIns.Run("009_SolidUpdatePathConsoleApp", "Solid.UpdatePath.ConsoleApp", args, workDir: Dir, env: Env);
+    public StandIns.Result UpdatePath(params string[] args) => StandIns.Run("Solid.UpdatePath.ConsoleApp", "Solid.UpdatePath.ConsoleApp", args, workDir: Dir, env: Env);
 
     public static StandIns.Result Ok(StandIns.Result result)
     {
