@@ -20,7 +20,7 @@ public class AuthTests
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("Cached: False", result.Output);
         // the new token passes another program's check
-        var check = StandIns.Run("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: StopToken(result.Output));
+        var check = StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: StopToken(result.Output));
         Assert.Contains("Sub: ci@clients", check.Output);
     }
 
@@ -55,7 +55,7 @@ public class AuthTests
     public void ProgramsRefuseBadTokens(string? mint, string error)
     {
         var token = mint == null ? "" : StandIns.AxisStub.MintToken(mint);
-        var result = StandIns.Run("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: token);
+        var result = StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: token);
         Assert.Equal(2, result.ExitCode);
         Assert.Contains(error, result.Output);
         Assert.DoesNotContain("Start", result.Output);

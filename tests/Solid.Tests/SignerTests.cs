@@ -23,7 +23,7 @@ public class SignerTests
     /// <summary>A JWKS made by the JWKS console from the code-signing certificate.</summary>
     public static JObject MakeJwks(string dir, string certificate)
     {
-        var made = StandIns.Run("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp", new[] { "--source=" + certificate, "--target=keys.jwks.json" }, workDir: dir);
+        var made = StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", new[] { "--source=" + certificate, "--target=keys.jwks.json" }, workDir: dir);
         Assert.True(made.ExitCode == 0, made.Output);
         return JObject.Parse(File.ReadAllText(Path.Combine(dir, "keys.jwks.json")));
     }

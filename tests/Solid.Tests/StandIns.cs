@@ -31,7 +31,7 @@ public static class StandIns
         return port;
     }
 
-    /// <summary>The built output of a project, e.g. Dll("010_SolidJWKSConsole", "Solid.JWKS.ConsoleApp").</summary>
+    /// <summary>The built output of a project, e.g. Dll("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp").</summary>
     public static string Dll(string folder, string name) => Path.Combine(Root, folder, "bin", configuration, "net10.0", name + ".dll");
 
     public static Process StartBackground(string dll, params string[] args) => StartProcess("dotnet", [dll, .. args]);
