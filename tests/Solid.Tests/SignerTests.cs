@@ -81,7 +81,7 @@ public class SignerTests
     {
         Directory.CreateDirectory(Path.Combine(dir, "src"));
         File.WriteAllText(Path.Combine(dir, "src", "readme.txt"), "read me");
-        var made = StandIns.Run("013_DmgTool", "Solid.DMG.ConsoleApp", new[] { "--source=src", "--target=out.dmg", "--volume=Vol" }, workDir: dir);
+        var made = StandIns.Run("Solid.DMG.ConsoleApp", "Solid.DMG.ConsoleApp", new[] { "--source=src", "--target=out.dmg", "--volume=Vol" }, workDir: dir);
         Assert.True(made.ExitCode == 0, made.Output);
 
         var result = Signer(dir, Args("--source=out.dmg", "--target=signed.dmg", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());
