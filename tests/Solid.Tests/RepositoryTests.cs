@@ -60,7 +60,7 @@ public class RepositoryFixture
 
     public string Path_(string name) => Path.Combine(Dir, name);
 
-    public StandIns.Result Meta(params string[] args) => StandIns.Run("012_MetaFileConsole", "Solid.MetaFile.ConsoleApp", args, workDir: Dir, env: Env);
+    public StandIns.Result Meta(params string[] args) => StandIns.Run("Solid.MetaFile.ConsoleApp", "Solid.MetaFile.ConsoleApp", args, workDir: Dir, env: Env);
     public StandIns.Result Release(params string[] args) => StandIns.Run("Solid.Release.ConsoleApp", "Solid.Release.ConsoleApp", args, workDir: Dir, env: Env);
     public StandIns.Result UpdatePath(params string[] args) => StandIns.Run("Solid.UpdatePath.ConsoleApp", "Solid.UpdatePath.ConsoleApp", args, workDir: Dir, env: Env);
 
