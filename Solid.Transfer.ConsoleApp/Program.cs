@@ -416,11 +416,11 @@ namespace Solid.Transfer.ConsoleApp
                             {
                                 foreach (UriInfo sourceUriInfo in uris)
                                 {
-                                    string tempSource = BasePathTrim(sourceUri, sourceUriInfo.Location);
+                                    string relativePath = BasePathTrim(sourceUri, sourceUriInfo.Location);
 
                                     if (
-                                        !tempSource.CompareWildcards(excludeMask, true) &&
-                                        tempSource.CompareWildcards(includeMask, true))
+                                        !relativePath.CompareWildcards(excludeMask, true) &&
+                                        relativePath.CompareWildcards(includeMask, true))
                                     {
                                         sourceList.Add(sourceUriInfo.Location.AbsoluteUri, sourceUriInfo);
                                     }
@@ -462,12 +462,12 @@ namespace Solid.Transfer.ConsoleApp
                                 {
                                     foreach (UriInfo targetUriInfo in uris)
                                     {
-                                        string tempSource = BasePathTrim(targetUri, targetUriInfo.Location);
+                                        string relativePath = BasePathTrim(targetUri, targetUriInfo.Location);
 
                                         // Calulate _when_ targets should be deleted.
                                         if (
-                                            !tempSource.CompareWildcards(excludeMask, true) &&
-                                            tempSource.CompareWildcards(includeMask, true))
+                                            !relativePath.CompareWildcards(excludeMask, true) &&
+                                            relativePath.CompareWildcards(includeMask, true))
                                         {
                                             targetList.Add(targetUriInfo.Location.AbsoluteUri, targetUriInfo);
                                         }
