@@ -48,8 +48,8 @@ namespace Solid.MetaFile.ConsoleApp
 
             var duplicates = meta.Pieces.Digests.GroupBy(x => x, new ArrayEqualityComparer<byte>()).Where(g => g.Count() > 1).Select(y => y.Key).ToList();
 
-        stopInfo.Add("PiecesDuplicated", duplicates.Count);
-        stopInfo.Add("PiecesTotal", meta.Pieces.Digests.Count);
+            stopInfo.Add("PiecesDuplicated", duplicates.Count);
+            stopInfo.Add("PiecesTotal", meta.Pieces.Digests.Count);
         }
 
         static void Main(string[] args)
@@ -398,10 +398,10 @@ namespace Solid.MetaFile.ConsoleApp
                 } 
                 else if (diff)
                 {
-                    var targetMeta = JsonSerializerEx.Load<Repository.MetaFile>(diffMetaFileUri);
-                    targetMeta.Build();
+                    var sourceMeta = JsonSerializerEx.Load<Repository.MetaFile>(diffMetaFileUri);
+                    sourceMeta.Build();
 
-                    Diff(meta, targetMeta, stopInfo);
+                    Diff(meta, sourceMeta, stopInfo);
                 }
                 else
                 {
