@@ -120,10 +120,10 @@ namespace Solid.MetaFile.ConsoleApp
 
                 foreach (var info in list)
                 {
-                    var str = Uri.UnescapeDataString(info.Location.AbsolutePath);
-                    if (str.StartsWith(pathStr, StringComparison.OrdinalIgnoreCase) == true)
+                    var locationPath = Uri.UnescapeDataString(info.Location.AbsolutePath);
+                    if (locationPath.StartsWith(pathStr, StringComparison.OrdinalIgnoreCase) == true)
                     {
-                        Add(meta, info, includeMask, excludeMask, str.Substring(pathStr.Length), syncAttributes, syncModifiedTime, index);
+                        Add(meta, info, includeMask, excludeMask, locationPath.Substring(pathStr.Length), syncAttributes, syncModifiedTime, index);
                     }
                 }
             }
@@ -132,9 +132,9 @@ namespace Solid.MetaFile.ConsoleApp
                 if (basePath != null)
                 {
                     string pathStr = Uri.UnescapeDataString(basePath.AbsolutePath).FixUrlSlash();
-                    var str = Uri.UnescapeDataString(list[0].Location.AbsolutePath);
+                    var locationPath = Uri.UnescapeDataString(list[0].Location.AbsolutePath);
                     
-                    Add(meta, list[0], includeMask, excludeMask, str.Substring(pathStr.Length), syncAttributes, syncModifiedTime, index);
+                    Add(meta, list[0], includeMask, excludeMask, locationPath.Substring(pathStr.Length), syncAttributes, syncModifiedTime, index);
                 }
                 else
                 {
@@ -207,9 +207,9 @@ namespace Solid.MetaFile.ConsoleApp
                         UpdateFlags flag = UpdateFlags.None;
                         bool found = false;
 
-                        foreach (char flags in syncAttributes)
+                        foreach (char letter in syncAttributes)
                         {
-                            switch (flags)
+                            switch (letter)
                             {
                                 case '+':
                                     flag = UpdateFlags.Add;
