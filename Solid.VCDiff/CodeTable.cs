@@ -84,8 +84,8 @@ public class CodeTable
     }
     private static Instruction[,] InitEntries()
     {
-        var entries = new Instruction[256, 2];
-        for (var i = 0; i < 256; ++i)
+        var entries = new Instruction[CodeTableSize, 2];
+        for (var i = 0; i < CodeTableSize; ++i)
         {
             entries[i, 0] = new Instruction();
             entries[i, 1] = new Instruction();
@@ -96,7 +96,7 @@ public class CodeTable
     public byte[] ToArray()
     {
         var result = new byte[3 * 512];
-        for (var i = 0; i < 256; i++)
+        for (var i = 0; i < CodeTableSize; i++)
         {
             result[i] = (byte) Entries[i, 0].Op;
             result[i + 256] = (byte) Entries[i, 1].Op;
