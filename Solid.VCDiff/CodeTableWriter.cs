@@ -84,10 +84,10 @@ public class CodeTableWriter
         var buffer = instructionsStream.GetBuffer(); // Don't use bytes
         if (lastOpCodeIndex >= 0)
         {
-            var lastOp = (Operation) buffer[lastOpCodeIndex];
+            var lastOpCode = buffer[lastOpCodeIndex];
             if (size <= 255)
             {
-                var secondOpCode = instructionMap!.FindSecondOpCode((byte) lastOp, op, (short) size, mode);
+                var secondOpCode = instructionMap!.FindSecondOpCode(lastOpCode, op, (short) size, mode);
                 if (secondOpCode != -1)
                 {
                     buffer[lastOpCodeIndex] = (byte) secondOpCode;
@@ -95,7 +95,7 @@ public class CodeTableWriter
                     return;
                 }
             }
-            var secondOpCode2 = instructionMap!.FindSecondOpCode((byte) lastOp, op, 0, mode);
+            var secondOpCode2 = instructionMap!.FindSecondOpCode(lastOpCode, op, 0, mode);
             if (secondOpCode2 != -1)
             {
                 buffer[lastOpCodeIndex] = (byte) secondOpCode2;
