@@ -118,12 +118,12 @@ public class AddressCache(short nearSize, short sameSize)
             }
         }
         
-        var m = (short) 0;
+        var mode = (short) 0;
         var bestAddr = address;
         var difHere = hereAddress - address;
         if (difHere < bestAddr)
         {
-            m = (short)1;
+            mode = (short)1;
             bestAddr = difHere;
         }
         for (var i = 0; i < near.Length; i++)
@@ -133,7 +133,7 @@ public class AddressCache(short nearSize, short sameSize)
             {
                 if (dif < bestAddr)
                 {
-                    m = (short)(FirstNearMode() + i);
+                    mode = (short)(FirstNearMode() + i);
                     bestAddr = dif;
                 }
             }
@@ -141,7 +141,7 @@ public class AddressCache(short nearSize, short sameSize)
 
         Update(address);
         encoded = bestAddr;
-        return m;
+        return mode;
     }
 
     private static short FirstNearMode()

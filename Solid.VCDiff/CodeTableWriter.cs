@@ -95,10 +95,10 @@ public class CodeTableWriter
                     return;
                 }
             }
-            var secondOpCode2 = instructionMap!.FindSecondOpCode(lastOpCode, op, 0, mode);
-            if (secondOpCode2 != -1)
+            var secondOpCodeVarSize = instructionMap!.FindSecondOpCode(lastOpCode, op, 0, mode);
+            if (secondOpCodeVarSize != -1)
             {
-                buffer[lastOpCodeIndex] = (byte) secondOpCode2;
+                buffer[lastOpCodeIndex] = (byte) secondOpCodeVarSize;
                 lastOpCodeIndex = -1;
                 instructionsStream.Write(VarInt.ToVarInt(size), 0, VarInt.VarIntLength(size));
                 return;
@@ -114,12 +114,12 @@ public class CodeTableWriter
                 return;
             }
         }
-        var firstOpCode2 = instructionMap!.FindFirstOpCode(op, 0, mode);
-        if (firstOpCode2 == -1)
+        var firstOpCodeVarSize = instructionMap!.FindFirstOpCode(op, 0, mode);
+        if (firstOpCodeVarSize == -1)
         {
             throw new KeyNotFoundException($"No matching opcound found ({op}) ({size}) ({mode})");
         }
-        instructionsStream.WriteByte((byte) firstOpCode2);
+        instructionsStream.WriteByte((byte) firstOpCodeVarSize);
         lastOpCodeIndex = (int) instructionsStream.Position - 1;
         instructionsStream.Write(VarInt.ToVarInt(size), 0, VarInt.VarIntLength(size));
     }
