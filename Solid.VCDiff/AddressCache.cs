@@ -123,7 +123,7 @@ public class AddressCache(short nearSize, short sameSize)
         var difHere = hereAddress - address;
         if (difHere < bestAddr)
         {
-            mode = (short)1;
+            mode = 1;
             bestAddr = difHere;
         }
         for (var i = 0; i < near.Length; i++)

@@ -262,7 +262,7 @@ public class CodeTableWriter
             {
                 var inst = codeTable.Get(op, j);
                 int size = inst.Size;
-                if (size == 0 && (byte) inst.Op != 0)
+                if (size == 0 && inst.Op != 0)
                 {
                     size = VarInt.ReadVarInt32(instructionsStream);
                 }
