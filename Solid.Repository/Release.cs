@@ -194,8 +194,8 @@ namespace Solid.Repository {
             int piecesProcessed = 0;
             Piece.RangeForEach(meta.Pieces.Digests.Count, AppConstants.ConcurrentRequests, AppConstants.UpdateInterval, () =>
             {
-                int processsed = Interlocked.Add(ref piecesProcessed, 0);
-                Log.Report(Math.Min((double)processsed / meta.Pieces.Digests.Count, 0.99), "Checking");
+                int processed = Interlocked.Add(ref piecesProcessed, 0);
+                Log.Report(Math.Min((double)processed / meta.Pieces.Digests.Count, 0.99), "Checking");
             },(start, end) => {
                 using (Piece currentPiece = new Piece(meta))
                 {

@@ -96,16 +96,16 @@ namespace Solid.Repository
 
         public static ReleaseScan CreateScanner(MetaFile meta, ReleaseScanType scanType)
         {
-            ReleaseScan d;
+            ReleaseScan scanner;
             if (scanType == ReleaseScanType.Rollsum)
             {
-                d = new ReleaseScanRollsum(meta);
+                scanner = new ReleaseScanRollsum(meta);
             }
             else
             {
-                d = new ReleaseScanFixed(meta);
+                scanner = new ReleaseScanFixed(meta);
             }
-            return d;
+            return scanner;
         }
 
         public long TotalLength

@@ -42,7 +42,7 @@ namespace Solid.Repository
                 minSize |= minSize >> 16;
                 minSize = minSize - (minSize >> 1);
 
-                var maxSize = minSize;
+                var avgSize = minSize;
 
                 minSize = minSize - (minSize >> 1);
 
@@ -53,7 +53,7 @@ namespace Solid.Repository
 
                 this.chunker = new GearHashChunker(
                     minSize,
-                    maxSize,
+                    avgSize,
                     meta.PieceLength,
                     currentPiece.Data)
                 {
