@@ -112,21 +112,21 @@ public class Index
                 var hash = splitter.MD5Algorithm.ComputeHash(slice, 0, bytesUsed);
 
                 // index slice in piece(s)
-                Tuple<int, long> _begin;
+                Tuple<int, long> begin;
                 try
                 {
-                    _begin = meta.PieceIndexByUnpaddedOffsetRolling(sliceOffset, sliceLastPieceIndex, sliceLastPieceOffset);
+                    begin = meta.PieceIndexByUnpaddedOffsetRolling(sliceOffset, sliceLastPieceIndex, sliceLastPieceOffset);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
-                    _begin = meta.PieceIndexByUnpaddedOffsetRolling(sliceOffset, 0, 0);
+                    begin = meta.PieceIndexByUnpaddedOffsetRolling(sliceOffset, 0, 0);
                 }
-                var _end = meta.PieceIndexByUnpaddedOffsetRolling(sliceOffset + bytesUsed - 1, _begin.Item1, _begin.Item2);
-                sliceLastPieceIndex = _end.Item1;
-                sliceLastPieceOffset = _end.Item2;
+                var end = meta.PieceIndexByUnpaddedOffsetRolling(sliceOffset + bytesUsed - 1, begin.Item1, begin.Item2);
+                sliceLastPieceIndex = end.Item1;
+                sliceLastPieceOffset = end.Item2;
 
                 var hashValue = hash[0] | (hash[1] << 8);
-                for (var pieceIndex = _begin.Item1; pieceIndex <= _end.Item1; pieceIndex += 1)
+                for (var pieceIndex = begin.Item1; pieceIndex <= end.Item1; pieceIndex += 1)
                     filters[pieceIndex].SetAtAtomic(hashValue, true);
                 sliceOffset += bytesUsed;
             };

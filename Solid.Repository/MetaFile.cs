@@ -202,11 +202,11 @@ namespace Solid.Repository
             long startOffset = startUnpaddedOffset;
             int pieceLength = PieceLength;
             for (int index = startIndex, uBound = Pieces.Digests.Count; index < uBound; index++) {
-                int indexPadLength = pieceLength - IndexPadLength(index);
-                if (offset >= startOffset && offset < (startOffset + indexPadLength)) {
+                int indexUnpaddedLength = pieceLength - IndexPadLength(index);
+                if (offset >= startOffset && offset < (startOffset + indexUnpaddedLength)) {
                     return new Tuple<int, long>(index, startOffset);
                 }
-                startOffset += indexPadLength;
+                startOffset += indexUnpaddedLength;
             }
 
             throw new ArgumentOutOfRangeException("Unable to find piece by offset (" + offset + ")");
@@ -215,11 +215,11 @@ namespace Solid.Repository
         public int PieceIndexByUnpaddedOffset(long offset) {
             long startOffset = 0;
             for (int index = 0; index < Pieces.Digests.Count; index++) {
-                int indexPadLength = PieceLength - IndexPadLength(index);
-                if (offset >= startOffset && offset < (startOffset + indexPadLength)) {
+                int indexUnpaddedLength = PieceLength - IndexPadLength(index);
+                if (offset >= startOffset && offset < (startOffset + indexUnpaddedLength)) {
                     return index;
                 }
-                startOffset += indexPadLength;
+                startOffset += indexUnpaddedLength;
             }
 
             throw new ArgumentOutOfRangeException("Unable to find piece by offset (" + offset + ")");

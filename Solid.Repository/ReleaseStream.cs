@@ -22,9 +22,9 @@ namespace Solid.Repository
         {
             this.Meta = meta;
             this.Settings = settings;
-            foreach (var itr in meta.Files)
+            foreach (var file in meta.Files)
             {
-                totalLength += itr.Length;
+                totalLength += file.Length;
             }
             if (settings.Storage == StorageType.File)
             {
@@ -122,24 +122,24 @@ namespace Solid.Repository
                 return this.Position;
             }
 
-            long start2 = 0;
+            long pieceStart = 0;
             for (var n = 0; n < Meta.Pieces.Digests.Count; n++)
             {
-                var end = start2 + Meta.PieceLength - Meta.IndexPadLength(n) - 1;
-                if ((offset >= start2) && (offset <= end))
+                var end = pieceStart + Meta.PieceLength - Meta.IndexPadLength(n) - 1;
+                if ((offset >= pieceStart) && (offset <= end))
                 {
-                    var index = (offset - start2);
+                    var piecePosition = (offset - pieceStart);
                     if ((n != lastIndex) || (Position > offset))
                     {
-                        if (!GotoStream(n, index))
+                        if (!GotoStream(n, piecePosition))
                         {
                             throw new ArgumentOutOfRangeException($"Offset out of bounds/failed to find stream ({offset})");
                         }
                     }
                     else
                     {
-                        var seekOffset = index - currentStream.Position;
-                        if ((seekOffset != 0) && (currentStream.Seek(seekOffset, SeekOrigin.Current) != index))
+                        var seekOffset = piecePosition - currentStream.Position;
+                        if ((seekOffset != 0) && (currentStream.Seek(seekOffset, SeekOrigin.Current) != piecePosition))
                         {
                             throw new ArgumentOutOfRangeException($"Offset out of bounds/internal seek failure ({offset})");
                         }
@@ -147,7 +147,7 @@ namespace Solid.Repository
                     this.SetPosition(offset);
                     return this.Position;
                 }
-                start2 = end + 1;
+                pieceStart = end + 1;
             }
 
             throw new ArgumentOutOfRangeException($"Offset out of bounds ({offset})");
