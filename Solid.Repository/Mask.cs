@@ -26,17 +26,17 @@ public class Mask
             () => Log.Report(Interlocked.Add(ref processedPieces, 0), totalPieces, "Creating"),
             (start, end) =>
             {
-                using var tpiece = new Piece(targetMeta);
+                using var targetPiece = new Piece(targetMeta);
                 using var sourceStream = new ReleaseStream(sourceMeta, source);
                 for (var pieceIndex = start; pieceIndex <= end; pieceIndex++)
                 {
                     var isSet = false;
 
                     // rebase target pieces
-                    var sreqs = targetMeta.BuildStorageRequests(pieceIndex);
-                    foreach (var sreq in sreqs)
+                    var requests = targetMeta.BuildStorageRequests(pieceIndex);
+                    foreach (var request in requests)
                     {
-                        if (sreq.Rebase(sourceMeta)) continue;
+                        if (request.Rebase(sourceMeta)) continue;
 
                         isSet = true;
                         break;
@@ -45,8 +45,8 @@ public class Mask
                     // compare target with source
                     if (isSet == false)
                     {
-                        tpiece.Load(sourceStream, sreqs);
-                        if (!tpiece.Digest(pieceIndex).SequenceEqual(targetMeta.Pieces.Digests[pieceIndex]))
+                        targetPiece.Load(sourceStream, requests);
+                        if (!targetPiece.Digest(pieceIndex).SequenceEqual(targetMeta.Pieces.Digests[pieceIndex]))
                             isSet = true;
                     }
                     mask.SetAtAtomic(pieceIndex, isSet);

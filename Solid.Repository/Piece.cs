@@ -52,7 +52,7 @@ namespace Solid.Repository
         private Flag flags;
         private MetaFile meta;
         private IndexScan? indexScanner;
-        private Encoder? vCDiffEncoder;
+        private Encoder? vcdiffEncoder;
 
         public byte[] Data { get; internal set; }
 
@@ -671,8 +671,8 @@ namespace Solid.Repository
 
             indexScanner.OnSlice = (slice, bytesUsed) =>
             {
-                var ed2kHash = indexScanner!.MD5Algorithm!.ComputeHash(slice, 0, bytesUsed);
-                int value = ed2kHash[0] | (ed2kHash[1] << 8);
+                var hash = indexScanner!.MD5Algorithm!.ComputeHash(slice, 0, bytesUsed);
+                int value = hash[0] | (hash[1] << 8);
                 bits.SetAt(value, true);
             };
 
@@ -685,12 +685,12 @@ namespace Solid.Repository
 
         public void VCDiffDeflate(CodeTableWriter writer, byte[] sourceWindow, int sourceWindowUsed, int sourceWindowMax)
         {
-            if (vCDiffEncoder == null)
+            if (vcdiffEncoder == null)
             {
-                vCDiffEncoder = new Encoder(sourceWindowMax);
+                vcdiffEncoder = new Encoder(sourceWindowMax);
             }
-            vCDiffEncoder.Reset(sourceWindow, sourceWindowUsed);
-            vCDiffEncoder.Encode(Data, DataUsed, true, writer);
+            vcdiffEncoder.Reset(sourceWindow, sourceWindowUsed);
+            vcdiffEncoder.Encode(Data, DataUsed, true, writer);
         }
 
         public static int RangeCalculateSplits(int numPieces, int splits)
@@ -748,7 +748,7 @@ namespace Solid.Repository
             Data = null!;
             meta = null!;
             indexScanner = null;
-            vCDiffEncoder = null;
+            vcdiffEncoder = null;
 
             GC.SuppressFinalize(this);
         }

@@ -161,11 +161,11 @@ namespace Solid.Repository
                             throw new DigestMismatchException("Digest mismatch", targetMeta.Pieces.Digests[n].ToHexString(), digest.ToHexString(), n);
                         }
                         currentPiece.Index(sourceIndex, n);
-                        var distance = Index.GetClosestMatch(sourceIndexFilter, sourceIndex, out var matchCount, sourceIndexMatch);
+                        var closestSourceIndex = Index.GetClosestMatch(sourceIndexFilter, sourceIndex, out var matchCount, sourceIndexMatch);
 
-                        var matchOut = 0;
-                        var leftSourceIndex = Math.Max(distance - 1, 0);
-                        var rightSourceIndex = Math.Min(distance + 1, sourceMeta.Pieces.Digests.Count - 1);
+                        var sourceCount = 0;
+                        var leftSourceIndex = Math.Max(closestSourceIndex - 1, 0);
+                        var rightSourceIndex = Math.Min(closestSourceIndex + 1, sourceMeta.Pieces.Digests.Count - 1);
                         var inboundMap = new List<int>();
                         var inboundCount = 0;
                         var inboundSize = 0;
@@ -198,18 +198,18 @@ namespace Solid.Repository
                                 rightSourceIndex = leftSourceIndex + inboundMap.IndexOf(codeWriter.RebaseOffsetNearestRight(codeWriter.RebaseOffset + codeWriter.RebaseSize - 1));
                             }
                             leftSourceIndex += inboundOffsetIndex;
-                            matchOut = Math.Max(rightSourceIndex - leftSourceIndex + 1, 0);
+                            sourceCount = Math.Max(rightSourceIndex - leftSourceIndex + 1, 0);
                         } 
                         else
                         {
                             leftSourceIndex = 0;
                             rightSourceIndex = 0;
-                            matchOut = 0;
+                            sourceCount = 0;
                         }
                         
                         var outputLocation = VCDiff.GetLocation(output.Location, sourceMeta, targetMeta, n, Release.DeltaFormat);
                         
-                        outputPiece.LoadRaw(diffStream.GetBuffer(), 0, (int)diffStream.Length, Piece.Flag.None, leftSourceIndex, matchOut);
+                        outputPiece.LoadRaw(diffStream.GetBuffer(), 0, (int)diffStream.Length, Piece.Flag.None, leftSourceIndex, sourceCount);
                         var outputFlags = Piece.Flag.VCDiff;
                         if (output.Flags.HasFlag(Piece.Flag.GZip))
                         {
@@ -234,8 +234,8 @@ namespace Solid.Repository
                             new OrderedDictionary<string, object>
                             {
                                 { "TargetIndex", n },
-                                { "SourceIndex", distance },
-                                { "SourceCount", matchOut },
+                                { "SourceIndex", closestSourceIndex },
+                                { "SourceCount", sourceCount },
                                 { "MatchPercent", (double)matchCount / (double)sourceIndex.GetCardinality() },
                                 { "TargetSize", currentPiece.DataUsed },
                                 { "DeltaSize", pieceSize }
