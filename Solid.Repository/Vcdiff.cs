@@ -99,7 +99,7 @@ namespace Solid.Repository
             var currentPool = new ObjectPool<Piece>(() => new Piece(targetMeta));
             var outputPool = new ObjectPool<Piece>(() => new Piece(targetMeta));
             var sourceWindowPool = new ObjectPool<byte[]>(() => new byte[sourceMeta.PieceLength * 3]);
-            var bitFieldPool = new ObjectPool<BitField>(() => new BitField(65536));
+            var bitFieldPool = new ObjectPool<BitField>(() => new BitField(Index.FilterSize));
             var sourceStreamPool = new ObjectPool<ReleaseStream>(() => new ReleaseStream(sourceMeta, source));
             var targetStreamPool = new ObjectPool<ReleaseStream>(() => new ReleaseStream(targetMeta, target));
             var diffStreamPool = new ObjectPool<MemoryStream>(() => new MemoryStream(sourceMeta.PieceLength + 8192));
