@@ -450,8 +450,8 @@ namespace Solid.Repository
 
         public List<MetaFile.FileContainer> FilesFind(string property, string mask) {
             List<MetaFile.FileContainer> results = new List<MetaFile.FileContainer>();
-            foreach (MetaFile.FileContainer file in ((IEnumerable<MetaFile.FileContainer>)Files)) {
-                Object obj = ((Object)file).GetType().GetProperty(property).GetValue(file, null);
+            foreach (MetaFile.FileContainer file in Files) {
+                Object obj = file.GetType().GetProperty(property).GetValue(file, null);
                 String nameProperty = null;
                 if (obj is String) {
                     nameProperty = obj as String;

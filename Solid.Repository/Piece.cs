@@ -246,7 +246,7 @@ namespace Solid.Repository
             offset += length;
 
             CheckEncryptedRange(offset, 2);
-            length = (int)BinaryPrimitives.ReadUInt16BigEndian(Data.AsSpan(offset, 2));
+            length = BinaryPrimitives.ReadUInt16BigEndian(Data.AsSpan(offset, 2));
             offset += 2;
             CheckEncryptedRange(offset, length);
             var cryptoIV = new byte[length];
@@ -254,7 +254,7 @@ namespace Solid.Repository
             offset += length;
 
             CheckEncryptedRange(offset, 2);
-            length = (int)BinaryPrimitives.ReadUInt16BigEndian(Data.AsSpan(offset, 2));
+            length = BinaryPrimitives.ReadUInt16BigEndian(Data.AsSpan(offset, 2));
             offset += 2;
             CheckEncryptedRange(offset, length);
             var encryptedKey = new byte[length];
