@@ -66,7 +66,7 @@ namespace Solid.MachO
             var hashes = new List<byte[]>();
 
             foreach (CodeSignSlotType type in Enum.GetValues(typeof(CodeSignSlotType))) {
-                if ((uint)type >= 0x1000)
+                if ((uint)type >= (uint)CodeSignSlotType.AlternateCodeDirectory)
                     continue;
 
                 byte[] hash = null;
@@ -520,7 +520,7 @@ namespace Solid.MachO
 
         public Blob GetSignatureBlob()
         {
-            return GetOrCreateBlob((uint)CODE_SIGNATURE_MAGIC.CSMAGIC_BLOBWRAPPER, 0x10000u);
+            return GetOrCreateBlob((uint)CODE_SIGNATURE_MAGIC.CSMAGIC_BLOBWRAPPER, (uint)CodeSignSlotType.Signature);
         }
 
         public void GenerateBlobs()
@@ -537,7 +537,7 @@ namespace Solid.MachO
                 requirementBlob.Print();
 
                 requirementSetBlob = new SuperBlob((uint)CODE_SIGNATURE_MAGIC.CSMAGIC_REQUIREMENTS);
-                requirementSetBlob.Add(requirementBlob, 3u);
+                requirementSetBlob.Add(requirementBlob, (uint)SecRequirementType.DesignatedRequirementType);
 
                 if (EnableHardenedRuntime && string.IsNullOrEmpty(TeamId)) {
                     Log.Report("Hardened runtime disabled due to certificate missing team id", null);

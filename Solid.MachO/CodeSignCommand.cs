@@ -143,7 +143,7 @@ public partial class CodeSignCommand : LoadCommand
     public uint Calculate()
     {
         // Add size estimate to the signature
-        Blob.GetSignatureBlob()!.Data = new byte[18000];
+        Blob.GetSignatureBlob()!.Data = new byte[CodeSignBlob.EstimatedSignatureSize];
 
         // Generate the blobs to determine the size
         Blob.GenerateBlobs();

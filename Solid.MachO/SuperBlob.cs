@@ -202,7 +202,7 @@ public class SuperBlob : Blob
       {
         if (undefined == uint.MaxValue)
         {
-          undefined = 0x1000;
+          undefined = (uint)CodeSignSlotType.AlternateCodeDirectory;
         }
         else
         {
