@@ -35,7 +35,7 @@ namespace Solid.MachO
 
         public static string GetOid(this Extension id)
         {
-            return ((Enum)id).ToDescriptionString();
+            return id.ToDescriptionString();
         }
 
         public static byte[] GetBytes(this Extension id)
@@ -45,7 +45,7 @@ namespace Solid.MachO
 
         public static DerObjectIdentifier GetOid(this Attributes id)
         {
-            return new DerObjectIdentifier(((Enum)id).ToDescriptionString());
+            return new DerObjectIdentifier(id.ToDescriptionString());
         }
 
         public static X509Certificate2 FindTeamCertificate(X509Certificate2Collection certificates)
@@ -71,8 +71,7 @@ namespace Solid.MachO
 
         public static X509Certificate2 FindCertificateByExtension(X509Certificate2Collection certificates, Extension find)
         {
-            X509Certificate2 result = certificates.Find(X509FindType.FindByExtension, GetOid(find), false).FirstOrDefault();
-            return result;
+            return certificates.Find(X509FindType.FindByExtension, GetOid(find), false).FirstOrDefault();
         }
 
         public static string GetCertificateTeamId(X509Certificate2 certificate)

@@ -25,9 +25,9 @@ namespace Solid.MachO
             Copy(b);
         }
 
-        public static uint HeaderSize => (uint)(Marshal.SizeOf<int>(sizeof(int)) * 2);
+        public static uint HeaderSize => (uint)(Marshal.SizeOf<int>() * 2);
 
-        public byte[] DataWithHeader => BinaryWriterExtensions.WriteToArray(new Action<BinaryWriter>(Write));
+        public byte[] DataWithHeader => BinaryWriterExtensions.WriteToArray(Write);
 
         public virtual void Copy(Blob b)
         {
@@ -47,7 +47,7 @@ namespace Solid.MachO
 
         public virtual uint Calculate()
         {
-            var length = (uint)HeaderSize;
+            var length = HeaderSize;
             if (Data != null)
             {
                 length += (uint)Data.Length;
@@ -57,7 +57,7 @@ namespace Solid.MachO
 
         public virtual void Write(BinaryWriter writer)
         {
-            var length = (uint)HeaderSize;
+            var length = HeaderSize;
             if (Data != null)
             {
                 length += (uint)Data.Length;

@@ -32,6 +32,6 @@ namespace Solid.MachO
             _ => 0,
         };
 
-        public string Name => ((Enum)Type).ToDescriptionString();
+        public string Name => Type.ToDescriptionString();
     }
 }

@@ -107,7 +107,7 @@ namespace Solid.MachO
 
         public byte[] ToHash(string algorithm)
         {
-            return Solid.Common.IO.StreamExtensions.WriteToArray(new Action<MemoryStream>(Write)).ToHash(algorithm);
+            return Solid.Common.IO.StreamExtensions.WriteToArray(Write).ToHash(algorithm);
         }
 
         public void AddDefaultRules()
@@ -288,15 +288,13 @@ namespace Solid.MachO
                         var nested = GetNestedResources(root, nest.ContentsPath, nest.ExecutablePath);
                         list.AddRange(nested);
 
-                        var nestRoot = pathInfo;
-                        var nestRelativePath = nestRoot.FullName[(root.Length + 1)..];
+                        var nestRelativePath = pathInfo.FullName[(root.Length + 1)..];
                         list.Add(nestRelativePath);
                     }
                 }
                 else if (MachO.IsValid(pathInfo.FullName))
                 {
-                    var macho = pathInfo;
-                    var machoRelativePath = macho.FullName[(root.Length + 1)..];
+                    var machoRelativePath = pathInfo.FullName[(root.Length + 1)..];
                     list.Add(machoRelativePath);
                 }
             }

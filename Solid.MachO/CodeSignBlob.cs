@@ -112,13 +112,13 @@ namespace Solid.MachO
         public void ComputeVerificationHashes(Stream codeStream)
         {
             foreach (var hash in Hashes)
-                hash.ActualCode = GetCodeHashes(hash.Name, PageSize, (long)hash.CodeLimit, codeStream);
+                hash.ActualCode = GetCodeHashes(hash.Name, PageSize, hash.CodeLimit, codeStream);
         }
 
         public void ComputeSigningHashes(Stream codeStream)
         {
             foreach (var hash in Hashes)
-                hash.Code = GetCodeHashes(hash.Name, PageSize, (long)hash.CodeLimit, codeStream);
+                hash.Code = GetCodeHashes(hash.Name, PageSize, hash.CodeLimit, codeStream);
         }
 
         public void InitializeCodeHashes(long codeLimit)
@@ -133,8 +133,8 @@ namespace Solid.MachO
 
                 hash.CodeLimit = codeLimit;
 
-                var codeSlots = ((long)hash.CodeLimit / (long)PageSize);
-                if ((codeSlots * (long)PageSize) < (long)hash.CodeLimit)
+                var codeSlots = (hash.CodeLimit / (long)PageSize);
+                if ((codeSlots * (long)PageSize) < hash.CodeLimit)
                     codeSlots++;
 
                 hash.Code = EmptyHash.GetList(hash.Name, codeSlots);
@@ -154,7 +154,7 @@ namespace Solid.MachO
             PageSize = (uint)Math.Pow(2, codeDir.PageSize);
 
             version = codeDir.Version;
-            signatureFlags = (CODE_SIGNATURE_FLAGS)codeDir.Flags;
+            signatureFlags = codeDir.Flags;
 
             if (codeDir.Version >= CODE_DIRECTORY_VERSION.Scatter)
                 scatterOffset = reader.ReadUInt32BE();
@@ -448,8 +448,7 @@ namespace Solid.MachO
                 valueSequence1.Add(OiwObjectIdentifiers.IdSha1);
                 valueSequence1.Add(new DerOctetString(blob.DataWithHeader.ToSHA1()));
                 
-                Asn1EncodableVector valueSequence = valueSequence1;
-                cdSetOfAttrEnc.Add(new DerSequence(valueSequence));
+                cdSetOfAttrEnc.Add(new DerSequence(valueSequence1));
             }
 
             var blob1 = FindCodeDirBlob(SecCodeSignatureHashType.SHA256);
@@ -458,8 +457,7 @@ namespace Solid.MachO
             valueSequence2.Add(NistObjectIdentifiers.IdSha256);
             valueSequence2.Add(new DerOctetString(blob1.DataWithHeader.ToSHA256()));
 
-            Asn1EncodableVector valueSequence3 = valueSequence2;
-            cdSetOfAttrEnc.Add(new DerSequence(valueSequence3));
+            cdSetOfAttrEnc.Add(new DerSequence(valueSequence2));
 
             return cdSetOfAttrEnc;
         }

@@ -76,7 +76,7 @@ public static class ConvertOid
         {
             // Shift our value by 7
             // Then OR in last 7 bits from our byte
-            val = (val = val << 7) | (oid[i] & 0x7f) ;
+            val = (val << 7) | (oid[i] & 0x7f);
 
             // If the continue flag is not set, record the val
             if ((oid[i] & 0x80) == 0)

@@ -259,7 +259,7 @@ public class ExpressionOperand
 			uint valueLength = 0;
 			if (Value != null) valueLength = (uint)Value.Length;
 
-			writer.WriteUInt32BE((uint)valueLength);
+			writer.WriteUInt32BE(valueLength);
 
 			if (valueLength > 0)
 			{
@@ -292,7 +292,7 @@ public class ExpressionOperand
 			else
 			{
 				Operand2 = new ExpressionOperand(@operator) {	Operand1 = Operand2,  Operand2 = operand };
-				return (ExpressionOperand)Operand2;
+				return Operand2;
 			}	
 
 			return this;
@@ -375,8 +375,7 @@ public class ExpressionOperand
 					builder.AppendFormat("identifier \"{0}\"", KeyString);
 					break;
 				case ExpressionOperation.opCertGeneric:
-					string result = ConvertOid.FromByteArray(Key);
-					builder.AppendFormat("certificate {0}[field.{1}] {2}", GetSlotString(KeyMatch), result, GetMatchString(ValueMatch));
+					builder.AppendFormat("certificate {0}[field.{1}] {2}", GetSlotString(KeyMatch), ConvertOid.FromByteArray(Key), GetMatchString(ValueMatch));
 					break;
 				case ExpressionOperation.opCertField:
 					builder.AppendFormat("certificate {0}[{1}] {2} \"{3}\"", GetSlotString(KeyMatch), KeyString, GetMatchString(ValueMatch), ValueString);
