@@ -174,7 +174,7 @@ namespace Solid.MachO
             }
 
             if (codeDir.Version >= CODE_DIRECTORY_VERSION.Runtime) {
-                var version = new VERSION32(reader.ReadUInt32BE());
+                var runtimeVersion = new VERSION32(reader.ReadUInt32BE());
                 reader.ReadUInt32BE();
             }
 
@@ -306,22 +306,22 @@ namespace Solid.MachO
                 writer.WriteUInt64BE(execSegBase);
                 writer.WriteUInt64BE(execSegLimit);
 
-                SecCodeExecSegmentFlags SecCodeExecSegmentFlags = SecCodeExecSegmentFlags.MainBinary;
+                SecCodeExecSegmentFlags execSegmentFlags = SecCodeExecSegmentFlags.MainBinary;
 
                 foreach (SecCodeExecSegmentFlags flag in Enum.GetValues(typeof(SecCodeExecSegmentFlags))) {
                     foreach (var key in flag.ToDescriptionString().Split(",")) {
                         if ((entitlementDerBlob?.Plist.GetValue<bool>(key, false) ?? false)) {
-                            SecCodeExecSegmentFlags |= flag;
+                            execSegmentFlags |= flag;
                         }
                     }
                 }
 
-                writer.WriteUInt64BE((ulong)SecCodeExecSegmentFlags);
+                writer.WriteUInt64BE((ulong)execSegmentFlags);
             }
 
             if (version >= CODE_DIRECTORY_VERSION.Runtime) {  
-                var version = new VERSION32(10, 11, 0);
-                writer.WriteUInt32BE(version.Data);
+                var runtimeVersion = new VERSION32(10, 11, 0);
+                writer.WriteUInt32BE(runtimeVersion.Data);
                 writer.WriteUInt32BE(0);  // runtime
             }
 
@@ -442,22 +442,22 @@ namespace Solid.MachO
             Asn1EncodableVector cdSetOfAttrEnc = new Asn1EncodableVector();
 
             if (SupportLegacySha1) {
-                var blob = FindCodeDirBlob(SecCodeSignatureHashType.SHA1);
+                var sha1Blob = FindCodeDirBlob(SecCodeSignatureHashType.SHA1);
                 
-                Asn1EncodableVector valueSequence1 = new Asn1EncodableVector();
-                valueSequence1.Add(OiwObjectIdentifiers.IdSha1);
-                valueSequence1.Add(new DerOctetString(blob.DataWithHeader.ToSHA1()));
+                Asn1EncodableVector sha1Sequence = new Asn1EncodableVector();
+                sha1Sequence.Add(OiwObjectIdentifiers.IdSha1);
+                sha1Sequence.Add(new DerOctetString(sha1Blob.DataWithHeader.ToSHA1()));
                 
-                cdSetOfAttrEnc.Add(new DerSequence(valueSequence1));
+                cdSetOfAttrEnc.Add(new DerSequence(sha1Sequence));
             }
 
-            var blob1 = FindCodeDirBlob(SecCodeSignatureHashType.SHA256);
+            var sha256Blob = FindCodeDirBlob(SecCodeSignatureHashType.SHA256);
 
-            Asn1EncodableVector valueSequence2 = new Asn1EncodableVector();
-            valueSequence2.Add(NistObjectIdentifiers.IdSha256);
-            valueSequence2.Add(new DerOctetString(blob1.DataWithHeader.ToSHA256()));
+            Asn1EncodableVector sha256Sequence = new Asn1EncodableVector();
+            sha256Sequence.Add(NistObjectIdentifiers.IdSha256);
+            sha256Sequence.Add(new DerOctetString(sha256Blob.DataWithHeader.ToSHA256()));
 
-            cdSetOfAttrEnc.Add(new DerSequence(valueSequence2));
+            cdSetOfAttrEnc.Add(new DerSequence(sha256Sequence));
 
             return cdSetOfAttrEnc;
         }
@@ -467,14 +467,14 @@ namespace Solid.MachO
             List<object> hashes = new List<object>();
 
             if (SupportLegacySha1) {
-                var blob1 = FindCodeDirBlob(SecCodeSignatureHashType.SHA1);
+                var sha1Blob = FindCodeDirBlob(SecCodeSignatureHashType.SHA1);
 
-                hashes.Add(blob1.DataWithHeader.ToSHA1());
+                hashes.Add(sha1Blob.DataWithHeader.ToSHA1());
             }
 
-            var blob2 = FindCodeDirBlob(SecCodeSignatureHashType.SHA256);
+            var sha256Blob = FindCodeDirBlob(SecCodeSignatureHashType.SHA256);
 
-            hashes.Add(blob2.DataWithHeader.ToSHA256().Take(20).ToArray());
+            hashes.Add(sha256Blob.DataWithHeader.ToSHA256().Take(20).ToArray());
 
             var plist = new Plist();
             plist.SetValue("cdhashes", hashes);
@@ -557,9 +557,9 @@ namespace Solid.MachO
                 
                 entitlementDerBlob = new EntitlementBlob(Entitlements, true);
             } else {
-                var teamFlags = SecCodeExecSegmentFlags.AllowUnsigned.ToDescriptionString().Split(",");
+                var allowUnsignedKeys = SecCodeExecSegmentFlags.AllowUnsigned.ToDescriptionString().Split(",");
                 
-                foreach (var key in teamFlags) {
+                foreach (var key in allowUnsignedKeys) {
                     entitlementBlob?.Plist.RemoveValue(key);
                     entitlementDerBlob?.Plist.RemoveValue(key);
                 }
