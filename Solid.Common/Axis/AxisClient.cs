@@ -113,8 +113,7 @@ namespace Solid.Common.Axis
             using var request = new HttpRequestMessage(HttpMethod.Post, AccessToken.Endpoint + "track/");
 
             request.Content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
-            var response = await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
         }
 
         public static async Task<HttpResponseMessage> EntitlementHeadAsync(Uri location, CancellationToken cancellationToken = default)
@@ -132,8 +131,7 @@ namespace Solid.Common.Axis
             {
                 request.Headers.Range = new RangeHeaderValue(startPosition, null);
             }
-            var response = await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
         }
 
         public static async Task<HttpResponseMessage> EntitlementPutAsync(Uri location, Stream contentStream, byte[] contentMD5 = null, long? contentLength = null, string? contentType = null, CancellationToken cancellationToken = default)
@@ -153,16 +151,14 @@ namespace Solid.Common.Axis
             {
                 request.Content.Headers.ContentMD5 = contentMD5;
             }
-            var response = await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
         }
 
         public static async Task<HttpResponseMessage> EntitlementDeleteAsync(Uri location, CancellationToken cancellationToken = default)
         {
             var url = await EntitlementPublishAsync("delete", location, null, cancellationToken).ConfigureAwait(false);
             using var request = new HttpRequestMessage(HttpMethod.Delete, url);
-            var response = await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await RequestAsync(request, true, cancellationToken).ConfigureAwait(false);
         }
 
         public static Task<OrgLookupResponse> OrgLookupOrCachedAsync(string endpoint, string lookupName, string lookupValue, CancellationToken cancellationToken = default)
