@@ -157,14 +157,14 @@ public class BitField
 
     public byte[] ToBytes()
     {
-        byte[] data = new byte[GetArrayLength(Length, BitsPerByte)];
+        byte[] bytes = new byte[GetArrayLength(Length, BitsPerByte)];
         for (int pos = 0, limit = Length; pos < limit; pos++)
         {
             if (GetAt(pos))
             {
-                data[pos / BitsPerByte] |= ((byte)(1 << (pos % BitsPerByte))).ReverseBits();
+                bytes[pos / BitsPerByte] |= ((byte)(1 << (pos % BitsPerByte))).ReverseBits();
             }
         }
-        return data;
+        return bytes;
     }
 }

@@ -192,10 +192,10 @@ public class Config
                 return defaultValue;
             }
 
-            if (result is not string && result is System.Collections.IEnumerable e_objs )
+            if (result is not string && result is System.Collections.IEnumerable items )
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (var item in e_objs)
+                foreach (var item in items)
                 {
                     sb.Append(item.ToString());
                 }

@@ -151,8 +151,8 @@ namespace Solid.Common
             String stringToSign = string.Join(".", segments.ToArray());
 
             byte[] bytesToSign = Encoding.UTF8.GetBytes(stringToSign);
-            var al = LocalKeyStoreSigner.LoadFromPem(pem, algorithm.TryGetECCurve());
-            byte[] signature = al.GenerateSignature(algorithm.GetHashAlgorithm(), bytesToSign, true);
+            var signer = LocalKeyStoreSigner.LoadFromPem(pem, algorithm.TryGetECCurve());
+            byte[] signature = signer.GenerateSignature(algorithm.GetHashAlgorithm(), bytesToSign, true);
             segments.Add(Jws.Base64UrlEncode(signature));
 
             return string.Join(".", segments.ToArray());
