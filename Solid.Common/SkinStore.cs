@@ -73,7 +73,7 @@ namespace Solid.Common
 
         public static void Write(Stream target, byte[] data)
         {
-            target.Write(VXHeader, 0, 5);
+            target.Write(VXHeader, 0, VXHeader.Length);
             target.WriteByte((byte)Version.V1);
 
             byte[] salt = SharedKeyCrypto.GenerateSalt();
