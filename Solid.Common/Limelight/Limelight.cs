@@ -90,7 +90,7 @@ namespace Solid.Common.Limelight {
                 throw new MissingFieldException($"JsonRPC {Method} missing result");
             }
 
-            var ApiStatus = -999;
+            var ApiStatus = AgileStatus.UnknownError;
             switch (Result.Type) {
                 case JTokenType.Object:
                     ApiStatus = Convert.ToInt32(Result["code"]);
@@ -115,7 +115,7 @@ namespace Solid.Common.Limelight {
             if (Debug) DebugResponse(Request, Response, Progress);
 
             var HttpStatusCode = Convert.ToInt32(Response.StatusCode);
-            var ApiStatus = -999;
+            var ApiStatus = AgileStatus.UnknownError;
             var HeaderAgileStatus = Response.Headers.Get("X-Agile-Status");
             if (!string.IsNullOrEmpty(HeaderAgileStatus)) {
                 ApiStatus = Convert.ToInt32(HeaderAgileStatus);
@@ -144,9 +144,9 @@ namespace Solid.Common.Limelight {
                 }                
             } catch (AgileException e) {
                 switch(e.AgileStatusCode) {
-                    case -10001:
-                    case -41:
-                    case -40: {
+                    case AgileStatus.InvalidLogin:
+                    case AgileStatus.EmptyPassword:
+                    case AgileStatus.EmptyUsername: {
                         throw new InvalidCredentialException($"Invalid username or password ({Endpoint})");
                     }
                     default: {
@@ -186,7 +186,7 @@ namespace Solid.Common.Limelight {
                 new JProperty("stat", Stat)), Credentials.Timeout, Credentials.Debug, Progress).ToObject<ListDirResults>();
 
             foreach (var l in Result.List) {
-                if (l.Stat != null) l.Stat.Type = 1;
+                if (l.Stat != null) l.Stat.Type = AgileType.Directory;
             }
 
             return Result;
@@ -201,7 +201,7 @@ namespace Solid.Common.Limelight {
                 new JProperty("stat", Stat)), Credentials.Timeout, Credentials.Debug, Progress).ToObject<ListFileResults>();
 
             foreach (var l in Result.List) {
-                if (l.Stat != null) l.Stat.Type = 2;
+                if (l.Stat != null) l.Stat.Type = AgileType.File;
             }
 
             return Result;
