@@ -520,7 +520,7 @@ namespace Solid.Common
                         foreach (var Item in Meta.IndexFileRanges(Index))
                         {
                             int BufferOffset = (int)(Item.Item1 - PieceOffset);
-                            int BufferLength = (int)Item.Item2;
+                            int BufferLength = Item.Item2;
                             Uri FileUri = ChildUri(Target, Item.Item3.Name);
 
                             if (CurrentFileUri == null || !FileUri.AbsoluteUri.Equals(CurrentFileUri.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
