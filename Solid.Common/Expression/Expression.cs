@@ -83,11 +83,11 @@ namespace Solid.Common.Expression
 
         public static string ExpandString(ExpressionFunctionFlags Flags, string Source, IDictionary<string, object> Variables)
         {
-            var q = new Expression(Flags);
-            var s = q.Compile(Source);
-            var o = q.Run(s, Variables);
+            var expression = new Expression(Flags);
+            var postfix = expression.Compile(Source);
+            var result = expression.Run(postfix, Variables);
             
-            return o?.ToString() ?? string.Empty;
+            return result?.ToString() ?? string.Empty;
         }
 
         public static Dictionary<string, object> ExpandDictionary(ExpressionFunctionFlags Flags, Dictionary<string, object> TokenObject, Dictionary<string, object> Variables)
@@ -283,28 +283,28 @@ namespace Solid.Common.Expression
 
         private ExpressionToken EvaluateStack(Stack<ExpressionToken> TokStack, IDictionary<string, object> Variables)
         {
-            ExpressionToken q, s;
-            ExpressionToken[] a;
-            string n;
-            Func<ExpressionToken[], int, ExpressionToken> m;
+            ExpressionToken right, left;
+            ExpressionToken[] arguments;
+            string name;
+            Func<ExpressionToken[], int, ExpressionToken> function;
 
-            ExpressionToken qt = TokStack.Pop();
+            ExpressionToken token = TokStack.Pop();
 
-            switch (qt.Type)
+            switch (token.Type)
             {
                 case ExpressionTokenType.Variable:
                     var obj = (object)Variables;
 
-                    foreach (var key in qt.StrValue.Split('.'))
+                    foreach (var key in token.StrValue.Split('.'))
                     {
                         if (key.IndexOf("[") >= 0)
                         {
                             var parts = key.Replace('[', '.').Split('.');
                             obj = GetValue(parts[0], obj);
 
-                            foreach (var pp in parts.Skip(1))
+                            foreach (var part in parts.Skip(1))
                             {
-                                obj = GetValue(pp.TrimEnd(']'), obj);
+                                obj = GetValue(part.TrimEnd(']'), obj);
 
                                 if (obj == null)
                                 {
@@ -326,53 +326,53 @@ namespace Solid.Common.Expression
 
                     if (obj == null)
                     {
-                        return new ExpressionToken(ExpressionTokenType.Null, qt.Position);
+                        return new ExpressionToken(ExpressionTokenType.Null, token.Position);
                     }
                     else if ((obj is int) || (obj is long))
                     {
-                        return new ExpressionToken(ExpressionTokenType.Number, qt.Position, obj.ToString());
+                        return new ExpressionToken(ExpressionTokenType.Number, token.Position, obj.ToString());
                     }
                     else if (IsFloatType(obj))
                     {
-                        return new ExpressionToken(ExpressionTokenType.Double, qt.Position, obj.ToString());
+                        return new ExpressionToken(ExpressionTokenType.Double, token.Position, obj.ToString());
                     }
                     else if (IsNumericType(obj))
                     {
-                        return new ExpressionToken(ExpressionTokenType.Number, qt.Position, obj.ToString());
+                        return new ExpressionToken(ExpressionTokenType.Number, token.Position, obj.ToString());
                     }
                     else if (obj is List<object> || obj is IDictionary<string, object>)
                     {
-                        throw new ExpressionException(string.Format("{0}: Invalid type for variable ({1})", qt.Position, qt.StrValue));
+                        throw new ExpressionException(string.Format("{0}: Invalid type for variable ({1})", token.Position, token.StrValue));
                     }
 
-                    return new ExpressionToken(ExpressionTokenType.String, qt.Position, obj.ToString());
+                    return new ExpressionToken(ExpressionTokenType.String, token.Position, obj.ToString());
 
                 case ExpressionTokenType.Function:
-                    a = new ExpressionToken[qt.ArgCount];
+                    arguments = new ExpressionToken[token.ArgCount];
 
-                    for (var k = 0; k < a.Length; k++)
+                    for (var k = 0; k < arguments.Length; k++)
                     {
-                        a[k] = EvaluateStack(TokStack, Variables);
+                        arguments[k] = EvaluateStack(TokStack, Variables);
                     }
 
-                    Array.Reverse(a);
+                    Array.Reverse(arguments);
 
-                    m = null;
-                    n = qt.StrValue.ToLower();
-                    if (!Functions.TryGetValue(n, out m))
+                    function = null;
+                    name = token.StrValue.ToLower();
+                    if (!Functions.TryGetValue(name, out function))
                     {
-                        throw new ExpressionException(string.Format("{0}: Function not found ({1})", qt.Position, n));
+                        throw new ExpressionException(string.Format("{0}: Function not found ({1})", token.Position, name));
                     }
 
-                    return m(a, qt.Position);
+                    return function(arguments, token.Position);
 
                 case ExpressionTokenType.Operator:
-                    q = EvaluateStack(TokStack, Variables);
-                    s = EvaluateStack(TokStack, Variables);   // NOTE the order of evaluation
-                    return (qt.Value as ExpressionOperator).Evaluate(s, q, qt.Position);
+                    right = EvaluateStack(TokStack, Variables);
+                    left = EvaluateStack(TokStack, Variables);   // NOTE the order of evaluation
+                    return (token.Value as ExpressionOperator).Evaluate(left, right, token.Position);
 
                 default:
-                    return qt;
+                    return token;
             };
         }
 

@@ -256,10 +256,10 @@ namespace Solid.Common.Expression
             }
 
             var s = arguments[0].StrValue;
-            var s1 = Math.Min(Math.Max((int)arguments[1].NumValue, 0), s.Length);
-            var l = Math.Min(s.Length - s1, (int)arguments[2].NumValue);
+            var start = Math.Min(Math.Max((int)arguments[1].NumValue, 0), s.Length);
+            var length = Math.Min(s.Length - start, (int)arguments[2].NumValue);
 
-            return new ExpressionToken(ExpressionTokenType.String, position, s.Substring(s1, l));
+            return new ExpressionToken(ExpressionTokenType.String, position, s.Substring(start, length));
         }
 
         public static ExpressionToken Left(ExpressionToken[] arguments, int position)
@@ -643,7 +643,7 @@ namespace Solid.Common.Expression
                 throw new ExpressionException("Invalid argument count", position);
             }
 
-            var so = new string[arguments.Length];
+            var paths = new string[arguments.Length];
             for (var i = 0; i < arguments.Length; i++)
             {
                 if (arguments[i].Type != ExpressionTokenType.String)
@@ -651,10 +651,10 @@ namespace Solid.Common.Expression
                     throw new ExpressionException("Type not supported", position);
                 }
 
-                so[i] = arguments[i].StrValue;
+                paths[i] = arguments[i].StrValue;
             }
 
-            var s = Path.Combine(so);
+            var s = Path.Combine(paths);
             return new ExpressionToken(ExpressionTokenType.String, 0, s);
         }
     }
