@@ -80,7 +80,7 @@ namespace Solid.Common.Extensions
         {
             uint Mod;
             
-            Mod = (uint)(Value % Alignment);
+            Mod = Value % Alignment;
 
             if (Mod > 0)
             {
@@ -108,11 +108,11 @@ namespace Solid.Common.Extensions
         {
             uint Mod;
             
-            Mod = (uint)(Value % Alignment);
+            Mod = Value % Alignment;
 
             if (Mod > 0)
             {
-                return (uint)(Value + (Alignment - Mod));
+                return Value + (Alignment - Mod);
             }
 
             return Value;
@@ -126,7 +126,7 @@ namespace Solid.Common.Extensions
 
             if (Mod > 0)
             {
-                return (long)(Value + (Alignment - Mod));
+                return Value + (Alignment - Mod);
             }
 
             return Value;
@@ -140,7 +140,7 @@ namespace Solid.Common.Extensions
 
             if (Mod > 0)
             {
-                return (ulong)(Value + (Alignment - Mod));
+                return Value + (Alignment - Mod);
             }
 
             return Value;
@@ -164,11 +164,11 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((ushort)BitConverter.ToUInt16(Bytes, Offset));
+                return Endian.Swap(BitConverter.ToUInt16(Bytes, Offset));
             }
             else
             {
-                return (ushort)BitConverter.ToUInt16(Bytes, 0);
+                return BitConverter.ToUInt16(Bytes, 0);
             }
         }
         
@@ -192,11 +192,11 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((short)BitConverter.ToInt16(Bytes, Offset));
+                return Endian.Swap(BitConverter.ToInt16(Bytes, Offset));
             }
             else
             {
-                return (short)BitConverter.ToInt16(Bytes, 0);
+                return BitConverter.ToInt16(Bytes, 0);
             }
         }
         
@@ -220,11 +220,11 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((uint)BitConverter.ToUInt32(Bytes, Offset));
+                return Endian.Swap(BitConverter.ToUInt32(Bytes, Offset));
             }
             else
             {
-                return (uint)BitConverter.ToUInt32(Bytes, 0);
+                return BitConverter.ToUInt32(Bytes, 0);
             }
         }
         
@@ -248,11 +248,11 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((int)BitConverter.ToInt32(Bytes, Offset));
+                return Endian.Swap(BitConverter.ToInt32(Bytes, Offset));
             }
             else
             {
-                return (int)BitConverter.ToInt32(Bytes, 0);
+                return BitConverter.ToInt32(Bytes, 0);
             }
         }
         
@@ -276,11 +276,11 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((ulong)BitConverter.ToUInt64(Bytes, Offset));
+                return Endian.Swap(BitConverter.ToUInt64(Bytes, Offset));
             }
             else
             {
-                return (ulong)BitConverter.ToUInt64(Bytes, 0);
+                return BitConverter.ToUInt64(Bytes, 0);
             }
         }
         
@@ -304,11 +304,11 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((long)BitConverter.ToInt64(Bytes, Offset));
+                return Endian.Swap(BitConverter.ToInt64(Bytes, Offset));
             }
             else
             {
-                return (long)BitConverter.ToInt64(Bytes, 0);
+                return BitConverter.ToInt64(Bytes, 0);
             }
         }
         
@@ -461,7 +461,7 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((ushort)Value).ToBytes();
+                return Endian.Swap(Value).ToBytes();
             }
             else
             {
@@ -491,7 +491,7 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((short)Value).ToBytes();
+                return Endian.Swap(Value).ToBytes();
             }
             else
             {
@@ -521,7 +521,7 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((uint)Value).ToBytes();
+                return Endian.Swap(Value).ToBytes();
             }
             else
             {
@@ -551,7 +551,7 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((int)Value).ToBytes();
+                return Endian.Swap(Value).ToBytes();
             }
             else
             {
@@ -581,7 +581,7 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((ulong)Value).ToBytes();
+                return Endian.Swap(Value).ToBytes();
             }
             else
             {
@@ -611,7 +611,7 @@ namespace Solid.Common.Extensions
         {
             if (BitConverter.IsLittleEndian)
             {
-                return Endian.Swap((long)Value).ToBytes();
+                return Endian.Swap(Value).ToBytes();
             }
             else
             {
