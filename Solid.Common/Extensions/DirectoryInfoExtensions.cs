@@ -59,7 +59,7 @@ public static class DirectoryInfoExtensions {
             if (Source.IsExecutableMono()) return true;
         }
 
-        return ((int)Source.Attributes & 0x80000000L) == 0x80000000L;
+        return ((int)Source.Attributes & FileInfoExtensions.ExecuteAttribute) == FileInfoExtensions.ExecuteAttribute;
     }
 
     private static bool IsSymbolicMono(this DirectoryInfo Source) {

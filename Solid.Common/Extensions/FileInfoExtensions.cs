@@ -85,7 +85,7 @@ namespace Solid.Common.Extensions
         private static bool IsSymbolicMono(this FileInfo Source)
         {
             var fileInfo = new UnixSymbolicLinkInfo(Source.FullName);
-            if ((int) fileInfo.FileType == 0x00A000)
+            if (fileInfo.FileType == FileTypes.SymbolicLink)
                 return true;
             return false;
         }
