@@ -60,10 +60,10 @@ namespace Solid.Common.Extensions
 
         private static bool IsExecutableMono(this FileInfo Source)
         {
-            var fileINfo = new UnixFileInfo(Source.FullName);
-            if (fileINfo.FileAccessPermissions.HasFlag(FileAccessPermissions.UserExecute)
-                || fileINfo.FileAccessPermissions.HasFlag(FileAccessPermissions.GroupExecute)
-                || fileINfo.FileAccessPermissions.HasFlag(FileAccessPermissions.OtherExecute)
+            var fileInfo = new UnixFileInfo(Source.FullName);
+            if (fileInfo.FileAccessPermissions.HasFlag(FileAccessPermissions.UserExecute)
+                || fileInfo.FileAccessPermissions.HasFlag(FileAccessPermissions.GroupExecute)
+                || fileInfo.FileAccessPermissions.HasFlag(FileAccessPermissions.OtherExecute)
                )
                 return true;
             return false;
@@ -176,8 +176,8 @@ namespace Solid.Common.Extensions
         public static byte[] ToHash(this FileInfo Source, string Algorithm)
         {
             using (FileStream fileStream = new FileStream(Source.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (HashAlgorithm hshAlg = HashAlgorithm.Create(Algorithm))
-                    return hshAlg.ComputeHash(fileStream);
+                using (HashAlgorithm hashAlgorithm = HashAlgorithm.Create(Algorithm))
+                    return hashAlgorithm.ComputeHash(fileStream);
         }
 
         public static string ToHashString(this FileInfo Source, string Algorithm)

@@ -25,7 +25,7 @@ namespace Solid.Common.Extensions
 
         public static HttpWebResponse GetResponse(this HttpWebRequest Request, int Timeout, CancellationTokenSource CancelToken = null)
         {
-            var Result = Request.BeginGetResponse(null, null);
+            var AsyncResult = Request.BeginGetResponse(null, null);
             var StartTime = DateTime.UtcNow;
             do
             {
@@ -42,12 +42,12 @@ namespace Solid.Common.Extensions
                     Request.Abort();
                     throw new OperationCanceledException(string.Format("Request cancelled ({0})", Request.RequestUri.OriginalString));
                 }
-            } while (!Result.AsyncWaitHandle.WaitOne(250, false));
+            } while (!AsyncResult.AsyncWaitHandle.WaitOne(250, false));
 
-            var R = (HttpWebResponse)Request.EndGetResponse(Result);
+            var Response = (HttpWebResponse)Request.EndGetResponse(AsyncResult);
             if (CancelToken != null && CancelToken.IsCancellationRequested)
                 throw new OperationCanceledException(string.Format("Request cancelled ({0})", Request.RequestUri.OriginalString));
-            return R;
+            return Response;
         }
 
         public static HttpWebResponse GetResponseNoException(this HttpWebRequest Request, int Timeout, HttpStatusCode[] ValidErrorCodes, CancellationTokenSource CancelToken = null)
@@ -55,7 +55,7 @@ namespace Solid.Common.Extensions
             HttpWebResponse Result = null;
             try
             {
-                var R = Request.BeginGetResponse(null, null);
+                var AsyncResult = Request.BeginGetResponse(null, null);
                 var StartTime = DateTime.UtcNow;
                 do
                 {
@@ -72,8 +72,8 @@ namespace Solid.Common.Extensions
                         Request.Abort();
                         throw new OperationCanceledException(string.Format("Request cancelled ({0})", Request.RequestUri.OriginalString));
                     }
-                } while (!R.AsyncWaitHandle.WaitOne(250, false));
-                Result = (HttpWebResponse)Request.EndGetResponse(R);
+                } while (!AsyncResult.AsyncWaitHandle.WaitOne(250, false));
+                Result = (HttpWebResponse)Request.EndGetResponse(AsyncResult);
             }
             catch (WebException ex)
             {

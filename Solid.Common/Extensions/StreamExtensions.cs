@@ -905,7 +905,7 @@ namespace Solid.Common.Extensions
 
         public static void CopyToLength(this System.IO.Stream Input, System.IO.Stream Output, int BufferSize, long Length)
         {
-        	int MinifieldBufferSize;
+        	int ChunkSize;
 			byte[] Buffer;
 			int Readed;
 			
@@ -913,9 +913,9 @@ namespace Solid.Common.Extensions
         	
         	while (Length > 0)
         	{
-        		MinifieldBufferSize = (int)Math.Min(Buffer.Length, Length);
+        		ChunkSize = (int)Math.Min(Buffer.Length, Length);
         	
-				Readed = Input.Read(Buffer, 0, MinifieldBufferSize);
+				Readed = Input.Read(Buffer, 0, ChunkSize);
 
 				if (Readed <= 0)
 				{

@@ -382,8 +382,8 @@ namespace Solid.Common.Extensions
         public static bool CompareWildcard(this string wildString, string mask, bool ignoreCase)
         {
             var maskIndex = 0;
-            var wildIdex = 0;
-            while (wildIdex != wildString.Length)
+            var wildIndex = 0;
+            while (wildIndex != wildString.Length)
             {
                 if (maskIndex > (mask.Length - 1))
                 {
@@ -401,24 +401,24 @@ namespace Solid.Common.Extensions
                             return true;
                         }
 
-                        while (wildIdex != wildString.Length)
+                        while (wildIndex != wildString.Length)
                         {
-                            if (wildString.Substring(wildIdex).CompareWildcard(mask[(maskIndex + 1)..], ignoreCase))
+                            if (wildString.Substring(wildIndex).CompareWildcard(mask[(maskIndex + 1)..], ignoreCase))
                             {
                                 return true;
                             }
 
-                            wildIdex++;
+                            wildIndex++;
                         }
 
                         return false;
                     default:
-                        if (!ignoreCase && wildString[wildIdex] != mask[maskIndex])
+                        if (!ignoreCase && wildString[wildIndex] != mask[maskIndex])
                         {
                             return false;
                         }
 
-                        if (ignoreCase && char.ToLowerInvariant(wildString[wildIdex]) != char.ToLowerInvariant(mask[maskIndex]))
+                        if (ignoreCase && char.ToLowerInvariant(wildString[wildIndex]) != char.ToLowerInvariant(mask[maskIndex]))
                         {
                             return false;
                         }
@@ -426,11 +426,11 @@ namespace Solid.Common.Extensions
                         break;
                 }
 
-                wildIdex++;
+                wildIndex++;
                 maskIndex++;
             }
 
-            return (wildIdex == wildString.Length && ((maskIndex == mask.Length || (maskIndex < mask.Length && mask[maskIndex] == '*'))));
+            return (wildIndex == wildString.Length && ((maskIndex == mask.Length || (maskIndex < mask.Length && mask[maskIndex] == '*'))));
         }
 
         public static readonly string ExprPrefix = "${{";

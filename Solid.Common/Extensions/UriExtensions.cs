@@ -9,7 +9,7 @@ namespace Solid.Common.Extensions
 {
     public static class UriExtensions
     {
-        private static bool IsExplictFileUri(this Uri baseLocation)
+        private static bool IsExplicitFileUri(this Uri baseLocation)
         {
             return (baseLocation.Scheme.Equals("file", StringComparison.OrdinalIgnoreCase) && baseLocation.OriginalString.StartsWith("file:", StringComparison.OrdinalIgnoreCase));
         }
@@ -22,9 +22,9 @@ namespace Solid.Common.Extensions
         private static Uri FromLocalPath(string localPath)
         {
             var fullPath = Path.GetFullPath(localPath);
-            var d = new DirectoryInfo(fullPath);
+            var directory = new DirectoryInfo(fullPath);
 
-            if (!fullPath.EndsWith(Path.DirectorySeparatorChar) && d.Exists && !d.IsSymbolic())
+            if (!fullPath.EndsWith(Path.DirectorySeparatorChar) && directory.Exists && !directory.IsSymbolic())
             {
                 fullPath += Path.DirectorySeparatorChar;
             }
@@ -77,7 +77,7 @@ namespace Solid.Common.Extensions
         public static Uri Join(this Uri baseLocation, string relativePath)
         {
             baseLocation = baseLocation.FixSlash(true);
-            if (baseLocation.IsExplictFileUri())
+            if (baseLocation.IsExplicitFileUri())
             {
                 baseLocation = new(baseLocation.LocalPath);
             }
@@ -151,8 +151,8 @@ namespace Solid.Common.Extensions
             }
 
             var absoluteUri = uri.GetLeftPart(UriPartial.Path);
-            var _child_path_length = uri.Segments.Last().Length;
-            return new Uri(absoluteUri.Substring(0, absoluteUri.Length - _child_path_length));
+            var lastSegmentLength = uri.Segments.Last().Length;
+            return new Uri(absoluteUri.Substring(0, absoluteUri.Length - lastSegmentLength));
         }
 
         private static readonly string[] supported = [.. AppConfig.GetString("uri.schemes", "file,http,https,s3,velrerix+s3,ns,stdin").ToLowerInvariant().Split(',').Select(p => p.Trim())];
@@ -294,11 +294,11 @@ namespace Solid.Common.Extensions
             var ms = new DiskBackedMemoryStream();
             long length = 0;
 
-            using (var ws = location.ToReadableStream(startPosition))
+            using (var stream = location.ToReadableStream(startPosition))
             {
 
-                length = ws.Length;
-                ws.CopyTo(ms);
+                length = stream.Length;
+                stream.CopyTo(ms);
                 ms.Position = 0;
             }
 
