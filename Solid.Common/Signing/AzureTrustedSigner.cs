@@ -189,8 +189,8 @@ namespace Solid.Common.Signing
             var signingResult = Sign(algorithm, data);
 
             // Decode result
-            byte[] binSignature = Convert.FromBase64String(signingResult?.SigningCertificate);
-            byte[] derCertificate = Convert.FromBase64String(Encoding.UTF8.GetString(binSignature));
+            byte[] encodedCertificate = Convert.FromBase64String(signingResult?.SigningCertificate);
+            byte[] derCertificate = Convert.FromBase64String(Encoding.UTF8.GetString(encodedCertificate));
             X509Certificate2Collection certList = new X509Certificate2Collection { new X509Certificate2(DotNetUtilities.ToX509Certificate(new X509CertificateParser().ReadCertificate(derCertificate))) };
             this.Certificates = GetFullCertificateChain(certList);
             return Convert.FromBase64String(signingResult?.Signature);

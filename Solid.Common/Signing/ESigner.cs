@@ -191,9 +191,9 @@ namespace Solid.Common.Signing
             public X509Certificate2Collection GetCertificateChain()
             {
                 X509Certificate2Collection result = new X509Certificate2Collection();
-                foreach (string bse64Certificate in Certificate.Certificates)
+                foreach (string base64Certificate in Certificate.Certificates)
                 {
-                    var derCert = Convert.FromBase64String(bse64Certificate);
+                    var derCert = Convert.FromBase64String(base64Certificate);
                     result.Add(X509CertificateLoader.LoadCertificate(derCert));
                 }
 
@@ -487,16 +487,16 @@ namespace Solid.Common.Signing
         /// <returns>6 digit time-based OTP code</returns>
         private string GenerateOtp(string otpSecret)
         {
-            byte[] timeDt = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+            byte[] timeStep = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(timeDt);
+                Array.Reverse(timeStep);
 
             byte[] key = Convert.FromBase64String(otpSecret);
             using (HMACSHA1 hmac = new HMACSHA1(key))
             {
-                byte[] dK = hmac.ComputeHash(timeDt);
-                int offset = dK[dK.Length - 1] & 0x0F;
-                int binary = ((dK[offset] & 0x7F) << 24) | ((dK[offset + 1] & 0xFF) << 16) | ((dK[offset + 2] & 0xFF) << 8) | (dK[offset + 3] & 0xFF);
+                byte[] hash = hmac.ComputeHash(timeStep);
+                int offset = hash[hash.Length - 1] & 0x0F;
+                int binary = ((hash[offset] & 0x7F) << 24) | ((hash[offset + 1] & 0xFF) << 16) | ((hash[offset + 2] & 0xFF) << 8) | (hash[offset + 3] & 0xFF);
                 int otp = binary % 1000000;
                 return otp.ToString("D6");
             }

@@ -123,9 +123,9 @@ namespace Solid.Common.Signing
 
         public byte[] SignData(byte[] data, HashAlgorithmName algorithm)
         {
-            CKM checkMechanismType = GetSigningMechanismType(algorithm);
+            CKM mechanismType = GetSigningMechanismType(algorithm);
 
-            using IMechanism mechanism = Session.Factories.MechanismFactory.Create(checkMechanismType);
+            using IMechanism mechanism = Session.Factories.MechanismFactory.Create(mechanismType);
             return Session.Sign(mechanism, SigningObjectHandle!, data);
         }
 

@@ -75,12 +75,12 @@ namespace Solid.Common.Signing
                 Asn1EncodableVector typeBlob = new(
                     PkcsObjectIdentifiers.Data,
                     new DerTaggedObject(true, 0, new DerOctetString(signature)));
-                Asn1EncodableVector spcIndirectDataContext = new(
+                Asn1EncodableVector authenticodeRequest = new(
                     new DerObjectIdentifier("1.3.6.1.4.1.311.3.2.1"),
                     new DerSequence(typeBlob));
 
                 expectedMimeType = "application/octet-stream";
-                postData = System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(new DerSequence(spcIndirectDataContext).GetDerEncoded()));
+                postData = System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(new DerSequence(authenticodeRequest).GetDerEncoded()));
             }
             else
                 throw new NotSupportedException("Unsupported timestamp format");
@@ -122,19 +122,19 @@ namespace Solid.Common.Signing
             if (format == TimestampFormat.Sectigo)
                 return new CmsSignedData(Convert.FromBase64String(System.Text.Encoding.UTF8.GetString(responseData!)));
 
-            TimeStampResponse response2 = new(responseData!);
-            response2.Validate(request!);
-            PkiFailureInfo? failure = response2.GetFailInfo();
+            TimeStampResponse timeStampResponse = new(responseData!);
+            timeStampResponse.Validate(request!);
+            PkiFailureInfo? failure = timeStampResponse.GetFailInfo();
 
             if ((failure != null) && (failure.IntValue != 0))
                 Log.Report(LogMessageType.Error, "Timestamp request error", new OrderedDictionary<string, object?>
                 {
                     { "error", failure },
-                    { "status", response2.Status.ToString() }
+                    { "status", timeStampResponse.Status.ToString() }
                 });
 
             // Extract the SignedData token, which forms the actual counter-signature
-            return response2!.TimeStampToken!.ToCmsSignedData();
+            return timeStampResponse!.TimeStampToken!.ToCmsSignedData();
         }
     }
 }
