@@ -248,8 +248,8 @@ namespace Solid.Common.Logging
 
         private static string ToStringInt(LogOutputFlags outputFlags, IDictionary<string, object> info, int depth = 0)
         {
-            string pew = string.Empty;
-            for (int i = 0; i < depth; ++i) pew += "    ";
+            string indent = string.Empty;
+            for (int i = 0; i < depth; ++i) indent += "    ";
 
             var builder = new StringBuilder();
             if (outputFlags.IsSet(LogOutputFlags.Minify))
@@ -288,12 +288,12 @@ namespace Solid.Common.Logging
 
                     if (kv.Value is IDictionary<string, object> subdict)
                     {
-                        builder.AppendFormat("{0}{1}:", pew, kv.Key);
+                        builder.AppendFormat("{0}{1}:", indent, kv.Key);
                         builder.Append(ToStringInt(outputFlags, subdict, depth + 1));
                     }
                     else if (kv.Value is not string && kv.Value is IEnumerable subdictlist)
                     {
-                        builder.AppendFormat("{0}{1}:", pew, kv.Key);
+                        builder.AppendFormat("{0}{1}:", indent, kv.Key);
 
                         bool first = true;
                         foreach (var obj in subdictlist)
@@ -303,20 +303,20 @@ namespace Solid.Common.Logging
                                 if(first == false)
                                 {
                                     builder.AppendLine();
-                                    builder.AppendFormat("{0}{1}--", pew, "    ");
+                                    builder.AppendFormat("{0}{1}--", indent, "    ");
                                 }
                                 builder.Append(ToStringInt(outputFlags, subDict, depth + 1));
                             }
                             else
                             {
                                 builder.AppendLine();
-                                builder.AppendFormat("{0}{1}{2}", pew, "    ", obj.ToString());
+                                builder.AppendFormat("{0}{1}{2}", indent, "    ", obj.ToString());
                             }
                             first = false;
                         }
                     }
-                    else if (kv.Value == null) builder.AppendFormat("{0}{1}: ", pew, kv.Key);
-                    else builder.AppendFormat("{0}{1}: {2}", pew, kv.Key, kv.Value.ToString());
+                    else if (kv.Value == null) builder.AppendFormat("{0}{1}: ", indent, kv.Key);
+                    else builder.AppendFormat("{0}{1}: {2}", indent, kv.Key, kv.Value.ToString());
                 }
             }
 
