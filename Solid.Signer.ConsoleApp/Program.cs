@@ -248,7 +248,7 @@ namespace Solid.Signer.ConsoleApp
 					PE.Save(TargetPath, Progress);
 				}
 				
-				else if (MachO.MachO.IsValid(SourcePath) || MachO.MachO.IsValid(SourcePath))
+				else if (MachO.MachO.IsValid(SourcePath))
 				{
 					var Title = Universal.GetTitleFromPath(SourcePath);
 					var MachO = new Universal();
