@@ -8,7 +8,7 @@ public struct ELF_PROGRAM_HEADER_32
     public ELF_SEGMENT_TYPE SegmentType;
     public uint SegmentOffset;
     public uint VirtualAddress;
-    public uint ABIVersion;
+    public uint PhysicalAddress;
     public uint SegmentFileSize;
     public uint SegmentMemorySize;
     public ELF_SEGMENT_FLAGS Flags;

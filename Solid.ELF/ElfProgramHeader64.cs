@@ -9,7 +9,7 @@ public struct ELF_PROGRAM_HEADER_64
     public ELF_SEGMENT_FLAGS Flags;
     public ulong SegmentOffset;
     public ulong VirtualAddress;
-    public ulong ABIVersion;
+    public ulong PhysicalAddress;
     public ulong SegmentFileSize;
     public ulong SegmentMemorySize;
     public ulong Alignment;
