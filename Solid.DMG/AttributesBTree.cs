@@ -17,9 +17,9 @@ namespace Solid.DMG
 
         public AttributesBTree()
         {
-            NodeSize = 8192;
+            NodeSize = HFSPLUS_CONSTANTS.ATTRIBUTES_MIN_NODE_SIZE;
             KeyCompare = BTREE_COMPARE_TYPE.None;
-            MaxKeyLength = 266;
+            MaxKeyLength = HFSPLUS_CONSTANTS.ATTRIBUTES_MAX_KEY_LENGTH;
             Extents = new List<AttributesExtent>();
             ForkDatas = new List<AttributesForkData>();
             InlineDatas = new List<AttributesInlineData>();

@@ -30,7 +30,7 @@ public class BTreeHeaderNode : BTreeNode
         Descriptor.Height = 0;
 
         Header.Type = BTREE_TYPE.ControlFile;
-        Header.ClumpSize = 0x8000;
+        Header.ClumpSize = HFSPLUS_CONSTANTS.BTREE_CLUMP_SIZE;
         Header.Attributes = BTREE_ATTRIBUTES_TYPE.BigKeys | BTREE_ATTRIBUTES_TYPE.VariableIndexKeys;
         Header.KeyCompare = BTREE_COMPARE_TYPE.CaseFoldingCaseInsensitive;
         Header.Reserved3 = new uint[16];

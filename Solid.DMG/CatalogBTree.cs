@@ -42,8 +42,8 @@ namespace Solid.DMG {
         }
 
         public CatalogBTree() {
-            NodeSize = 4096;
-            MaxKeyLength = 516;
+            NodeSize = HFSPLUS_CONSTANTS.CATALOG_MIN_NODE_SIZE;
+            MaxKeyLength = HFSPLUS_CONSTANTS.CATALOG_MAX_KEY_LENGTH;
 
             Records = new List<CatalogRecord>();
             Indexes = new List<CatalogIndex>();

@@ -4,9 +4,9 @@ namespace Solid.DMG
     {
         public ExtentBTree()
         {
-            NodeSize = 4096;
+            NodeSize = HFSPLUS_CONSTANTS.EXTENT_MIN_NODE_SIZE;
 
-            MaxKeyLength = 10;
+            MaxKeyLength = HFSPLUS_CONSTANTS.EXTENT_MAX_KEY_LENGTH;
 
             Attributes = BTREE_ATTRIBUTES_TYPE.BigKeys;
             KeyCompare = BTREE_COMPARE_TYPE.None;

@@ -20,13 +20,13 @@ namespace Solid.DMG
     public HfsVolume()
     {
       Header = new HFSPLUS_VOLUME_HEADER();
-      Header.Signature = 0x482B;
-      Header.Version = 4;
+      Header.Signature = HFSPLUS_CONSTANTS.SIGNATURE;
+      Header.Version = HFSPLUS_CONSTANTS.VERSION;
       Header.Attributes = HFSPLUS_VOLUME_ATTRIBUTES.VolumeUnmounted | HFSPLUS_VOLUME_ATTRIBUTES.UnusedNodesZeroFilled;
-      Header.BlockSize = 4096;
-      Header.LastMountedVersion = 0x31302E30;
-      Header.DataClumpSize = 65536;
-      Header.ResourceClumpSize = 65536;
+      Header.BlockSize = HFSPLUS_CONSTANTS.BLOCK_SIZE;
+      Header.LastMountedVersion = HFSPLUS_CONSTANTS.LAST_MOUNTED_VERSION;
+      Header.DataClumpSize = HFSPLUS_CONSTANTS.DATA_CLUMP_SIZE;
+      Header.ResourceClumpSize = HFSPLUS_CONSTANTS.RESOURCE_CLUMP_SIZE;
       Header.CreateDate = ToHfsPlusTime(DateTime.UtcNow);
       Header.CheckedDate = ToHfsPlusTime(DateTime.UtcNow);
       Header.ModifyDate = ToHfsPlusTime(DateTime.UtcNow);
@@ -111,11 +111,11 @@ namespace Solid.DMG
       Reader.Seek(1024, SeekOrigin.Begin);
       Header = Reader.ReadStruct<HFSPLUS_VOLUME_HEADER>(Endianness.Big);
       StructurePrinter.Print(Header);
-      if (Header.Signature != 0x482B) throw new InvalidDataException("Invalid signature for hfs volume");
+      if (Header.Signature != HFSPLUS_CONSTANTS.SIGNATURE) throw new InvalidDataException("Invalid signature for hfs volume");
 
       Reader.Seek(-Marshal.SizeOf(BackupHeader) - 512, SeekOrigin.End);
       BackupHeader = Reader.ReadStruct<HFSPLUS_VOLUME_HEADER>(Endianness.Big);
-      if (BackupHeader.Signature != 0x482B) System.Diagnostics.Trace.WriteLine("Invalid signature for backup hfs volume");
+      if (BackupHeader.Signature != HFSPLUS_CONSTANTS.SIGNATURE) System.Diagnostics.Trace.WriteLine("Invalid signature for backup hfs volume");
 
       Progress.Report("Reading allocation map");
       using (var ForkStream = new ForkReader(VolumeStream, Header.BlockSize, Header.AllocationFile))
@@ -187,7 +187,7 @@ namespace Solid.DMG
 
       Progress.Report("Writing catalog tree");
       StartBlock = GetCurrentBlock(Writer.BaseStream);
-      using (var ForkStream = new ForkWriter(Writer.BaseStream, AllocationFile.Map, Header.BlockSize, (uint)StartBlock, 32768))
+      using (var ForkStream = new ForkWriter(Writer.BaseStream, AllocationFile.Map, Header.BlockSize, (uint)StartBlock, HFSPLUS_CONSTANTS.BTREE_CLUMP_SIZE))
       {
         var ForkWriter = new BinaryWriter(ForkStream);
         CatalogTree.Write(ForkWriter);
@@ -197,7 +197,7 @@ namespace Solid.DMG
 
       Progress.Report("Writing extents tree");
       StartBlock = GetCurrentBlock(Writer.BaseStream);
-      using (var ForkStream = new ForkWriter(Writer.BaseStream, AllocationFile.Map, Header.BlockSize, (uint)StartBlock, 32768))
+      using (var ForkStream = new ForkWriter(Writer.BaseStream, AllocationFile.Map, Header.BlockSize, (uint)StartBlock, HFSPLUS_CONSTANTS.BTREE_CLUMP_SIZE))
       {
         var ForkWriter = new BinaryWriter(ForkStream);
         ExtentTree.Write(ForkWriter);
@@ -207,7 +207,7 @@ namespace Solid.DMG
 
       Progress.Report("Writing attributes tree");
       StartBlock = GetCurrentBlock(Writer.BaseStream);
-      using (var ForkStream = new ForkWriter(Writer.BaseStream, AllocationFile.Map, Header.BlockSize, (uint)StartBlock, 32768))
+      using (var ForkStream = new ForkWriter(Writer.BaseStream, AllocationFile.Map, Header.BlockSize, (uint)StartBlock, HFSPLUS_CONSTANTS.BTREE_CLUMP_SIZE))
       {
         var ForkWriter = new BinaryWriter(ForkStream);
         AttributesTree.Write(ForkWriter);
