@@ -299,7 +299,7 @@ namespace Solid.DMG
                 
                 while( Input.Position < Input.Length )
                 {
-                    UInt64 ChunkLength = Math.Min( ( UInt64 )( Input.Length - Input.Position ), 1048576UL );
+                    UInt64 ChunkLength = Math.Min( ( UInt64 )( Input.Length - Input.Position ), HFSPLUS_CONSTANTS.MAX_CHUNK_UNCOMPRESSED_SIZE );
                     Chunk = new BLKX_CHUNK_ENTRY();
                     Chunk.CompressedOffset = CompressedOffset;
 

@@ -32,7 +32,7 @@ namespace Solid.DMG
         {
             Header = new BUDDY_ALLOC_HEADER();
             Header.Disk = 1;
-            Header.Signature = 0x42756431;
+            Header.Signature = BUDDY_CONTANTS.SIGNATURE;
             Header.InfoBlockOffset = 0x800;
             Header.InfoBlockOffsetCopy = Header.InfoBlockOffset;
             Header.InfoBlockSize = 0x800;

@@ -35,7 +35,7 @@ namespace Solid.DMG
             uint NumRecords = Reader.ReadUInt32BE();
             for (int i = 0; i < NumRecords; i++)
             {
-                if (Type == 0)
+                if (Type == BTREE_NODE_TYPE.Index)
                 {
                     BlockIDs.Add(Reader.ReadUInt32BE());
                 }
@@ -50,7 +50,7 @@ namespace Solid.DMG
             Writer.WriteInt32BE(Records.Count);
             foreach (DSRecord Record in Records.OrderBy(x => x.Name, StringComparer.Ordinal).ThenBy(x => x.ID, StringComparer.Ordinal))
             {
-                if (Type == 0)
+                if (Type == BTREE_NODE_TYPE.Index)
                 {
                     Writer.WriteUInt32BE(BlockIDs.ElementAtOrDefault(Records.IndexOf(Record)));
                 }
