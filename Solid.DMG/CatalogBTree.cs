@@ -20,7 +20,7 @@ namespace Solid.DMG {
         public List<CatalogThread> Threads => Records.OfType<CatalogThread>().ToList();
         public string RootFolderName {
             get {
-                var Folder = GetFolderByID(2);
+                var Folder = GetFolderByID((uint)CATALOG_ID.RootFolder);
                 if (Folder == null) {
                     return Root.Name;
                 }
@@ -30,10 +30,10 @@ namespace Solid.DMG {
                 // If the root folder name changes, so should everything else, even if we never find it
                 Root.Name = value;
 
-                var Folder = GetFolderByID(2);
+                var Folder = GetFolderByID((uint)CATALOG_ID.RootFolder);
                 if (Folder != null) {
                     Folder.Name = value;
-                    var Thread = GetThreadByKeyID(2);
+                    var Thread = GetThreadByKeyID((uint)CATALOG_ID.RootFolder);
                     if (Thread != null) {
                         Thread.Name = value;
                     }
@@ -74,7 +74,7 @@ namespace Solid.DMG {
 
                             Records.Add(Folder);
 
-                            if (KeyID == 1) {
+                            if (KeyID == (uint)CATALOG_ID.RootParent) {
                                 Root = Folder;
                             }
                         }
@@ -337,8 +337,8 @@ namespace Solid.DMG {
         }
 
         public void Update() {
-            Root.ID = 2;
-            NextCatalogID = 16;
+            Root.ID = (uint)CATALOG_ID.RootFolder;
+            NextCatalogID = (uint)CATALOG_ID.FirstUserCatalogNode;
 
             Records.Clear();
             if (Records.Contains(Root) == false) {

@@ -11,7 +11,7 @@ namespace Solid.DMG {
                 if (Parent != null) {
                     return Parent.ID;
                 }
-                return 1;
+                return (uint)CATALOG_ID.RootParent;
             }
             set {
                 keyID = value;
