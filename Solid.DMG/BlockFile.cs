@@ -176,7 +176,7 @@ namespace Solid.DMG
 
             foreach( BLKX_CHUNK_ENTRY Chunk in this.Chunks )
             {
-                if( Chunk.SectorCount > ( ulong )( int.MaxValue / 512 ) )
+                if( Chunk.SectorCount > int.MaxValue / 512 )
                 {
                     throw new InvalidDataException( "Blkx sector count too large" );
                 }

@@ -215,7 +215,7 @@ namespace Solid.DMG
         {
             if (Tree.Nodes.Count == 0)
             {
-                Tree.Nodes.Add(new DSBTreeLeafNode() as DSBTreeNode);
+                Tree.Nodes.Add(new DSBTreeLeafNode());
             }
 
             foreach (var TreeNode in Tree.Nodes)

@@ -32,7 +32,7 @@ namespace Solid.DMG
 
     public void Write(BinaryWriter Writer)
     {
-      Writer.WriteUInt16BE((ushort)Size);
+      Writer.WriteUInt16BE(Size);
       var KeepArrangedByString = KeepArrangedBy.ToDescriptionString();
       Writer.WriteStringUTF8(KeepArrangedByString);
       var LabelPositionString = LabelPosition.ToDescriptionString();
