@@ -67,27 +67,27 @@ public abstract class BTreeIndexOrLeafNode : BTreeNode
         {
             StreamExtensions.ReaderProxy(RecordData, (RecordReader) =>
             {
-                int Key_Length = KeyLength;
+                int RecordKeyLength = KeyLength;
 
                 if (KeySize == Marshal.SizeOf(typeof(byte)))
                 {
-                    Key_Length = RecordReader.ReadByte();
+                    RecordKeyLength = RecordReader.ReadByte();
                 }
                 else if (KeySize == Marshal.SizeOf(typeof(UInt16)))
                 {
-                    Key_Length = RecordReader.ReadUInt16BE();
+                    RecordKeyLength = RecordReader.ReadUInt16BE();
                 }
 
-                byte[] Key = RecordReader.ReadBytes(Key_Length);
+                byte[] Key = RecordReader.ReadBytes(RecordKeyLength);
 
-                if ((KeySize + Key_Length) % 2 != 0)
+                if ((KeySize + RecordKeyLength) % 2 != 0)
                 {
                     RecordReader.ReadByte();
-                    Key_Length += 1;
+                    RecordKeyLength += 1;
                 }
 
-                uint Value_Length = (uint)(RecordReader.BaseStream.Length - KeySize - Key_Length);
-                byte[] Value = RecordReader.ReadBytes((int)Value_Length);
+                uint ValueLength = (uint)(RecordReader.BaseStream.Length - KeySize - RecordKeyLength);
+                byte[] Value = RecordReader.ReadBytes((int)ValueLength);
 
                 KeyValuePair<byte[], byte[]> Record = new KeyValuePair<byte[], byte[]>(Key, Value);
                 Records.Add(Record);
@@ -103,24 +103,24 @@ public abstract class BTreeIndexOrLeafNode : BTreeNode
         {
             byte[] RecordData = Writer.WriteProxy((RecordWriter) =>
             {
-                int KeySize_Write = KeyLength;
+                int RecordKeyLength = KeyLength;
 
-                if (KeySize_Write == 0)
+                if (RecordKeyLength == 0)
                 {
-                    KeySize_Write = Record.Key.Length;
+                    RecordKeyLength = Record.Key.Length;
                 }
 
                 if (KeySize == Marshal.SizeOf(typeof(byte)))
                 {
-                    RecordWriter.Write((byte)KeySize_Write);
+                    RecordWriter.Write((byte)RecordKeyLength);
                 }
                 else if (KeySize == Marshal.SizeOf(typeof(UInt16)))
                 {
-                    RecordWriter.WriteUInt16BE((UInt16)KeySize_Write);
+                    RecordWriter.WriteUInt16BE((UInt16)RecordKeyLength);
                 }
 
                 RecordWriter.Write(Record.Key);
-                RecordWriter.WritePadding((uint)(KeySize_Write - Record.Key.Length));
+                RecordWriter.WritePadding((uint)(RecordKeyLength - Record.Key.Length));
 
                 if ((RecordWriter.BaseStream.Position % 2) != 0)
                 {

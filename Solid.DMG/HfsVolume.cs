@@ -233,8 +233,8 @@ namespace Solid.DMG
         AllocationFile.Map.Print();
         System.Diagnostics.Trace.Unindent();
 
-        var BinaryStream = new BinaryWriter(ForkStream);
-        AllocationFile.Write(BinaryStream);
+        var AllocationMapWriter = new BinaryWriter(ForkStream);
+        AllocationFile.Write(AllocationMapWriter);
         ForkStream.Align();
         Header.AllocationFile = ForkStream.Data;
       }
@@ -266,9 +266,9 @@ namespace Solid.DMG
     public void SaveTo(string TargetPath, IProgress<AsyncStatus> Progress = null)
     {
       using (var FileStream = File.Open(TargetPath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
-      using (var StreamWriter = new BinaryWriter(FileStream))
+      using (var Writer = new BinaryWriter(FileStream))
       {
-        Write(StreamWriter, Progress);
+        Write(Writer, Progress);
       }
     }
 
