@@ -116,22 +116,22 @@ namespace Solid.DMG
 
         private int GetChunkLength (int Char)
         {
-            var T = GetChunkType(Char);
+            var ChunkType = GetChunkType(Char);
 
             // (B & 0x7F) + 1
-            if (T == ADCChunkType.Data)
+            if (ChunkType == ADCChunkType.Data)
             {
                 return (Char & 0b01111111) + 1;
             }
 
             // (B & 0x3F) + 4
-            if (T == ADCChunkType.Three)
+            if (ChunkType == ADCChunkType.Three)
             {
                 return (Char & 0b00111111) + 4;
             }
 
             // ((B & 0x3C) >> 2) + 3
-            if (T == ADCChunkType.Two)
+            if (ChunkType == ADCChunkType.Two)
             {
                 return ((Char & 0b00111100) >> 2) + 3;
             }

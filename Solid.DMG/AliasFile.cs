@@ -82,9 +82,9 @@ namespace Solid.DMG
             }
             set
             {
-                var n = value.Replace("\\", "/").Trim('/');
-                if (!string.IsNullOrEmpty(n))
-                    SetExtraDataUTF8(AliasExtraDataType.DirectoryName, n);
+                var DirectoryPath = value.Replace("\\", "/").Trim('/');
+                if (!string.IsNullOrEmpty(DirectoryPath))
+                    SetExtraDataUTF8(AliasExtraDataType.DirectoryName, DirectoryPath);
             }
         }
 
@@ -104,13 +104,13 @@ namespace Solid.DMG
         {
             get
             {
-                var p = GetExtraDataUTF8(AliasExtraDataType.VolumeRelativePath);
-                return p.Substring(1, p.Length - 1); //Remove leading slash
+                var VolumePath = GetExtraDataUTF8(AliasExtraDataType.VolumeRelativePath);
+                return VolumePath.Substring(1, VolumePath.Length - 1); //Remove leading slash
             }
             set
             {
-                var p = "/" + value.Replace("\\", "/");
-                SetExtraDataUTF8(AliasExtraDataType.VolumeRelativePath, p);
+                var VolumePath = "/" + value.Replace("\\", "/");
+                SetExtraDataUTF8(AliasExtraDataType.VolumeRelativePath, VolumePath);
             }
         }
 

@@ -117,8 +117,8 @@ namespace Solid.DMG
                 }
                 else if( Pair.Key == "Attributes" )
                 {
-                    string Temp = Pair.Value.ToString();
-                    this.Attributes  = System.Convert.ToUInt32( Temp.Substring( 2, Temp.Length - 2 ), 16 );
+                    string AttributesHex = Pair.Value.ToString();
+                    this.Attributes  = System.Convert.ToUInt32( AttributesHex.Substring( 2, AttributesHex.Length - 2 ), 16 );
                 }
                 else if( Pair.Key == "ID" )
                 {
@@ -171,7 +171,7 @@ namespace Solid.DMG
 
         public void Read( BinaryReader Reader )
         {
-            Int64 Offset1 = Reader.BaseStream.Position;
+            Int64 StartPosition = Reader.BaseStream.Position;
             long  TotalSectors = 0;
 
             foreach( BLKX_CHUNK_ENTRY Chunk in this.Chunks )
@@ -205,9 +205,9 @@ namespace Solid.DMG
                 }
 
                 long  ChunkLength = ( long )Chunk.SectorCount * 512L;
-                Int64 Offset2 = ( int )Chunk.SectorNumber * 512L;
+                Int64 ImageOffset = ( int )Chunk.SectorNumber * 512L;
                 
-                this.Image.Seek( Offset2, SeekOrigin.Begin );
+                this.Image.Seek( ImageOffset, SeekOrigin.Begin );
                 
                 if( Chunk.CompressedOffset > 0 )
                 {
@@ -273,7 +273,7 @@ namespace Solid.DMG
             }
 
             this.Image.Seek( 0, SeekOrigin.Begin );
-            Reader.Seek( Offset1, SeekOrigin.Begin );
+            Reader.Seek( StartPosition, SeekOrigin.Begin );
         }
 
         private static void CopyLimited( Stream Source, Stream Destination, long Limit )

@@ -158,8 +158,8 @@ namespace Solid.DMG
             {
                 var Offsets = new List<UInt32>();
 
-                UInt32 org = (UInt32)Math.Pow(2, i);
-                Offsets.Add(org);
+                UInt32 Offset = (UInt32)Math.Pow(2, i);
+                Offsets.Add(Offset);
 
                 FreeLists.Add(Offsets);
             }

@@ -295,13 +295,13 @@ namespace Solid.DMG
             Writer.WriteStringUnicodeBE(Name);
             Writer.WriteStringUTF8(ID.Truncate(4));
 
-            DSRecordDataBase _Data = Data as DSRecordDataBase;
-            string TypeDesc = _Data.Type.ToDescriptionString();
+            DSRecordDataBase RecordData = Data as DSRecordDataBase;
+            string TypeDesc = RecordData.Type.ToDescriptionString();
             char[] TypeChars = TypeDesc.Skip(TypeDesc.Length - 4).Take(4).ToArray();
 
             Writer.Write(TypeChars);
 
-            _Data.Write(Writer);
+            RecordData.Write(Writer);
         }
     }
 
