@@ -91,7 +91,7 @@ namespace Solid.DMG
 
         public Dictionary< string, object > Serialize()
         {
-            Dictionary< string, object > Dict = new Dictionary< string, object >()
+            return new Dictionary< string, object >()
             {
                 { "Attributes", String.Format( "0x{0:X4}", Attributes ) },
                 { "CFName", this.Name },
@@ -99,8 +99,6 @@ namespace Solid.DMG
                 { "ID", this.ID.ToString() },
                 { "Name", this.Name },
             };
-            
-            return Dict;
         }
 
         public void Deserialize( Dictionary< string, object > Dict )

@@ -35,9 +35,7 @@ namespace Solid.DMG
             
             foreach( ResourceBlock Block in this.Blocks )
             {
-                Dictionary< string, object > Dict2 = Block.Serialize();
-                
-                Array.Add( Dict2 );
+                Array.Add( Block.Serialize() );
             }
 
             Dict.Add( "blkx", Array );
@@ -55,10 +53,10 @@ namespace Solid.DMG
                 throw new InvalidDataException( "Invalid type for resource-fork" );
             }
 
-            List< object >                            Array2     = ( Entry ?? throw new InvalidDataException( "Unable to locate blkx" ) ).Value as List< object >;
-            List< object >                            Array3     = ( Array2 ?? throw new InvalidDataException( "Invalid type for blkx" ) );
+            List< object >                            BlkxValue  = ( Entry ?? throw new InvalidDataException( "Unable to locate blkx" ) ).Value as List< object >;
+            List< object >                            Blkx       = ( BlkxValue ?? throw new InvalidDataException( "Invalid type for blkx" ) );
             
-            foreach( object Obj in Array3 )
+            foreach( object Obj in Blkx )
             {
                 Dictionary< string, object > Block = Obj as Dictionary< string, object >;
                 
