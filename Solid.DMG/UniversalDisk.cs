@@ -136,7 +136,7 @@ namespace Solid.DMG
                     var ID = Guid.NewGuid().ToUInt32Array();
                     Header.SegmentID = new UDIF_ID() { Data1 = ID[0], Data2 = ID[1], Data3 = ID[2], Data4 = ID[3] };
                     Header.Checksum = CreateChecksum((uint)MasterCrc.Value);
-                    Header.ImageVariant = 1;
+                    Header.ImageVariant = UDIF_CONSTANTS.DEVICE_IMAGE_TYPE;
                     Header.SectorCount = Block.Table.SectorCount;
 
                     FileStream.WriteStruct(Header, Endianness.Big);
