@@ -20,7 +20,7 @@ class Program : Common.ConsoleProgram
         string PKCS12Password = string.Empty;
         string TimestampUrl = string.Empty;
         bool UseDataStore = false;
-        bool SafeHfsVolume = false;
+        bool SaveHfsVolume = false;
         bool ApplicationAlias = false;
         ushort SidebarWidth = 240;
         ushort IconFontSize = 12;
@@ -36,7 +36,7 @@ class Program : Common.ConsoleProgram
                 { "source=", "path to dmg file or directory", v => SourcePath = v },
                 { "target=", "target dmg file or directory", v => TargetPath = v },
                 { "volume=", "name of the volume to use", v => VolumeName = v },
-                { "savehfs", "save hfs file to disk", v => SafeHfsVolume = v != null },
+                { "savehfs", "save hfs file to disk", v => SaveHfsVolume = v != null },
                 { "datastore", "use datastore", v => UseDataStore = v != null },
                 { "datastoresize=", "set data store size", v => Common.DataStore.DefaultSize = (int)v.ToByteSize() },
 
@@ -240,7 +240,7 @@ class Program : Common.ConsoleProgram
 
                 image.Volume.Catalog.Update();
 
-                image.SaveNew(TargetPath, SafeHfsVolume, Progress);
+                image.SaveNew(TargetPath, SaveHfsVolume, Progress);
             }
             else if ((fi.Attributes & FileAttributes.Directory) == 0)
             {
@@ -258,7 +258,7 @@ class Program : Common.ConsoleProgram
                     { "targetPath", TargetPath }
                 });
 
-                bool PartitionToRead = false;
+                bool RawPartitionOnly = false;
 
                 if (Path.GetExtension(TargetPath) == ".hfs")
                 {
@@ -271,7 +271,7 @@ class Program : Common.ConsoleProgram
                 {
                     // extract volume from image to folder
                     UniversalDisk volume = new UniversalDisk();
-                    volume.Load(SourcePath, PartitionToRead, Progress);
+                    volume.Load(SourcePath, RawPartitionOnly, Progress);
                     volume.Volume.SaveAll(TargetPath, Progress);
                 }
             }
