@@ -236,7 +236,7 @@ class Program : Common.ConsoleProgram
                     image.Volume.Catalog.AddAlias("Applications", "/Applications");
                 }
 
-                image.Volume.Catalog.Add(SourcePath, (CatalogFileOrFolder?)null, Progress);
+                image.Volume.Catalog.Add(SourcePath, null, Progress);
 
                 image.Volume.Catalog.Update();
 
