@@ -62,7 +62,7 @@ public class AppBundleTests
             File.WriteAllBytes(file, entitlements);
             args.Add("--entitlements=" + file);
         }
-        var result = StandIns.Run("Solid.Signer.ConsoleApp", "Solid.Signer.ConsoleApp", args.ToArray());
+        var result = StandIns.Run("Solid.Signer.ConsoleApp", args.ToArray());
         Assert.True(result.ExitCode == 0, result.Output);
     }
 

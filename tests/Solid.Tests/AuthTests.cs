@@ -5,7 +5,7 @@ namespace Solid.Tests;
 /// <summary>The access-token check every program runs, and the login console (003) against the sign-in stand-in.</summary>
 public class AuthTests
 {
-    const string Login = "Solid.Login.ConsoleApp", LoginApp = "Solid.Login.ConsoleApp";
+    const string Login = "Solid.Login.ConsoleApp";
 
     static string StopToken(string output)
     {
@@ -16,18 +16,18 @@ public class AuthTests
     [Fact]
     public void ClientCredentialsLoginPrintsAToken()
     {
-        var result = StandIns.Run(Login, LoginApp, ["--grant=clientCredentials", "--client_id=ci", "--client_secret=stub-secret", "--stage=dev", "--scope=execute:signer-console"], token: "");
+        var result = StandIns.Run(Login, ["--grant=clientCredentials", "--client_id=ci", "--client_secret=stub-secret", "--stage=dev", "--scope=execute:signer-console"], token: "");
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("Cached: False", result.Output);
         // the new token passes another program's check
-        var check = StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: StopToken(result.Output));
+        var check = StandIns.Run("Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: StopToken(result.Output));
         Assert.Contains("Sub: ci@clients", check.Output);
     }
 
     [Fact]
     public void PromptLoginPrintsATokenAfterTheDeviceLogin()
     {
-        var result = StandIns.Run(Login, LoginApp, ["--grant=prompt", "--stage=dev"], token: "");
+        var result = StandIns.Run(Login, ["--grant=prompt", "--stage=dev"], token: "");
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("Input - Open the verification URL", result.Output);
         Assert.StartsWith("eyJ", StopToken(result.Output));
@@ -37,12 +37,12 @@ public class AuthTests
     public void FailedLoginFallsBackToTheCachedTokenOrFails()
     {
         string[] args = ["--grant=clientCredentials", "--client_id=ci", "--client_secret=wrong", "--stage=dev"];
-        var cached = StandIns.Run(Login, LoginApp, args);
+        var cached = StandIns.Run(Login, args);
         Assert.Equal(0, cached.ExitCode);
         Assert.Contains("Using cached credentials", cached.Output);
         Assert.Contains("Cached: True", cached.Output);
 
-        var failed = StandIns.Run(Login, LoginApp, args, token: "");
+        var failed = StandIns.Run(Login, args, token: "");
         Assert.Equal(2, failed.ExitCode);
         Assert.Contains("invalid_client", failed.Output);
     }
@@ -55,7 +55,7 @@ public class AuthTests
     public void ProgramsRefuseBadTokens(string? mint, string error)
     {
         var token = mint == null ? "" : StandIns.AxisStub.MintToken(mint);
-        var result = StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: token);
+        var result = StandIns.Run("Solid.JWKS.ConsoleApp", ["--source=missing.pem", "--target=x.jwks.json"], token: token);
         Assert.Equal(2, result.ExitCode);
         Assert.Contains(error, result.Output);
         Assert.DoesNotContain("Start", result.Output);

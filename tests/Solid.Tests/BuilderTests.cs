@@ -22,7 +22,7 @@ public class BuilderTests
     }
 
     StandIns.Result Build(string platform, string output, params string[] extra) =>
-        StandIns.Run("Solid.Builder.ConsoleApp", "Solid.Builder.ConsoleApp",
+        StandIns.Run("Solid.Builder.ConsoleApp",
             [$"--platform={platform}", $"--skin={skin}", $"--output={output}", "--version=2.5", "--productName=Norvivik", .. extra], workDir: dir);
 
     string HostDir(string platform, string name, Action<string> make)

@@ -177,7 +177,7 @@ public class CommonTests
     [Fact]
     public void HelpListsEveryOptionSetAndLogsAsJson()
     {
-        var result = StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", ["--help", "--log=json"], token: "");
+        var result = StandIns.Run("Solid.JWKS.ConsoleApp", ["--help", "--log=json"], token: "");
         Assert.Equal(1, result.ExitCode);
         foreach (var option in new[] { "--source", "--target", "--add", "--delete", "--config", "--log", "--help" })
             Assert.Contains(option, result.Output);

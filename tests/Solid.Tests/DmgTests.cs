@@ -61,7 +61,7 @@ public class DmgTests
         }
     }
 
-    StandIns.Result Dmg(params string[] args) => StandIns.Run("Solid.DMG.ConsoleApp", "Solid.DMG.ConsoleApp", args, workDir: dir);
+    StandIns.Result Dmg(params string[] args) => StandIns.Run("Solid.DMG.ConsoleApp", args, workDir: dir);
 
     void Check(StandIns.Result result) => Assert.True(result.ExitCode == 0, result.Output);
 
@@ -213,7 +213,7 @@ public class DmgTests
     [Fact]
     public void TokenWithoutTheDmgScopeIsRefused()
     {
-        var result = StandIns.Run("Solid.DMG.ConsoleApp", "Solid.DMG.ConsoleApp", ["--source=" + MakeSource(), "--target=out.dmg"],
+        var result = StandIns.Run("Solid.DMG.ConsoleApp", ["--source=" + MakeSource(), "--target=out.dmg"],
             token: StandIns.AxisStub.MintToken("scope=axis/dev"), workDir: dir);
         Assert.NotEqual(0, result.ExitCode);
         Assert.Contains("Missing scope (execute:dmg-console)", result.Output);

@@ -20,7 +20,7 @@ public class JwksTests
 
     static string B64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    StandIns.Result Jwks(params string[] args) => StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", args, workDir: dir);
+    StandIns.Result Jwks(params string[] args) => StandIns.Run("Solid.JWKS.ConsoleApp", args, workDir: dir);
 
     JObject Read(string name) => JObject.Parse(File.ReadAllText(Path.Combine(dir, name)));
 

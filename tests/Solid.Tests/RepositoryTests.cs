@@ -60,9 +60,9 @@ public class RepositoryFixture
 
     public string Path_(string name) => Path.Combine(Dir, name);
 
-    public StandIns.Result Meta(params string[] args) => StandIns.Run("Solid.MetaFile.ConsoleApp", "Solid.MetaFile.ConsoleApp", args, workDir: Dir, env: Env);
-    public StandIns.Result Release(params string[] args) => StandIns.Run("Solid.Release.ConsoleApp", "Solid.Release.ConsoleApp", args, workDir: Dir, env: Env);
-    public StandIns.Result UpdatePath(params string[] args) => StandIns.Run("Solid.UpdatePath.ConsoleApp", "Solid.UpdatePath.ConsoleApp", args, workDir: Dir, env: Env);
+    public StandIns.Result Meta(params string[] args) => StandIns.Run("Solid.MetaFile.ConsoleApp", args, workDir: Dir, env: Env);
+    public StandIns.Result Release(params string[] args) => StandIns.Run("Solid.Release.ConsoleApp", args, workDir: Dir, env: Env);
+    public StandIns.Result UpdatePath(params string[] args) => StandIns.Run("Solid.UpdatePath.ConsoleApp", args, workDir: Dir, env: Env);
 
     public static StandIns.Result Ok(StandIns.Result result)
     {
@@ -402,7 +402,7 @@ public class RepositoryTests(RepositoryFixture fx) : IClassFixture<RepositoryFix
     public void ReleaseOnS3ReadsFromAnOffset()
     {
         var env = TransferTests.S3Env(fx.Env["HOME"]);
-        StandIns.Result Release(params string[] args) => StandIns.Run("Solid.Release.ConsoleApp", "Solid.Release.ConsoleApp", args, workDir: fx.Dir, env: env);
+        StandIns.Result Release(params string[] args) => StandIns.Run("Solid.Release.ConsoleApp", args, workDir: fx.Dir, env: env);
         var s3 = $"s3://testbucket/{Guid.NewGuid():N}/";
         RepositoryFixture.Ok(Release("--create", "--source_metafile=v1.json", "--source=v1", "--target=" + s3));
         Assert.Contains("Workers: 2", RepositoryFixture.Ok(Release("--check=full", "--source_metafile=v1.json", "--source=" + s3, "--requests=2")).Output);

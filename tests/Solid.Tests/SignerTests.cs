@@ -16,14 +16,14 @@ public class SignerTests
     public static readonly string[] Identity = { "--pkcs12=" + SigningStandIns.Pki("codesign.pfx"), "--password=" + SigningStandIns.Password };
 
     public static StandIns.Result Signer(string workDir, string[] args, string? token = null, IDictionary<string, string>? env = null)
-        => StandIns.Run("Solid.Signer.ConsoleApp", "Solid.Signer.ConsoleApp", args, token: token, workDir: workDir, env: env);
+        => StandIns.Run("Solid.Signer.ConsoleApp", args, token: token, workDir: workDir, env: env);
 
     public static string[] Args(params string[] args) => args;
 
     /// <summary>A JWKS made by the JWKS console from the code-signing certificate.</summary>
     public static JObject MakeJwks(string dir, string certificate)
     {
-        var made = StandIns.Run("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp", new[] { "--source=" + certificate, "--target=keys.jwks.json" }, workDir: dir);
+        var made = StandIns.Run("Solid.JWKS.ConsoleApp", new[] { "--source=" + certificate, "--target=keys.jwks.json" }, workDir: dir);
         Assert.True(made.ExitCode == 0, made.Output);
         return JObject.Parse(File.ReadAllText(Path.Combine(dir, "keys.jwks.json")));
     }
@@ -81,7 +81,7 @@ public class SignerTests
     {
         Directory.CreateDirectory(Path.Combine(dir, "src"));
         File.WriteAllText(Path.Combine(dir, "src", "readme.txt"), "read me");
-        var made = StandIns.Run("Solid.DMG.ConsoleApp", "Solid.DMG.ConsoleApp", new[] { "--source=src", "--target=out.dmg", "--volume=Vol" }, workDir: dir);
+        var made = StandIns.Run("Solid.DMG.ConsoleApp", new[] { "--source=src", "--target=out.dmg", "--volume=Vol" }, workDir: dir);
         Assert.True(made.ExitCode == 0, made.Output);
 
         var result = Signer(dir, Args("--source=out.dmg", "--target=signed.dmg", "--timestamp=" + SigningStandIns.TsaUrl).Concat(Identity).ToArray());

@@ -31,7 +31,7 @@ public static class StandIns
         return port;
     }
 
-    /// <summary>The built output of a project, e.g. Dll("Solid.JWKS.ConsoleApp", "Solid.JWKS.ConsoleApp").</summary>
+    /// <summary>The built output of a project, e.g. Dll("stubs/timestamp", "Solid.Stubs.Timestamp").</summary>
     public static string Dll(string folder, string name) => Path.Combine(Root, folder, "bin", configuration, "net10.0", name + ".dll");
 
     public static Process StartBackground(string dll, params string[] args) => StartProcess("dotnet", [dll, .. args]);
@@ -101,7 +101,7 @@ public static class StandIns
     /// <summary>
     /// Runs a built program against the sign-in stand-in. token: null for the stand-in's own token, "" for none.
     /// </summary>
-    public static Result Run(string folder, string name, string[] args, string? stdin = null, string? token = null, string? workDir = null, IDictionary<string, string>? env = null)
+    public static Result Run(string name, string[] args, string? stdin = null, string? token = null, string? workDir = null, IDictionary<string, string>? env = null)
     {
         var info = new ProcessStartInfo("dotnet")
         {
@@ -111,7 +111,7 @@ public static class StandIns
             UseShellExecute = false,
             WorkingDirectory = workDir ?? Root,
         };
-        info.ArgumentList.Add(Dll(folder, name));
+        info.ArgumentList.Add(Dll(name, name));
         foreach (var arg in args) info.ArgumentList.Add(arg);
         AxisStub.Apply(info, token);
         foreach (var kv in env ?? new Dictionary<string, string>()) info.Environment[kv.Key] = kv.Value;

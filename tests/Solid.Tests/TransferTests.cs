@@ -49,7 +49,7 @@ public class TransferTests
     /// <summary>Runs the program in dir with stdin lines; returns the exit code, the STOP record and the whole output.</summary>
     static (int ExitCode, JObject Stop, string Output) Transfer(string dir, string stdin, params string[] args)
     {
-        var result = StandIns.Run("Solid.Transfer.ConsoleApp", "Solid.Transfer.ConsoleApp", [.. args, "--log=json,minify"], stdin, null, dir, S3Env(home.Value));
+        var result = StandIns.Run("Solid.Transfer.ConsoleApp", [.. args, "--log=json,minify"], stdin, null, dir, S3Env(home.Value));
         var stop = result.Output.Split('\n').Where(l => l.StartsWith('{')).Select(JObject.Parse).Last(o => (string?)o["type"] == "STOP");
         return (result.ExitCode, stop, result.Output);
     }
@@ -119,7 +119,7 @@ public class TransferTests
         StandIns.WaitForPort(port);
         var env = S3Env(home.Value);
         env["AWS_ENDPOINT_URL_S3"] = $"http://127.0.0.1:{port}";
-        var output = StandIns.Run("Solid.Transfer.ConsoleApp", "Solid.Transfer.ConsoleApp", ["--dump", "--log=json,minify"], "s3://testbucket/x\n\n", null, dir, env).Output;
+        var output = StandIns.Run("Solid.Transfer.ConsoleApp", ["--dump", "--log=json,minify"], "s3://testbucket/x\n\n", null, dir, env).Output;
         stop = output.Split('\n').Where(l => l.StartsWith('{')).Select(JObject.Parse).Last(o => (string?)o["type"] == "STOP");
         Assert.Equal(["helloworld"], stop["dump"]!.Select(d => (string)d!).ToArray());
     }
@@ -254,7 +254,7 @@ public class TransferTests
         // a token about to run out is renewed from stdin, also after a new token that fails
         var dir = Directory.CreateTempSubdirectory("renew").FullName;
         var stdin = $"velrerix+s3://vbucket/{folder}/sync(1)/sub/b.txt\nback/\n\n{StandIns.AxisStub.MintToken("exp=-60")}\n{StandIns.AxisStub.MintToken("exp=86400")}\n";
-        var renew = StandIns.Run("Solid.Transfer.ConsoleApp", "Solid.Transfer.ConsoleApp", ["--copy"], stdin, StandIns.AxisStub.MintToken("exp=200"), dir, S3Env(home.Value));
+        var renew = StandIns.Run("Solid.Transfer.ConsoleApp", ["--copy"], stdin, StandIns.AxisStub.MintToken("exp=200"), dir, S3Env(home.Value));
         Assert.Equal(0, renew.ExitCode);
         Assert.Contains("Waiting for new access token", renew.Output);
         Assert.Equal("bravo!", File.ReadAllText(Path.Combine(dir, "back", "b.txt")));
